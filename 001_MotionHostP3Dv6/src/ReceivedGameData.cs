@@ -1,0 +1,30 @@
+using System;
+
+namespace MotionHost.P3Dv6;
+
+/// <summary>
+/// Angles are in degrees, rates in degrees per second, and accelerations are scaled by FeetTog.
+/// DataTime is local time.
+/// </summary>
+public struct ReceivedGameData
+{
+	public DateTime DataTime { get; set; }
+
+	public float Pitch { get; set; }
+
+	public float Roll { get; set; }
+
+	public float Yaw { get; set; }
+
+	public float PitchRate { get; set; }
+
+	public float RollRate { get; set; }
+
+	public float YawRate { get; set; }
+
+	public float AccSway { get; set; }
+
+	public float AccSurge { get; set; }
+
+	public float AccHeave { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace MotionHost.Script;
+
+/// <summary>
+/// The class is empty and has no members.
+/// </summary>
+internal class DpsfReader
+{
+}

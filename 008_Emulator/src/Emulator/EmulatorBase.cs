@@ -1,0 +1,879 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using System.Timers;
+using MotionHost.Core.DataStruct;
+using MotionHost.Core.Enums;
+using MotionHost.Core.kinematic;
+using ValteNo.CommonModule;
+
+namespace Emulator
+{
+    /// <summary>
+    /// Building block of six-DOF Emulator
+    /// </summary>
+    public partial class EmulatorBase
+    {
+        /// <summary>
+        /// Supplies SettledPos, the heave value the platform rests at when powered off, settled or
+        /// dropped.
+        /// </summary>
+        private readonly StructureData _structureData;
+
+        #region properties
+        /// <summary>
+        /// Serial number
+        /// </summary>
+        public uint SN { get; set; }
+        /// <summary>
+        /// Platform pose
+        /// </summary>
+        public float[] Pos { get; set; }
+        /// <summary>
+        /// Platform status
+        /// </summary>
+        public eState StatusWord { get; set; }
+        /// <summary>
+        /// Platform command
+        /// </summary>
+        public eCommandWord CommandWord { get; set; }
+        /// <summary>
+        /// Digital inputs bitmask (bit1 freeze)
+        /// </summary>
+        public byte DigitalInputs { get; set; }
+        /// <summary>
+        /// Sub-state
+        /// </summary>
+        public eSubState SubState { get; set; }
+        /// <summary>
+        /// Running sub-mode: None / Translation / Ptp / Sine
+        /// </summary>
+        public eMotionMode MotionMode { get; set; }
+        public ushort SubCmd { get; set; }
+        public eMessageID MsgID { get; set; }
+        #endregion properties
+
+        #region readonly
+        /// <summary>
+        /// Per-axis limits in Roll, Pitch, Yaw, Surge, Sway, Heave order; every host target, sine
+        /// amplitude and PTP target is clamped to these.
+        /// </summary>
+        private float[] maxPos = [20, 20, 20, 300, 300, 250];
+        /// <summary>
+        /// PTP speed limits in the same axis order; a host speed of 500 on Surge is clamped to 400.
+        /// </summary>
+        private float[] maxVel = [20, 20, 20, 400, 400, 300];
+        public bool FreezeSignal { get; private set; } = true;
+        /// <summary>
+        /// false: motion execution is forbidden
+        /// </summary>
+        public bool MotionPermit { get; private set; } = true;
+
+        /// <summary>
+        /// Starts equal to FreezeSignal so the first update sees no edge and does not latch the
+        /// interlock at startup.
+        /// </summary>
+        private bool _lastFreezeSignal = true;
+        #endregion
+        
+
+        #region memebers
+        /// <summary>
+        /// Bit 0x02 clear means freeze is active, so a bitmask of 0 freezes the platform.
+        /// </summary>
+        private const byte FreezeInputBit = 0x02; private const byte SimulatedDigitalInputMask = 0x03;
+        /// <summary>
+        /// Warning bit 18: motion stopped on request.
+        /// </summary>
+        private const uint WarningMotionFrozen = 0x0004_0000;
+        public HostToMotion H2M = new();
+        /// <summary>
+        /// Freeze interlock: once motion held off by the freeze signal, the host must send a new
+        /// motion-start command before execution resumes.
+        /// </summary>
+        private bool _rearmLatched;
+        private eCommandWord _latchedCommand;
+        /// <summary>Set once the host returns CommandWord to a non-start command after latching.</summary>
+        private bool _commandReturned;
+        /// <summary>False when the platform is not powered, true when power is on</summary>
+        public bool CanSendMsg { get; set; } = true;
+        public MotionToHost M2H;
+        #endregion
+
+        #region fields
+        /// <summary>
+        /// One tick of the 10 ms timer in seconds; step counters multiply by it, so 250 steps give
+        /// 2.5 s.
+        /// </summary>
+        private const float interval = 0.01f;
+        /// <summary>
+        /// Seconds spent in the current timed state; every state entry that needs a clean clock
+        /// resets it to 0.
+        /// </summary>
+        private float time;
+        private float[] h2m_DOF = new float[6];
+        private float[] h2m_Var1 = new float[6];
+        private float[] h2m_Var2 = new float[6];
+        private float[] h2m_Var3 = new float[6];
+        #endregion
+
+        #region structure data
+        /// <summary>
+        /// Time in PoweringUp before Setup is reached.
+        /// </summary>
+        private const float PoweringUpDuration = 0.7f;   // seconds
+        /// <summary>
+        /// Time in Zeroing before Settled is reached.
+        /// </summary>
+        private const float ZeroingDuration = 1.0f;      // seconds
+        /// <summary>
+        /// Axes that move less than this jump straight to the target, so the trapezoid profile
+        /// never divides by a near-zero span.
+        /// </summary>
+        private const float TrajectoryMinDistance = 0.1f;
+
+        private DataStruct.ptpParaStruct PtpPara = new();
+        private DataStruct.sinParaStruct SinPara = new();
+        private DataStruct.ToNeutralStruct ToNeutralPara = new();
+        #endregion
+
+        #region udp
+        /// <summary>
+        /// Period of 10 ms, which must match interval or the trajectories run at the wrong speed.
+        /// </summary>
+        private readonly System.Timers.Timer _timer = new(10);
+        private UdpClient? _udpClient;
+        /// <summary>
+        /// Receive overwrites this with the sender of each control frame.
+        /// </summary>
+        private IPEndPoint _remoteIpEndPoint = new(IPAddress.Any, 0);
+        private UdpClient? _udpSettingClient;
+        private const int SettingPort = 10520;
+        private static readonly TimeSpan RestartDuration = TimeSpan.FromSeconds(5);
+        /// <summary>
+        /// Written by the setting receive task and read on the timer thread, so it is volatile.
+        /// </summary>
+        private volatile bool _restartRequested;
+        /// <summary>
+        /// While UtcNow is before this, IsRestarting is true and no status frames are sent.
+        /// </summary>
+        private DateTime _restartUntil = DateTime.MinValue;
+        #endregion
+
+        /// <param name="structureData"></param>
+        public EmulatorBase(StructureData structureData)
+        {
+            _structureData = structureData;
+            // Starts at rest: all angles and offsets are zero and heave is the settled height.
+            Pos = [0, 0, 0, 0, 0, structureData.SettledPos];
+            StatusWord = eState.ASXPowerOff;
+            try
+            {
+                // A failed bind is only logged; the timer still runs, so the state machine works
+                // with no network.
+                StartUdp();
+                StartSettingUdp();
+            }
+            catch (Exception e)
+            {
+                Serilog.Log.Error(e, "Emulator UDP start failed");
+            }
+            // The timer starts even when UDP failed, so the emulator keeps stepping its states.
+            _timer.Elapsed += OnTimedEvent;
+            _timer.AutoReset = true;
+            _timer.Enabled = true;
+        }
+
+        #region function
+        private void StartUdp()
+        {
+            var localEP = new IPEndPoint(IPAddress.Parse(Parameters.Dofs.IPAddressSettings.Default.BaseIp), Parameters.Dofs.IPAddressSettings.Default.BasePort);
+            _udpClient = new UdpClient(localEP);
+
+            // Turns off reporting of ICMP port-unreachable on UDP; without it Receive throws after
+            // a send to a host that is not listening.
+            const int SIO_HOST_CONNECTION_RESET = unchecked((int)0x9800000C);
+            _udpClient.Client.IOControl(SIO_HOST_CONNECTION_RESET, new byte[] { Convert.ToByte(false) }, null);
+            // Connect fixes the default destination for outgoing status frames.
+            _udpClient.Connect(Parameters.Dofs.IPAddressSettings.Default.HostIp, Parameters.Dofs.IPAddressSettings.Default.HostPort);
+
+            // Blocking receive loop on a pool thread. It never ends, and a failed receive is
+            // logged and retried.
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    if (_udpClient is not null)
+                    {
+                        try
+                        {
+                            byte[] bytes = _udpClient.Receive(ref _remoteIpEndPoint);
+
+                            // Only 128-byte frames are decoded; frames of any other size are
+                            // dropped silently.
+                            if (bytes.Length == 128)
+                            {
+                                // These fields are written on the receive thread and read by the
+                                // timer tick without a lock, so a tick can see a frame that is
+                                // only half copied.
+                                H2M = StructExt.BytesToStructV2<HostToMotion>(bytes);
+                                MsgID = H2M.MessageID;
+                                CommandWord = H2M.CommandWord;
+                                SubCmd = H2M.SubCmd;
+                                
+                                // Packs the six axes in the same order as maxPos, so index i
+                                // matches the axis limit i.
+                                h2m_DOF[0] = H2M.Roll;
+                                h2m_DOF[1] = H2M.Pitch;
+                                h2m_DOF[2] = H2M.Yaw;
+                                h2m_DOF[3] = H2M.Surge;
+                                h2m_DOF[4] = H2M.Sway;
+                                h2m_DOF[5] = H2M.Heave;
+
+                                h2m_Var1[0] = H2M.Var11;
+                                h2m_Var1[1] = H2M.Var12;
+                                h2m_Var1[2] = H2M.Var13;
+                                h2m_Var1[3] = H2M.Var14;
+                                h2m_Var1[4] = H2M.Var15;
+                                h2m_Var1[5] = H2M.Var16;
+                                
+                                h2m_Var2[0] = H2M.Var21;
+                                h2m_Var2[1] = H2M.Var22;
+                                h2m_Var2[2] = H2M.Var23;
+                                h2m_Var2[3] = H2M.Var24;
+                                h2m_Var2[4] = H2M.Var25;
+                                h2m_Var2[5] = H2M.Var26;
+                                
+                                h2m_Var3[0] = H2M.Var31;
+                                h2m_Var3[1] = H2M.Var32;
+                                h2m_Var3[2] = H2M.Var33;
+                                h2m_Var3[3] = H2M.Var34;
+                                h2m_Var3[4] = H2M.Var35;
+                                h2m_Var3[5] = H2M.Var36;
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Serilog.Log.Warning(e, "Emulator receive failed");
+                        }
+                    }
+                }
+            });
+        }
+
+        /// <summary>
+        /// Compared in UTC so a local clock change cannot stretch or cut the silence.
+        /// </summary>
+        private bool IsRestarting => DateTime.UtcNow < _restartUntil;
+
+        /// <summary>
+        /// Accepts the control host from the configured HostIp only.
+        /// </summary>
+        private static bool IsAuthorizedControlSource(IPEndPoint source)
+        {
+            // False when HostIp does not parse, so every reset is rejected. Both sides are mapped
+            // to IPv4 so IPv4-mapped IPv6 senders still match.
+            return IPAddress.TryParse(Parameters.Dofs.IPAddressSettings.Default.HostIp, out var expected) &&
+                   source.Address.MapToIPv4().Equals(expected.MapToIPv4());
+        }
+
+        /// <summary>
+        /// Models the controller restart as seen by the host: a silence of
+        /// <see cref="RestartDuration"/> without any status frame, after which the
+        /// controller is back in its power-off state.
+        /// </summary>
+        private void Restart()
+        {
+            // Sets the silence window first, then clears the motion state, sub-state, mode, clock,
+            // freeze latch and trajectory parameters, so the next start begins from a clean OFF
+            // state.
+            _restartUntil = DateTime.UtcNow + RestartDuration;
+            StatusWord = eState.ASXPowerOff;
+            SubState = eSubState.None;
+            MotionMode = eMotionMode.None;
+            time = 0;
+            _rearmLatched = false;
+            _commandReturned = false;
+            PtpPara = new DataStruct.ptpParaStruct();
+            SinPara = new DataStruct.sinParaStruct();
+            ToNeutralPara = new DataStruct.ToNeutralStruct();
+            Serilog.Log.Information("Controller restarting: no status frames for {Seconds} s, state OFF",
+                RestartDuration.TotalSeconds);
+        }
+
+        private void StartSettingUdp()
+        {
+            // Dedicated port for the setting frames.
+            var localEP = new IPEndPoint(IPAddress.Parse(Parameters.Dofs.IPAddressSettings.Default.BaseIp), SettingPort);
+            _udpSettingClient = new UdpClient(localEP);
+
+            const int SIO_HOST_CONNECTION_RESET = unchecked((int)0x9800000C);
+            _udpSettingClient.Client.IOControl(SIO_HOST_CONNECTION_RESET, new byte[] { Convert.ToByte(false) }, null);
+
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    if (_udpSettingClient is not null)
+                    {
+                        try
+                        {
+                            var remote = new IPEndPoint(IPAddress.Any, 0);
+                            byte[] bytes = _udpSettingClient.Receive(ref remote);
+                            // Only 128-byte IPAndPortSetting frames from the control host set the
+                            // restart flag; the timer tick then performs the reset.
+                            if (bytes.Length != 128)
+                                continue;
+                            var request = StructExt.BytesToStructV2<HostToMotion>(bytes);
+                            if (request.MessageID != eMessageID.IPAndPortSetting)
+                                continue;
+                            // Accept only the configured control host (HostIp).
+                            if (!IsAuthorizedControlSource(remote))
+                            {
+                                Serilog.Log.Warning(
+                                    "System reset from unauthorized source {Source} ignored", remote);
+                                continue;
+                            }
+                            Serilog.Log.Information(
+                                "System reset received from {Source}, restarting controller", remote);
+                            _restartRequested = true;
+                        }
+                        catch (Exception e)
+                        {
+                            Serilog.Log.Warning(e, "Emulator setting receive failed");
+                        }
+                    }
+                }
+            });
+        }
+
+        public string? UnsupportedMessage { get; private set; }
+
+        /// <summary>
+        /// Detect input not implementing in the emulator
+        /// </summary>
+        private void CheckUnsupported()
+        {
+            string? input = null;
+            // The checks are in priority order, so only the first unsupported input is reported.
+            if (UnsupportedCommands.Contains(CommandWord)) input = CommandWord.ToString();
+            else if (MsgID == eMessageID.IPAndPortSetting) input = MsgID.ToString();
+            else if (StatusWord == eState.Running && UnsupportedRunningMsgIDs.Contains(MsgID)) input = MsgID.ToString();
+            else if (StatusWord == eState.ActuatorFollowUp) input = "ActuatorFollowUp motion";
+
+            string? current = input is null ? null : $"{input} (in {StatusWord})";
+            // Reports only when the unsupported input changes, so the same input held across ticks
+            // logs once. A null value clears it, so the input is reported again when it comes
+            // back.
+            if (current is not null && current != _currentUnsupported)
+            {
+                UnsupportedMessage = $"{DateTime.Now:HH:mm:ss} Not simulated: {current}";
+                Serilog.Log.Warning("Not simulated: {Input}", current);
+            }
+            _currentUnsupported = current;
+        }
+        private string? _currentUnsupported;
+
+        /// <summary>Commands accepted by the real controller that the emulator does not model.</summary>
+        private static readonly eCommandWord[] UnsupportedCommands =
+        [
+            eCommandWord.BreakMove, eCommandWord.Continue, eCommandWord.CalibrateZero
+        ];
+
+        /// <summary>Running-state messages accepted by the real controller that the emulator ignores.</summary>
+        private static readonly eMessageID[] UnsupportedRunningMsgIDs =
+        [
+            eMessageID.MoveToTechnicalLowerLimit, eMessageID.MoveToTechnicalUpperLimit,
+            eMessageID.StandbyPositionOperation, eMessageID.Header2Operation, eMessageID.BrakeOperation
+        ];
+
+        /// <summary>
+        /// The host commands that start motion execution. A frozen platform resumes
+        /// only when one of these is received again.
+        /// </summary>
+        private static bool IsMotionStartCommand(eCommandWord command) => command is
+            eCommandWord.MoveNeutralTranslationSpeedOne or
+            eCommandWord.MoveNeutralTranslationSpeedTwo or
+            eCommandWord.MoveToNeutralAllSpeed or
+            eCommandWord.StatesDrop or
+            eCommandWord.StatesDropSpeedTwo or
+            eCommandWord.StatesDropAllSpeed;
+
+        private void FreezeSignalUpdate()
+        {
+            // Freeze is active when the bit is clear, so FreezeSignal true means motion is
+            // allowed.
+            FreezeSignal = (DigitalInputs & FreezeInputBit) == 0;
+            if (FreezeSignal != _lastFreezeSignal)
+            {
+                _lastFreezeSignal = FreezeSignal;
+                // On entering freeze, any pending latch is cleared; the hold itself comes from
+                // FreezeSignal being false.
+                if (!FreezeSignal)
+                {
+                    _rearmLatched = false;
+                    Serilog.Log.Information("Freeze signal (DI2) active: motion frozen, state {State}.", (int)StatusWord);
+                }
+                else
+                {
+                    // gate closed until a new start command
+                    _rearmLatched = true;
+                    // Stores the command held when freeze was released. Sending that same command
+                    // again does not re-arm unless a non-start command came between.
+                    _latchedCommand = CommandWord;
+                    _commandReturned = false;
+                    Serilog.Log.Information("Freeze signal (DI2) inactive: waiting for new host command (latched command {Command}), state {State}.",
+                        (int)CommandWord, (int)StatusWord);
+                }
+            }
+
+            // Re-arm rule: either a different start command, or any non-start command followed by
+            // a start command. For example, Speed2 held through the freeze, then Speed1, then
+            // Speed2 re-arms.
+            if (_rearmLatched)
+            {
+                // Drop states never wait for host commands
+                if (StatusWord is eState.InitialDropOrDropProject or eState.FreeDropping or eState.DropFinished)
+                {
+                    _rearmLatched = false;
+                }
+                else if (!IsMotionStartCommand(CommandWord))
+                {
+                    // host returned to a non-start command: only a command sent from here
+                    // re-arms execution, the command held before the freeze is not enough
+                    _commandReturned = true;
+                }
+                else if (_commandReturned || CommandWord != _latchedCommand)
+                {
+                    _rearmLatched = false;
+                    Serilog.Log.Information("Freeze re-armed by new host command {Command}, state {State}.",
+                        (int)CommandWord, (int)StatusWord);
+                }
+            }
+
+            // Motion is allowed only when freeze is inactive and no re-arm is pending.
+            MotionPermit = FreezeSignal && !_rearmLatched;
+        }
+
+        /// <summary>
+        /// The states that use `time` as their trajectory clock.
+        /// </summary>
+        private static bool IsTrajectoryClockPaused(eState state) => state
+            is eState.Zeroing
+            or eState.Ascending
+            or eState.Recovery
+            or eState.PlatformDropping;
+
+        #endregion function
+
+        #region StateMachine
+        /// <summary>
+        /// Runs once per tick and returns the next state without assigning StatusWord. States that
+        /// time themselves reset `time` to 0 on entry.
+        /// </summary>
+        private eState StateMachine(eCommandWord command)
+        {
+            eState current = StatusWord;
+            eCommandWord cmd = command;
+
+            switch (current)
+            {
+                case eState.ASXPowerOff:
+                    SubState = eSubState.None; MotionMode = eMotionMode.None;
+                    if (cmd == eCommandWord.StartUp)
+                    {
+                        current = eState.PoweringUp; // Power up driven by CW07
+                        time = 0;
+                    }
+                    break;
+
+                case eState.PoweringUp:
+                    // The transition depends only on elapsed time; host commands are ignored while
+                    // powering up.
+                    if (time >= PoweringUpDuration) current = eState.Setup;
+                    break;
+
+                case eState.Setup:
+                    if (cmd is eCommandWord.MoveNeutralTranslationSpeedOne or eCommandWord.MoveNeutralTranslationSpeedTwo or eCommandWord.MoveToNeutralAllSpeed
+                        or eCommandWord.StatesDrop or eCommandWord.StatesDropSpeedTwo or eCommandWord.StatesDropAllSpeed)
+                    {
+                        // The start command is kept while freeze blocks it, and Zeroing begins on
+                        // the first tick MotionPermit is true.
+                        if (MotionPermit) { current = eState.Zeroing; time = 0; }
+                    }
+                    else if (cmd == eCommandWord.PowerOffCommand) current = eState.ASXPowerOff;
+                    break;
+
+                case eState.Zeroing:
+                    if (time >= ZeroingDuration) current = eState.Settled;
+                    break;
+
+                case eState.Settled:
+                    if (cmd is eCommandWord.MoveNeutralTranslationSpeedOne or eCommandWord.MoveNeutralTranslationSpeedTwo)
+                    {
+                        if (MotionPermit) { current = eState.Ascending; time = 0; }
+                    }
+                    else if (cmd == eCommandWord.StatesDrop)
+                    {
+                        if (MotionPermit) current = eState.ActuatorFollowUp;
+                    }
+                    else if (cmd == eCommandWord.PowerOffCommand) current = eState.ASXPowerOff;
+                    break;
+
+                case eState.ActuatorFollowUp:
+                    current = Action_AcFollowUp();
+                    break;
+
+                case eState.Ascending:
+                    current = Action_Ascending();
+                    break;
+
+                case eState.SteadyStatus:
+                    current = Action_Neutral();
+                    if (MotionPermit)
+                    {
+                        // Action_Neutral runs first and the commands below can replace its result;
+                        // SteadyStatus is held unless a command changes it.
+                        if (cmd == eCommandWord.MoveNeutralTranslationSpeedTwo) current = eState.Running;
+                        else if (cmd == eCommandWord.MoveToNeutralAllSpeed) { current = eState.PlatformDropping; time = 0; }
+                    }
+                    break;
+
+                case eState.Running:
+                    // Freeze is checked before any motion so the pose stays unchanged for the
+                    // tick.
+                    if (!FreezeSignal) { current = eState.HoldOnFlg; Serilog.Log.Information("In frozen state (motion mode {Mode}).", (int)MotionMode); break; }
+                    current = Action_Running();
+                    // A return command overrides the motion result of this tick. The pose is
+                    // copied as the start of the trapezoid return.
+                    if (cmd is eCommandWord.MoveNeutralTranslationSpeedOne or eCommandWord.MoveToNeutralAllSpeed)
+                    {
+                        current = eState.Recovery; time = 0;
+                        Array.Copy(Pos, ToNeutralPara.startPoint, 6);
+                    }
+                    break;
+
+                case eState.HoldOnFlg:
+                    // After a freeze the sub-mode is cleared, so the host must send its motion
+                    // message again to pick a mode.
+                    if (MotionPermit) { current = eState.Running; MotionMode = eMotionMode.None; }
+                    break;
+
+                case eState.Recovery:
+                    current = Action_ToNeutral();
+                    break;
+
+                case eState.PlatformDropping:
+                    current = Action_Descending();
+                    break;
+            }
+            return current;
+        }
+
+        private eState Action_AcFollowUp()
+        {
+            eState after = eState.ActuatorFollowUp;
+
+            if (MsgID == eMessageID.PlatformFreezingCommandReceipt)
+            {
+                _ = CommandWord;
+            }
+
+            return after;
+        }
+
+        private eState Action_Neutral()
+        {
+            eState after = eState.SteadyStatus;
+            MotionMode = eMotionMode.None;
+            return after;
+        }
+        private eState Action_Descending()
+        {
+            const float freeFallDuration = 5.0f;
+            eState after = eState.PlatformDropping;
+            // Linear fall from zero pose to the settled pose over 5 s; TrajectPlan holds the end
+            // pose once time passes the duration.
+            float[] p1 = [0, 0, 0, 0, 0, _structureData.SettledPos];
+            float[] p0 = new float[6];
+            Pos = TrajectPlan(p0, p1, freeFallDuration, time);
+            if (time >= freeFallDuration) after = eState.Settled;
+            return after;
+        }
+        private eState Action_ToNeutral()
+        {
+            eState after = eState.Recovery;
+            // Speed and acceleration limits per axis for the return to neutral: the three angles
+            // use 5 and 100, the three offsets 50 and 1000.
+            float[] vmax = [5, 5, 5, 50, 50, 50];
+            float[] acc = [100, 100, 100, 1000, 1000, 1000];
+            float[] target = new float[6];
+            for (int i = 0; i < 6; i++)
+            {
+                var d = target[i] - ToNeutralPara.startPoint[i];
+                Pos[i] = Math.Abs(d) < TrajectoryMinDistance ? target[i]
+                    : trapezoidal_motion(time, acc[i], vmax[i], ToNeutralPara.startPoint[i], target[i]);
+            }
+            // Done only when all six axes are within 0.01 of zero.
+            if (isTargetReached(Pos, target)) after = eState.SteadyStatus;
+            return after;
+        }
+
+        private eState Action_Running()
+        {
+            eState after = eState.Running;
+            switch (MotionMode)
+            {
+                // A mode is chosen only from the message ID seen in None; a later message ID does
+                // not switch the mode until the mode returns to None.
+                case eMotionMode.None:
+                    SubState = eSubState.None;
+                    switch (MsgID)
+                    {
+                        case eMessageID.TranslateOrRotatePostureOperation: MotionMode = eMotionMode.Translation; break;
+                        case eMessageID.PtpMotorOperation: MotionMode = eMotionMode.Ptp; PtpPara.state = eSubState.Disabled; break;
+                        case eMessageID.SineOperation: MotionMode = eMotionMode.Sine; SinPara.state = 0; break;
+                    }
+                    break;
+                case eMotionMode.Translation: SubState = eSubState.Enabled; Action_DOF(); break;
+                case eMotionMode.Ptp: SubState = Action_ptp(SubCmd); break;
+                case eMotionMode.Sine: SubState = eSubState.Flapping; Action_Sine(SubCmd); break;
+            }
+            return after;
+        }
+
+        private void Action_Sine(ushort subCmd)
+        {
+            // A local that hides the class field `time`; the sine uses its own step counter as its
+            // clock.
+            float time = 0;
+            float stopTime = 0;
+            if (MsgID == eMessageID.SineOperation && CommandWord == eCommandWord.MoveNeutralTranslationSpeedTwo)
+            {
+                // Sine time counts from the step at which the parameters were accepted, because
+                // sinCount is reset to 0 there.
+                time = SinPara.sinCount * interval;
+                SinPara.sinCount++;
+                switch (SinPara.state)
+                {
+                    // Parameters are taken only when subCmd is 1 while idle, and amplitudes are
+                    // clamped to maxPos.
+                    case 0 when subCmd == 1:
+                        {
+                            SinPara.sinCount = 0;
+                            // Amplitudes are clamped to the Max Position limits.
+                            for (int i = 0; i < 6; i++)
+                            {
+                                SinPara.amp[i] = Math.Clamp(h2m_DOF[i], -maxPos[i], maxPos[i]);
+                                SinPara.fre[i] = h2m_Var1[i];
+                                SinPara.pha[i] = h2m_Var2[i];
+                            }
+                            SinPara.state = 1; // The parameters are accepted.
+                            break;
+                        }
+                    case 1:
+                        // The posture is generated.
+                        for (int i = 0; i < 6; i++)
+                        {
+                            Pos[i] = SineTraj(SinPara.amp[i], SinPara.fre[i], SinPara.pha[i], time, stopTime);
+                        }
+                        // When subCmd drops to 0, a 5 s ramp-down starts while the sine keeps its
+                        // phase.
+                        if (subCmd == 0)
+                        {
+                            SinPara.stopCount = 0;
+                            SinPara.state = 2;
+                        }
+                        break;
+                    case 2: // Prepare to reset
+                        stopTime = SinPara.stopCount * interval;
+                        SinPara.stopCount++;
+                        for (int i = 0; i < 6; i++)
+                        {
+                            Pos[i] = SineTraj(SinPara.amp[i], SinPara.fre[i], SinPara.pha[i], time, stopTime);
+                        }
+                        // After 5 s of ramp-down the amplitude is zero, and state 0 waits for the
+                        // next subCmd of 1.
+                        if (stopTime >= 5)
+                        {
+                            SinPara.state = 0;
+                        }
+                        break;
+                }
+            }
+        }
+
+        private eSubState Action_ptp(ushort subCmd)
+        {
+            if (MsgID == eMessageID.PtpMotorOperation && CommandWord == eCommandWord.MoveNeutralTranslationSpeedTwo)
+            {
+                // Bit 0x80 aborts at once and takes priority over a move in progress; the pose
+                // stays where it is.
+                if ((subCmd & 0x80) == 0x80)
+                {
+                    PtpPara.state = eSubState.AbortRequested;
+                }
+                switch (PtpPara.state)
+                {
+                    case eSubState.StepGenPending:
+                        var time = PtpPara.stepCount * interval;
+                        PtpPara.stepCount++;
+                        for (int i = 0; i < 6; i++)
+                        {
+                            var travelDistance = PtpPara.targetPoint[i] - PtpPara.startPoint[i];
+                            Pos[i] = Math.Abs(travelDistance) < TrajectoryMinDistance ? PtpPara.targetPoint[i]
+                                : trapezoidal_motion(time, PtpPara.stepAcc[i], PtpPara.stepVel[i], PtpPara.startPoint[i], PtpPara.targetPoint[i]);
+                        }
+                        if (isTargetReached(Pos, PtpPara.targetPoint))
+                        {
+                            PtpPara.state = eSubState.Disabled;
+                        }
+                        break;
+                    case eSubState.Disabled:
+                    case eSubState.AbortRequested:
+                        // A new move starts only on a 0 to 1 edge of bit 0 of subCmd, so holding
+                        // the bit at 1 does not restart the move.
+                        if ((PtpPara.lastSubCmd & 0x01) == 0x00 && (subCmd & 0x01) == 0x01) // 0 -> 1 rising edge
+                        {
+                            for (int i = 0; i < 6; i++)
+                            {
+                                // Only speed is taken from the host here; stepAcc is not set.
+                                PtpPara.stepVel[i] = Math.Clamp(h2m_Var1[i], -maxVel[i], maxVel[i]);
+                                PtpPara.startPoint[i] = Pos[i];
+                                PtpPara.targetPoint[i] = Math.Clamp(h2m_DOF[i], -maxPos[i], maxPos[i]);
+                            }
+                            PtpPara.stepCount = 0; PtpPara.state = eSubState.StepGenPending;
+                        }
+                        break;
+                }
+                // Kept only while PTP frames arrive, so the edge is measured across PTP frames
+                // only.
+                PtpPara.lastSubCmd = subCmd;
+            }
+            return PtpPara.state;
+        }
+
+        private void Action_DOF()
+        {
+            if (MsgID == eMessageID.TranslateOrRotatePostureOperation && CommandWord == eCommandWord.MoveNeutralTranslationSpeedTwo)
+            {
+                // Reads H2M directly, so it sees the latest frame even between receive copies.
+                Pos[0] = Math.Clamp(H2M.Roll, -maxPos[0], maxPos[0]);
+                Pos[1] = Math.Clamp(H2M.Pitch, -maxPos[1], maxPos[1]);
+                Pos[2] = Math.Clamp(H2M.Yaw, -maxPos[2], maxPos[2]);
+                Pos[3] = Math.Clamp(H2M.Surge, -maxPos[3], maxPos[3]);
+                Pos[4] = Math.Clamp(H2M.Sway, -maxPos[4], maxPos[4]);
+                Pos[5] = Math.Clamp(H2M.Heave, -maxPos[5], maxPos[5]);
+            }
+        }
+        public static float trapezoidal_motion(float t, float acceleration, float max_velocity, float start_position, float target_position)
+        {
+            // Returns the start position for negative time or for acceleration or speed under
+            // 0.01, which also avoids dividing by zero.
+            if (acceleration < interval || max_velocity < interval || t < 0) return start_position;
+            float total_distance = Math.Abs(target_position - start_position);
+            if (total_distance < TrajectoryMinDistance) return start_position;
+            float distance_acc = max_velocity * max_velocity / (2 * acceleration);
+            // Triangle profile when the segments to reach top speed would overlap. For example, a
+            // distance of 10 at acceleration 100 gives a peak speed of sqrt(1000), about 31.6.
+            if (2.0f * distance_acc > total_distance)
+            {
+                max_velocity = (float)Math.Sqrt(total_distance * acceleration);
+            }
+            float time_acc = max_velocity / acceleration;
+            distance_acc = 0.5f * acceleration * time_acc * time_acc;
+            float distance_const_v = total_distance - 2 * distance_acc;
+            float time_const_v = distance_const_v > 0 ? distance_const_v / max_velocity : 0;
+            float time_total = 2.0f * time_acc + time_const_v;
+            // Time past the end is held at the end, so the result stays at the target.
+            if (t > time_total) t = time_total;
+            float current_distance;
+            if (t < time_acc)
+                current_distance = 0.5f * acceleration * t * t;
+            else if (t < time_acc + time_const_v)
+                current_distance = distance_acc + max_velocity * (t - time_acc);
+            else
+            {
+                float t_dec = t - time_acc - time_const_v;
+                current_distance = distance_acc + distance_const_v + max_velocity * t_dec - 0.5f * acceleration * t_dec * t_dec;
+            }
+            return target_position >= start_position ? start_position + current_distance : start_position - current_distance;
+        }
+        /// <summary>
+        /// The parameter names are swapped, but the test is symmetric: true only when all six axes
+        /// differ by less than 0.01.
+        /// </summary>
+        private bool isTargetReached(float[] target, float[] present)
+        {
+            int i = 0;
+            for (int a = 0; a < 6; a++)
+            {
+                if (Math.Abs(target[a] - present[a]) < 0.01) i += 1;
+            }
+            if (i == 6) return true;
+            return false;
+        }
+        private float SineTraj(float amp, float fre, float pha, float time, float stopTime)
+        {
+            // Ramps the amplitude up over the first 5 s and down over the 5 s after stop. For
+            // example, at time 2.5 the amplitude is halved.
+            if (time <= 5) amp *= time / 5;
+            if (stopTime <= 5) amp *= (1 - stopTime / 5);
+            else amp = 0;
+            return amp * MathF.Sin(2 * MathF.PI * fre * time + pha);
+        }
+        private eState Action_Ascending()
+        {
+            // Linear rise from the settled pose to zero pose over 5 s.
+            const float zeroInterval = 5f;
+            eState after = eState.Ascending;
+            float[] p0 = [0, 0, 0, 0, 0, _structureData.SettledPos];
+            float[] p1 = new float[6];
+            Pos = TrajectPlan(p0, p1, zeroInterval, time);
+            if (time >= zeroInterval) after = eState.SteadyStatus;
+            return after;
+        }
+        private float[] TrajectPlan(float[] p0, float[] p1, float duration, float t)
+        {
+            float[] tResult = new float[6];
+            if (t > duration) t = duration;
+            for (int i = 0; i < 6; i++)
+            {
+                // Linear interpolation; duration must be above zero.
+                tResult[i] = p0[i] + ((p1[i] - p0[i]) / duration) * t;
+            }
+            return tResult;
+        }
+        #endregion
+    }
+
+    /// <summary>
+    /// Language setting of the six-DOF emulator, persisted as
+    /// %AppData%/Torlalin/Emulator/EmulatorSettings.json.
+    /// </summary>
+    public class EmulatorSettings : JsonStorage
+    {
+        private static EmulatorSettings? _default;
+        /// <summary>
+        /// Lazy singleton that is not thread-safe; Load must be called before the stored values are
+        /// used.
+        /// </summary>
+        public static EmulatorSettings Default => _default ??= new();
+
+        /// <summary>
+        /// An empty value means no choice was saved, and ResolveLang then falls back to the machine
+        /// culture.
+        /// </summary>
+        public string Lang = "";
+
+        public EmulatorSettings()
+        {
+            StorageFileName = "EmulatorSettings.json";
+            StorageDirectory = System.IO.Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "Torlalin", "Emulator");
+        }
+    }
+}

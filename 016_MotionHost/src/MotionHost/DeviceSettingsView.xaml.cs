@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+
+namespace MotionHost;
+
+/// <summary>
+/// DeviceSettingsView.xaml 的交互逻辑
+/// </summary>
+public partial class DeviceSettingsView : UserControl
+{
+    /// <summary>
+    /// Builds the visual tree from the XAML; named elements are null until this runs.
+    /// </summary>
+    public DeviceSettingsView()
+    {
+        InitializeComponent();
+    }
+}

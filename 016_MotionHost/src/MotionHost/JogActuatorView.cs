@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using MotionHost.ViewModels.Shared;
+
+namespace MotionHost;
+
+public partial class JogActuatorView : UserControl
+{
+    /// <summary>
+    /// No code-behind logic; behaviour lives in the XAML and its bindings.
+    /// </summary>
+    public JogActuatorView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using MotionHost.ViewModels.Shared;
+
+namespace MotionHost;
+
+public partial class JogView : UserControl
+{
+    /// <summary>
+    /// No code-behind logic; behaviour lives in the XAML and its bindings.
+    /// </summary>
+    public JogView()
+    {
+        InitializeComponent();
+    }
+}

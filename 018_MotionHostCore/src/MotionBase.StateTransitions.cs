@@ -1,0 +1,5 @@
+namespace MotionHost.Core;
+
+public partial class MotionBase
+{
+}

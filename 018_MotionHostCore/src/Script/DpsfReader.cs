@@ -1,0 +1,7 @@
+namespace MotionHost.Core.Script;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+class DpsfReader {
+}

@@ -1,0 +1,15 @@
+global using Serilog;
+global using Prism.Events;
+global using Prism.Ioc;
+global using Prism.Mvvm;
+global using Prism.Regions;
+global using System;
+global using System.Collections.Generic;
+global using System.ComponentModel;
+global using System.Text.Json.Serialization;
+global using MotionHost.Core;
+global using MotionHost.Core.Events;
+global using MotionHost.Core.Plc;
+global using MotionHost.Core.Utils;
+global using MotionHost.ViewModels;
+global using MotionHost.ViewModels.Settings;
