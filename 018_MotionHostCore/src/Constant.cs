@@ -1,4 +1,3 @@
-using MotionHost.Core.Abstractions;
 using ValteNo.CommonModule.Json;
 
 namespace MotionHost.Core

@@ -16,6 +16,24 @@ public enum LinkEventKind
 
     /// <summary>The link was lost.</summary>
     Down,
+
+    /// <summary>The main link received its first packet.</summary>
+    Connected,
+
+    /// <summary>The main link timed out.</summary>
+    Disconnected,
+
+    /// <summary>Two packets arrived further apart than the gap threshold.</summary>
+    PacketGap,
+
+    /// <summary>How fast the packets after a gap arrived.</summary>
+    GapFollowUp,
+
+    /// <summary>Device sequence numbers were skipped.</summary>
+    PacketLoss,
+
+    /// <summary>Handling one frame took longer than the slow-frame threshold.</summary>
+    SlowFrame,
 }
 
 /// <summary>

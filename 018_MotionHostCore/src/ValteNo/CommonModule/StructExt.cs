@@ -114,4 +114,27 @@ public static class StructExt
     {
         return bytes.Span.BytesToStructV2<T>();
     }
+
+    /// <summary>
+    /// byte转十六进制字符串, 如 "FF 00 7B", 用于日志
+    /// </summary>
+    public static string BytesToString(this ReadOnlySpan<byte> bytes)
+    {
+        if (bytes.IsEmpty)
+            return string.Empty;
+
+        // Upper-case pairs separated by single spaces, so a logged datagram reads byte by byte
+        // whatever it holds (JSON, text or binary).
+        var chars = new char[bytes.Length * 3 - 1];
+        for (var i = 0; i < bytes.Length; i++)
+        {
+            if (i > 0)
+                chars[i * 3 - 1] = ' ';
+            chars[i * 3] = HexDigits[bytes[i] >> 4];
+            chars[i * 3 + 1] = HexDigits[bytes[i] & 0xF];
+        }
+        return new string(chars);
+    }
+
+    private const string HexDigits = "0123456789ABCDEF";
 }

@@ -154,7 +154,7 @@ public static class JsonExt2
         return (T)(JsonSerializer.Deserialize(json, info) ?? throw new NullReferenceException("DeserializeObject failed"));
     }
 
-    public static T FromJson<T>(string json) where T : class
+    public static T FromJson<T>(this string json) where T : class
     {
         // Blank input is rejected up front with the content in the message instead of reaching the
         // parser.
@@ -167,7 +167,7 @@ public static class JsonExt2
         return obj;
     }
 
-    public static T FromJsonFile<T>(string jsonFile) where T : class
+    public static T FromJsonFile<T>(this string jsonFile) where T : class
     {
         if (string.IsNullOrWhiteSpace(jsonFile) || !File.Exists(jsonFile))
             throw new FileNotFoundException($"未找到指定的json文件:{jsonFile}", jsonFile);

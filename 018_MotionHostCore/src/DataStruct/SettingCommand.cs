@@ -4,7 +4,7 @@ namespace MotionHost.Core.DataStruct;
 /// <summary>
 /// 位于Udp2003端口，PC -> ACS 用于设置控制器工作状态(6自由度平台速度)
 /// </summary>
-public struct SettingApk
+public struct SettingCommand
 {
     public uint PacketLength;       // 数据包长度 <uint> 4 bytes
     public uint SequenceCount;      // SequenceCount <uint> 4 bytes
@@ -41,7 +41,7 @@ public struct SettingApk
     public float Reserved21;
     public float Reserved22;
 
-    public SettingApk()
+    public SettingCommand()
     {
         SequenceCount = 0;
         SerialNumber = 0;
