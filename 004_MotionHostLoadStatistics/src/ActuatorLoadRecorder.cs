@@ -39,11 +39,11 @@ public sealed partial class ActuatorLoadRecorder
     public bool HasLoadedData => _loaded.Frames > 0;
 
     /// <summary>
-    /// Loaded covers the running states as well, so the loaded scope is a superset of the running
-    /// scope.
+    /// 带载: 平台离开底位由缸撑着 (上升 ... 保持, 以及运动冻结). Loaded covers the running and
+    /// neutral states as well, so the loaded scope is a superset of the running and neutral scopes.
     /// </summary>
-    public static bool IsLoaded(eState state) => state is (eState.VI_Loaded or eState.VI_RunningIdle or eState.VI_ShutDown or eState.VI_Start or eState.VI_RunningBeginSynch or eState.VI_RunningSetSynch or eState.VI_RunningSyncAxSynch);
-    public static bool IsRunning(eState state) => state == eState.VI_RunningBeginSynch || state == eState.VI_RunningSetSynch;
+    public static bool IsLoaded(eState state) => state is (>= eState.STATE_Ascending and <= eState.STATE_Holding) or eState.STATE_Frozen;
+    public static bool IsRunning(eState state) => state == eState.STATE_Running;
 
     /// <summary>
     /// 讯息到达完成. <paramref name="state"/> 用讯息附的 proc_state.
@@ -68,11 +68,11 @@ public sealed partial class ActuatorLoadRecorder
         // The state value is used as an index into a 32-slot array, so it must stay below 32.
         _stateFrames[(int)state]++;
 
-        // Every frame feeds the loaded scope whatever its state; running and neutral frames are
-        // counted there as well.
-        _loaded.Add(torquePermille, SpeedBins(strokeMm, maxStrokeVel), strokeMm, sequence, _sessionFrame);
+        // Only loaded frames feed the loaded scope; running and neutral frames are counted there as
+        // well.
+        if (IsLoaded(state)) _loaded.Add(torquePermille, SpeedBins(strokeMm, maxStrokeVel), strokeMm, sequence, _sessionFrame);
         if (IsRunning(state)) _running.Add(torquePermille, SpeedBins(strokeMm, maxStrokeVel), strokeMm, sequence, _sessionFrame);
-        else if (state == eState.SS_BeforeReferenceMove) _neutral.Add(torquePermille, SpeedBins(strokeMm, maxStrokeVel), strokeMm, sequence, _sessionFrame);
+        else if (state == eState.STATE_Neutral) _neutral.Add(torquePermille, SpeedBins(strokeMm, maxStrokeVel), strokeMm, sequence, _sessionFrame);
 
         _sessionFrame++;
     }

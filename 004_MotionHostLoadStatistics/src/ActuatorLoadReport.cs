@@ -33,11 +33,11 @@ public sealed class ActuatorLoadReport
     /// </summary>
     public double SpeedBinWidthPercent { get; set; }
 
-    /// <summary>带载 = Loaded + RunningIdle + ShutDown + 启动三态. 判发热的口径.</summary>
+    /// <summary>带载 = 上升 ... 保持 (STATE_Ascending..STATE_Holding) + 运动冻结. 判发热的口径.</summary>
     public LoadScopeReport Loaded { get; set; } = new();
-    /// <summary>运行 = RunningBeginSynch + RunningSetSynch. 判过载/功率的口径.</summary>
+    /// <summary>运行 = STATE_Running. 判过载/功率的口径.</summary>
     public LoadScopeReport Running { get; set; } = new();
-    /// <summary>中位静止 = SS_BeforeReferenceMove. 看负载/重心的口径.</summary>
+    /// <summary>中位静止 = STATE_Neutral. 看负载/重心的口径.</summary>
     public LoadScopeReport Neutral { get; set; } = new();
 }
 

@@ -373,19 +373,19 @@ namespace MotionHost.Maintenance
             var resourceKey = deviceError.Kind switch
             {
                 DeviceTftpErrorKind.FileNotFound     => "LangResSettingsFileNotFound",
-                DeviceTftpErrorKind.IllegalOperation => "LangResTftpInvalidFileName",
+                DeviceTftpErrorKind.InvalidName      => "LangResTftpInvalidFileName",
                 DeviceTftpErrorKind.FileLocked       => "LangResTftpFileLocked",
                 DeviceTftpErrorKind.TooManyOpenFiles => "LangResTftpTooManyOpenFiles",
                 DeviceTftpErrorKind.StorageFault     => "LangResTftpStorageFault",
                 DeviceTftpErrorKind.AccessViolation  => "LangResAccessViolation",
-                DeviceTftpErrorKind.Communication    => "LangResTFTPCommunicationFailed",
+                DeviceTftpErrorKind.Network          => "LangResTFTPCommunicationFailed",
                 DeviceTftpErrorKind.DeviceBusy       => "LangResTftpDeviceBusy",
                 DeviceTftpErrorKind.DiskFull         => "LangResTftpDiskFull",
                 DeviceTftpErrorKind.OutOfMemory      => "LangResTftpDeviceOutOfMemory",
-                DeviceTftpErrorKind.NotAuthorized    => "LangResTftpSourceNotAuthorized",
-                DeviceTftpErrorKind.AuthFailed       => "LangResTftpIncompleteTransfer",
-                DeviceTftpErrorKind.DeviceRefused    => "LangResTftpWriteDeniedInMotion",
-                DeviceTftpErrorKind.Other            => "LangResUnknownError",
+                DeviceTftpErrorKind.SourceNotAuthorized => "LangResTftpSourceNotAuthorized",
+                DeviceTftpErrorKind.IncompleteTransfer => "LangResTftpIncompleteTransfer",
+                DeviceTftpErrorKind.PlatformInMotion => "LangResTftpWriteDeniedInMotion",
+                DeviceTftpErrorKind.Unknown          => "LangResUnknownError",
                 _                                    => "LangResUnknownError",   // 兜底
             };
 

@@ -43,10 +43,10 @@ public static class ObservationSummary
         }
 
         var byKind = events.GroupBy(v => v.Kind).ToDictionary(g => g.Key, g => g.Count());
-        int gapCount = Count(byKind, LinkEventKind.Gap);
-        int lossCount = Count(byKind, LinkEventKind.Loss);
-        int slowCount = Count(byKind, LinkEventKind.Slow);
-        int disconnectCount = Count(byKind, LinkEventKind.Disconnect);
+        int gapCount = Count(byKind, LinkEventKind.PacketGap);
+        int lossCount = Count(byKind, LinkEventKind.PacketLoss);
+        int slowCount = Count(byKind, LinkEventKind.SlowFrame);
+        int disconnectCount = Count(byKind, LinkEventKind.Disconnected);
 
         // Events whose side is not Network, Host or Device count as unattributed. The evidence
         // text appends that count, for example 2 when 5 events have 3 attributed.

@@ -18,9 +18,9 @@ public static class DeviceWritePolicy
     /// </summary>
     internal static readonly FrozenSet<eState> StationaryStates = new HashSet<eState>
     {
-        eState.BOOT_READY,
-        eState.XYZ_READY,
-        eState.XYZ_READY_ENA_NULL,
+        eState.STATE_OFF,
+        eState.STATE_Origin,
+        eState.STATE_PoweredUp,
         eState.XYZ_READY_DIS,
         eState.XYZ_READY_DIS_RE,
         eState.XYZ_READY_DIS_N,

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using System.Threading;
 using System.Timers;
 using MotionHost.Core.DataStruct;
 using MotionHost.Core.Enums;
@@ -88,6 +89,10 @@ namespace Emulator
         /// Warning bit 18: motion stopped on request.
         /// </summary>
         private const uint WarningMotionFrozen = 0x0004_0000;
+        /// <summary>
+        /// Warning bit 6: the playback file could not be opened.
+        /// </summary>
+        private const uint WarningOpenFileFailed = 0x0000_0040;
         public HostToMotion H2M = new();
         /// <summary>
         /// Freeze interlock: once motion held off by the freeze signal, the host must send a new
@@ -117,6 +122,25 @@ namespace Emulator
         private float[] h2m_Var1 = new float[6];
         private float[] h2m_Var2 = new float[6];
         private float[] h2m_Var3 = new float[6];
+        /// <summary>
+        /// Leg lengths at the neutral (zero) pose, from which the actuator jog and the actuator sine
+        /// count their offsets.
+        /// </summary>
+        private readonly float[] _neutralLegs = new float[6];
+        private readonly float[] _legCmd = new float[6];
+        private readonly float[] _legOffsets = new float[6];
+        /// <summary>
+        /// Actuator sine amplitudes are clamped to half the stroke, the room on either side of the
+        /// neutral legs.
+        /// </summary>
+        private readonly float[] _legAmpLimit = new float[6];
+        private readonly StewartKinematicV2.FkWorkspace _fkWorkspace = new();
+        /// <summary>
+        /// Poses of the playback file, one per tick, and the next one to play.
+        /// </summary>
+        private System.Collections.Generic.List<float[]> _playbackRows = [];
+        private int _playbackRow;
+        private eSubState _playbackState;
         #endregion
 
         #region structure data
@@ -168,7 +192,9 @@ namespace Emulator
             _structureData = structureData;
             // Starts at rest: all angles and offsets are zero and heave is the settled height.
             Pos = [0, 0, 0, 0, 0, structureData.SettledPos];
-            StatusWord = eState.ASXPowerOff;
+            StatusWord = eState.STATE_OFF;
+            StewartKinematicV2.IK(structureData, new MathNet.Numerics.LinearAlgebra.Single.DenseVector(6), _neutralLegs, _jacobian);
+            Array.Fill(_legAmpLimit, structureData.MaxStroke / 2);
             try
             {
                 // A failed bind is only logged; the timer still runs, so the state machine works
@@ -195,7 +221,8 @@ namespace Emulator
             // Turns off reporting of ICMP port-unreachable on UDP; without it Receive throws after
             // a send to a host that is not listening.
             const int SIO_HOST_CONNECTION_RESET = unchecked((int)0x9800000C);
-            _udpClient.Client.IOControl(SIO_HOST_CONNECTION_RESET, new byte[] { Convert.ToByte(false) }, null);
+            if (OperatingSystem.IsWindows())
+                _udpClient.Client.IOControl(SIO_HOST_CONNECTION_RESET, new byte[] { Convert.ToByte(false) }, null);
             // Connect fixes the default destination for outgoing status frames.
             _udpClient.Connect(Parameters.Dofs.IPAddressSettings.Default.HostIp, Parameters.Dofs.IPAddressSettings.Default.HostPort);
 
@@ -290,8 +317,8 @@ namespace Emulator
             // freeze latch and trajectory parameters, so the next start begins from a clean OFF
             // state.
             _restartUntil = DateTime.UtcNow + RestartDuration;
-            StatusWord = eState.ASXPowerOff;
-            SubState = eSubState.None;
+            StatusWord = eState.STATE_OFF;
+            SubState = eSubState.IDLE;
             MotionMode = eMotionMode.None;
             time = 0;
             _rearmLatched = false;
@@ -310,7 +337,8 @@ namespace Emulator
             _udpSettingClient = new UdpClient(localEP);
 
             const int SIO_HOST_CONNECTION_RESET = unchecked((int)0x9800000C);
-            _udpSettingClient.Client.IOControl(SIO_HOST_CONNECTION_RESET, new byte[] { Convert.ToByte(false) }, null);
+            if (OperatingSystem.IsWindows())
+                _udpSettingClient.Client.IOControl(SIO_HOST_CONNECTION_RESET, new byte[] { Convert.ToByte(false) }, null);
 
             Task.Run(() =>
             {
@@ -322,18 +350,31 @@ namespace Emulator
                         {
                             var remote = new IPEndPoint(IPAddress.Any, 0);
                             byte[] bytes = _udpSettingClient.Receive(ref remote);
+                            // 16-byte frames are SDO requests, answered to their sender.
+                            if (bytes.Length == 16)
+                            {
+                                AnswerSdo(bytes, remote);
+                                continue;
+                            }
                             // Only 128-byte IPAndPortSetting frames from the control host set the
-                            // restart flag; the timer tick then performs the reset.
+                            // restart flag; the timer tick then performs the reset. Washout frames
+                            // from it replace the washout parameters.
                             if (bytes.Length != 128)
                                 continue;
                             var request = StructExt.BytesToStructV2<HostToMotion>(bytes);
-                            if (request.MessageID != eMessageID.IPAndPortSetting)
+                            if (request.MessageID is not (eMessageID.msgid_SystemReset or eMessageID.msgid_ApplyWashout))
                                 continue;
                             // Accept only the configured control host (HostIp).
                             if (!IsAuthorizedControlSource(remote))
                             {
                                 Serilog.Log.Warning(
-                                    "System reset from unauthorized source {Source} ignored", remote);
+                                    "{Message} from unauthorized source {Source} ignored", request.MessageID, remote);
+                                continue;
+                            }
+                            if (request.MessageID == eMessageID.msgid_ApplyWashout)
+                            {
+                                Washout = StructExt.BytesToStructV2<ApplyWashoutCommand>(bytes);
+                                Serilog.Log.Information("Washout parameters received from {Source}", remote);
                                 continue;
                             }
                             Serilog.Log.Information(
@@ -349,6 +390,40 @@ namespace Emulator
             });
         }
 
+        /// <summary>
+        /// The washout parameters the host applied last.
+        /// </summary>
+        public ApplyWashoutCommand Washout { get; private set; }
+
+        /// <summary>
+        /// SDO values by node, index and sub-index; one never written reads as 0.
+        /// </summary>
+        private readonly System.Collections.Generic.Dictionary<(ushort, ushort, ushort), uint> _sdoValues = [];
+
+        /// <summary>
+        /// A read (0x40) is answered with the 4-byte reply 0x43 and the stored value, a write
+        /// (0x2F/0x2B/0x23) stores the value and is answered with 0x60 and the value written.
+        /// </summary>
+        private void AnswerSdo(byte[] bytes, IPEndPoint remote)
+        {
+            var sdo = StructExt.BytesToStructV2<SDOMessageStruct>(bytes);
+            var key = (sdo.NodeID, sdo.Index, sdo.SubIndex);
+            switch (sdo.Ccd)
+            {
+                case 0x40:
+                    sdo.Ccd = 0x43;
+                    sdo.Data = _sdoValues.GetValueOrDefault(key);
+                    break;
+                case 0x2F or 0x2B or 0x23:
+                    _sdoValues[key] = sdo.Data;
+                    sdo.Ccd = 0x60;
+                    break;
+                default:
+                    return;
+            }
+            _udpSettingClient?.Send(sdo.StructToBytesSpan(), remote);
+        }
+
         public string? UnsupportedMessage { get; private set; }
 
         /// <summary>
@@ -359,9 +434,8 @@ namespace Emulator
             string? input = null;
             // The checks are in priority order, so only the first unsupported input is reported.
             if (UnsupportedCommands.Contains(CommandWord)) input = CommandWord.ToString();
-            else if (MsgID == eMessageID.IPAndPortSetting) input = MsgID.ToString();
-            else if (StatusWord == eState.Running && UnsupportedRunningMsgIDs.Contains(MsgID)) input = MsgID.ToString();
-            else if (StatusWord == eState.ActuatorFollowUp) input = "ActuatorFollowUp motion";
+            else if (MsgID == eMessageID.msgid_SystemReset) input = MsgID.ToString();
+            else if (StatusWord == eState.STATE_Running && UnsupportedRunningMsgIDs.Contains(MsgID)) input = MsgID.ToString();
 
             string? current = input is null ? null : $"{input} (in {StatusWord})";
             // Reports only when the unsupported input changes, so the same input held across ticks
@@ -394,10 +468,10 @@ namespace Emulator
         /// only when one of these is received again.
         /// </summary>
         private static bool IsMotionStartCommand(eCommandWord command) => command is
-            eCommandWord.MoveNeutralTranslationSpeedOne or
-            eCommandWord.MoveNeutralTranslationSpeedTwo or
-            eCommandWord.MoveToNeutralAllSpeed or
-            eCommandWord.StatesDrop or
+            eCommandWord.COMMAND_Neutral or
+            eCommandWord.COMMAND_Run or
+            eCommandWord.COMMAND_Descend or
+            eCommandWord.COMMAND_ActuatorFollowUp or
             eCommandWord.StatesDropSpeedTwo or
             eCommandWord.StatesDropAllSpeed;
 
@@ -461,12 +535,73 @@ namespace Emulator
         /// The states that use `time` as their trajectory clock.
         /// </summary>
         private static bool IsTrajectoryClockPaused(eState state) => state
-            is eState.Zeroing
-            or eState.Ascending
-            or eState.Recovery
-            or eState.PlatformDropping;
+            is eState.STATE_Zeroing
+            or eState.STATE_Ascending
+            or eState.STATE_MovingToNeutral
+            or eState.STATE_Descending
+            or eState.STATE_ActuatorToSettled;
 
         #endregion function
+
+        /// <summary>
+        /// One 10 ms tick: a requested restart, the freeze input, one step of the state machine
+        /// and of the motion the last commands asked for, then the status frame to the host.
+        /// </summary>
+        private void OnTimedEvent(object? sender, ElapsedEventArgs e)
+        {
+            // Ticks of a slow pass are dropped instead of stacking up on the pool.
+            if (Interlocked.Exchange(ref _ticking, 1) != 0) return;
+            try
+            {
+                if (_restartRequested)
+                {
+                    _restartRequested = false;
+                    Restart();
+                }
+                FreezeSignalUpdate();
+                // The trajectory clock stands still while a freeze holds a timed motion.
+                if (!(IsTrajectoryClockPaused(StatusWord) && !MotionPermit)) time += interval;
+                StatusWord = StateMachine(CommandWord);
+                CheckUnsupported();
+                if (CanSendMsg && !IsRestarting) SendStatus();
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Warning(ex, "Emulator tick failed");
+            }
+            finally
+            {
+                Volatile.Write(ref _ticking, 0);
+            }
+        }
+        private int _ticking;
+        private uint _sequenceCount;
+        private readonly float[] _legs = new float[6];
+        private readonly MathNet.Numerics.LinearAlgebra.Matrix<float> _jacobian = MathNet.Numerics.LinearAlgebra.Matrix<float>.Build.Dense(6, 6);
+
+        /// <summary>
+        /// Fills M2H from the state and the pose (strokes by inverse kinematics, measured from the
+        /// shortest leg) and sends it to the host.
+        /// </summary>
+        private unsafe void SendStatus()
+        {
+            var pos = Pos;
+            StewartKinematicV2.IK(_structureData, new MathNet.Numerics.LinearAlgebra.Single.DenseVector(pos.ToArray()), _legs, _jacobian);
+            var m2h = new MotionToHost
+            {
+                SequenceCount = ++_sequenceCount,
+                SerialNumber = SN,
+                LastMessageId = H2M.SequenceCount,
+                StatusWord = StatusWord,
+                MotionState = SubState,
+                WarningCode = (MotionPermit ? 0 : WarningMotionFrozen) | (SubState == eSubState.PLAYBACK_ERROR ? WarningOpenFileFailed : 0),
+                DIword = (byte)(DigitalInputs & SimulatedDigitalInputMask),
+                Roll = pos[0], Pitch = pos[1], Yaw = pos[2], Surge = pos[3], Sway = pos[4], Heave = pos[5],
+            };
+            for (int i = 0; i < 6; i++) m2h.Stroke[i] = _legs[i] - _structureData.ActuatorShortest;
+            M2H = m2h;
+            _udpClient?.Send(m2h.StructToBytesSpan());
+        }
 
         #region StateMachine
         /// <summary>
@@ -480,92 +615,92 @@ namespace Emulator
 
             switch (current)
             {
-                case eState.ASXPowerOff:
-                    SubState = eSubState.None; MotionMode = eMotionMode.None;
-                    if (cmd == eCommandWord.StartUp)
+                case eState.STATE_OFF:
+                    SubState = eSubState.IDLE; MotionMode = eMotionMode.None;
+                    if (cmd == eCommandWord.COMMAND_PowerUp)
                     {
-                        current = eState.PoweringUp; // Power up driven by CW07
+                        current = eState.STATE_PoweringUp; // Power up driven by CW07
                         time = 0;
                     }
                     break;
 
-                case eState.PoweringUp:
+                case eState.STATE_PoweringUp:
                     // The transition depends only on elapsed time; host commands are ignored while
                     // powering up.
-                    if (time >= PoweringUpDuration) current = eState.Setup;
+                    if (time >= PoweringUpDuration) current = eState.STATE_PoweredUp;
                     break;
 
-                case eState.Setup:
-                    if (cmd is eCommandWord.MoveNeutralTranslationSpeedOne or eCommandWord.MoveNeutralTranslationSpeedTwo or eCommandWord.MoveToNeutralAllSpeed
-                        or eCommandWord.StatesDrop or eCommandWord.StatesDropSpeedTwo or eCommandWord.StatesDropAllSpeed)
+                case eState.STATE_PoweredUp:
+                    if (cmd is eCommandWord.COMMAND_Neutral or eCommandWord.COMMAND_Run or eCommandWord.COMMAND_Descend
+                        or eCommandWord.COMMAND_ActuatorFollowUp or eCommandWord.StatesDropSpeedTwo or eCommandWord.StatesDropAllSpeed)
                     {
                         // The start command is kept while freeze blocks it, and Zeroing begins on
                         // the first tick MotionPermit is true.
-                        if (MotionPermit) { current = eState.Zeroing; time = 0; }
+                        if (MotionPermit) { current = eState.STATE_Zeroing; time = 0; }
                     }
-                    else if (cmd == eCommandWord.PowerOffCommand) current = eState.ASXPowerOff;
+                    else if (cmd == eCommandWord.COMMAND_Off) current = eState.STATE_OFF;
                     break;
 
-                case eState.Zeroing:
-                    if (time >= ZeroingDuration) current = eState.Settled;
+                case eState.STATE_Zeroing:
+                    if (time >= ZeroingDuration) current = eState.STATE_Origin;
                     break;
 
-                case eState.Settled:
-                    if (cmd is eCommandWord.MoveNeutralTranslationSpeedOne or eCommandWord.MoveNeutralTranslationSpeedTwo)
+                case eState.STATE_Origin:
+                    if (cmd is eCommandWord.COMMAND_Neutral or eCommandWord.COMMAND_Run)
                     {
-                        if (MotionPermit) { current = eState.Ascending; time = 0; }
+                        if (MotionPermit) { current = eState.STATE_Ascending; time = 0; }
                     }
-                    else if (cmd == eCommandWord.StatesDrop)
+                    else if (cmd == eCommandWord.COMMAND_ActuatorFollowUp)
                     {
-                        if (MotionPermit) current = eState.ActuatorFollowUp;
+                        if (MotionPermit) current = eState.STATE_ActuatorFollowUp;
                     }
-                    else if (cmd == eCommandWord.PowerOffCommand) current = eState.ASXPowerOff;
+                    else if (cmd == eCommandWord.COMMAND_Off) current = eState.STATE_OFF;
                     break;
 
-                case eState.ActuatorFollowUp:
+                case eState.STATE_ActuatorFollowUp:
                     current = Action_AcFollowUp();
                     break;
 
-                case eState.Ascending:
+                case eState.STATE_Ascending:
                     current = Action_Ascending();
                     break;
 
-                case eState.SteadyStatus:
+                case eState.STATE_Neutral:
                     current = Action_Neutral();
                     if (MotionPermit)
                     {
                         // Action_Neutral runs first and the commands below can replace its result;
                         // SteadyStatus is held unless a command changes it.
-                        if (cmd == eCommandWord.MoveNeutralTranslationSpeedTwo) current = eState.Running;
-                        else if (cmd == eCommandWord.MoveToNeutralAllSpeed) { current = eState.PlatformDropping; time = 0; }
+                        if (cmd == eCommandWord.COMMAND_Run) current = eState.STATE_Running;
+                        else if (cmd == eCommandWord.COMMAND_Descend) { current = eState.STATE_Descending; time = 0; }
                     }
                     break;
 
-                case eState.Running:
+                case eState.STATE_Running:
                     // Freeze is checked before any motion so the pose stays unchanged for the
                     // tick.
-                    if (!FreezeSignal) { current = eState.HoldOnFlg; Serilog.Log.Information("In frozen state (motion mode {Mode}).", (int)MotionMode); break; }
+                    if (!FreezeSignal) { current = eState.STATE_Frozen; Serilog.Log.Information("In frozen state (motion mode {Mode}).", (int)MotionMode); break; }
                     current = Action_Running();
                     // A return command overrides the motion result of this tick. The pose is
                     // copied as the start of the trapezoid return.
-                    if (cmd is eCommandWord.MoveNeutralTranslationSpeedOne or eCommandWord.MoveToNeutralAllSpeed)
+                    if (cmd is eCommandWord.COMMAND_Neutral or eCommandWord.COMMAND_Descend)
                     {
-                        current = eState.Recovery; time = 0;
+                        current = eState.STATE_MovingToNeutral; time = 0;
                         Array.Copy(Pos, ToNeutralPara.startPoint, 6);
                     }
                     break;
 
-                case eState.HoldOnFlg:
+                case eState.STATE_Frozen:
                     // After a freeze the sub-mode is cleared, so the host must send its motion
                     // message again to pick a mode.
-                    if (MotionPermit) { current = eState.Running; MotionMode = eMotionMode.None; }
+                    if (MotionPermit) { current = eState.STATE_Running; MotionMode = eMotionMode.None; }
                     break;
 
-                case eState.Recovery:
+                case eState.STATE_MovingToNeutral:
                     current = Action_ToNeutral();
                     break;
 
-                case eState.PlatformDropping:
+                case eState.STATE_Descending:
                     current = Action_Descending();
                     break;
             }
@@ -574,7 +709,7 @@ namespace Emulator
 
         private eState Action_AcFollowUp()
         {
-            eState after = eState.ActuatorFollowUp;
+            eState after = eState.STATE_ActuatorFollowUp;
 
             if (MsgID == eMessageID.PlatformFreezingCommandReceipt)
             {
@@ -586,25 +721,25 @@ namespace Emulator
 
         private eState Action_Neutral()
         {
-            eState after = eState.SteadyStatus;
+            eState after = eState.STATE_Neutral;
             MotionMode = eMotionMode.None;
             return after;
         }
         private eState Action_Descending()
         {
             const float freeFallDuration = 5.0f;
-            eState after = eState.PlatformDropping;
+            eState after = eState.STATE_Descending;
             // Linear fall from zero pose to the settled pose over 5 s; TrajectPlan holds the end
             // pose once time passes the duration.
             float[] p1 = [0, 0, 0, 0, 0, _structureData.SettledPos];
             float[] p0 = new float[6];
             Pos = TrajectPlan(p0, p1, freeFallDuration, time);
-            if (time >= freeFallDuration) after = eState.Settled;
+            if (time >= freeFallDuration) after = eState.STATE_Origin;
             return after;
         }
         private eState Action_ToNeutral()
         {
-            eState after = eState.Recovery;
+            eState after = eState.STATE_MovingToNeutral;
             // Speed and acceleration limits per axis for the return to neutral: the three angles
             // use 5 and 100, the three offsets 50 and 1000.
             float[] vmax = [5, 5, 5, 50, 50, 50];
@@ -617,29 +752,29 @@ namespace Emulator
                     : trapezoidal_motion(time, acc[i], vmax[i], ToNeutralPara.startPoint[i], target[i]);
             }
             // Done only when all six axes are within 0.01 of zero.
-            if (isTargetReached(Pos, target)) after = eState.SteadyStatus;
+            if (isTargetReached(Pos, target)) after = eState.STATE_Neutral;
             return after;
         }
 
         private eState Action_Running()
         {
-            eState after = eState.Running;
+            eState after = eState.STATE_Running;
             switch (MotionMode)
             {
                 // A mode is chosen only from the message ID seen in None; a later message ID does
                 // not switch the mode until the mode returns to None.
                 case eMotionMode.None:
-                    SubState = eSubState.None;
+                    SubState = eSubState.IDLE;
                     switch (MsgID)
                     {
-                        case eMessageID.TranslateOrRotatePostureOperation: MotionMode = eMotionMode.Translation; break;
-                        case eMessageID.PtpMotorOperation: MotionMode = eMotionMode.Ptp; PtpPara.state = eSubState.Disabled; break;
-                        case eMessageID.SineOperation: MotionMode = eMotionMode.Sine; SinPara.state = 0; break;
+                        case eMessageID.DOF_CommandData: MotionMode = eMotionMode.Translation; break;
+                        case eMessageID.PTP: MotionMode = eMotionMode.Ptp; PtpPara.state = eSubState.PTP_REACHED; break;
+                        case eMessageID.Sine: MotionMode = eMotionMode.Sine; SinPara.state = 0; break;
                     }
                     break;
-                case eMotionMode.Translation: SubState = eSubState.Enabled; Action_DOF(); break;
+                case eMotionMode.Translation: SubState = eSubState.DOF; Action_DOF(); break;
                 case eMotionMode.Ptp: SubState = Action_ptp(SubCmd); break;
-                case eMotionMode.Sine: SubState = eSubState.Flapping; Action_Sine(SubCmd); break;
+                case eMotionMode.Sine: SubState = eSubState.SINE; Action_Sine(SubCmd); break;
             }
             return after;
         }
@@ -650,7 +785,7 @@ namespace Emulator
             // clock.
             float time = 0;
             float stopTime = 0;
-            if (MsgID == eMessageID.SineOperation && CommandWord == eCommandWord.MoveNeutralTranslationSpeedTwo)
+            if (MsgID == eMessageID.Sine && CommandWord == eCommandWord.COMMAND_Run)
             {
                 // Sine time counts from the step at which the parameters were accepted, because
                 // sinCount is reset to 0 there.
@@ -707,17 +842,17 @@ namespace Emulator
 
         private eSubState Action_ptp(ushort subCmd)
         {
-            if (MsgID == eMessageID.PtpMotorOperation && CommandWord == eCommandWord.MoveNeutralTranslationSpeedTwo)
+            if (MsgID == eMessageID.PTP && CommandWord == eCommandWord.COMMAND_Run)
             {
                 // Bit 0x80 aborts at once and takes priority over a move in progress; the pose
                 // stays where it is.
                 if ((subCmd & 0x80) == 0x80)
                 {
-                    PtpPara.state = eSubState.AbortRequested;
+                    PtpPara.state = eSubState.PTP_STOPPED;
                 }
                 switch (PtpPara.state)
                 {
-                    case eSubState.StepGenPending:
+                    case eSubState.PTP_MOVING:
                         var time = PtpPara.stepCount * interval;
                         PtpPara.stepCount++;
                         for (int i = 0; i < 6; i++)
@@ -728,11 +863,11 @@ namespace Emulator
                         }
                         if (isTargetReached(Pos, PtpPara.targetPoint))
                         {
-                            PtpPara.state = eSubState.Disabled;
+                            PtpPara.state = eSubState.PTP_REACHED;
                         }
                         break;
-                    case eSubState.Disabled:
-                    case eSubState.AbortRequested:
+                    case eSubState.PTP_REACHED:
+                    case eSubState.PTP_STOPPED:
                         // A new move starts only on a 0 to 1 edge of bit 0 of subCmd, so holding
                         // the bit at 1 does not restart the move.
                         if ((PtpPara.lastSubCmd & 0x01) == 0x00 && (subCmd & 0x01) == 0x01) // 0 -> 1 rising edge
@@ -744,7 +879,7 @@ namespace Emulator
                                 PtpPara.startPoint[i] = Pos[i];
                                 PtpPara.targetPoint[i] = Math.Clamp(h2m_DOF[i], -maxPos[i], maxPos[i]);
                             }
-                            PtpPara.stepCount = 0; PtpPara.state = eSubState.StepGenPending;
+                            PtpPara.stepCount = 0; PtpPara.state = eSubState.PTP_MOVING;
                         }
                         break;
                 }
@@ -757,7 +892,7 @@ namespace Emulator
 
         private void Action_DOF()
         {
-            if (MsgID == eMessageID.TranslateOrRotatePostureOperation && CommandWord == eCommandWord.MoveNeutralTranslationSpeedTwo)
+            if (MsgID == eMessageID.DOF_CommandData && CommandWord == eCommandWord.COMMAND_Run)
             {
                 // Reads H2M directly, so it sees the latest frame even between receive copies.
                 Pos[0] = Math.Clamp(H2M.Roll, -maxPos[0], maxPos[0]);
@@ -828,11 +963,11 @@ namespace Emulator
         {
             // Linear rise from the settled pose to zero pose over 5 s.
             const float zeroInterval = 5f;
-            eState after = eState.Ascending;
+            eState after = eState.STATE_Ascending;
             float[] p0 = [0, 0, 0, 0, 0, _structureData.SettledPos];
             float[] p1 = new float[6];
             Pos = TrajectPlan(p0, p1, zeroInterval, time);
-            if (time >= zeroInterval) after = eState.SteadyStatus;
+            if (time >= zeroInterval) after = eState.STATE_Neutral;
             return after;
         }
         private float[] TrajectPlan(float[] p0, float[] p1, float duration, float t)

@@ -287,19 +287,19 @@ public class MainWindowViewModel : INotifyPropertyChanged
         string key = command switch
         {
             eCommandWord.CommandWordNull => "LangResCommandNull",
-            eCommandWord.CommandWordNeutral => "LangResCmdNeutral",
-            eCommandWord.CommandWordRun => "LangResCmdRun",
-            eCommandWord.CommandWordDescend => "LangResCmdDescend",
-            eCommandWord.CommandWordDisable => "LangResCmdDisable",
+            eCommandWord.COMMAND_Neutral => "LangResCmdNeutral",
+            eCommandWord.COMMAND_Run => "LangResCmdRun",
+            eCommandWord.COMMAND_Descend => "LangResCmdDescend",
+            eCommandWord.COMMAND_Off => "LangResCmdDisable",
             eCommandWord.CommandWordHold => "LangResCommandHold",
             eCommandWord.CommandWordFilePlay => "LangResCommandFilePlay",
-            eCommandWord.CommandWordEnable => "LangResCmdEnable",
-            eCommandWord.CommandWordFaultReset => "LangResCommandFaultReset",
-            eCommandWord.CommandWordEmergency => "LangResCmdEmergency",
-            eCommandWord.CommandWordActuatorFollowUp => "LangResCommandActuatorFollowUp",
+            eCommandWord.COMMAND_PowerUp => "LangResCmdEnable",
+            eCommandWord.COMMAND_ClearError => "LangResCommandFaultReset",
+            eCommandWord.COMMAND_Emergency => "LangResCmdEmergency",
+            eCommandWord.COMMAND_ActuatorFollowUp => "LangResCommandActuatorFollowUp",
             eCommandWord.CommandWordZeroing => "LangResCommandZeroing",
             eCommandWord.CommandWordHomeRecord => "LangResCommandHomeRecord",
-            eCommandWord.CommandWordMaintain => "LangResCommandMaintain",
+            eCommandWord.COMMAND_Maintain => "LangResCommandMaintain",
             _ => null,
         };
 

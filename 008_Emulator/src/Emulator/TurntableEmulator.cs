@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using BenchMarkInterface;
 using Emulator.DataStruct;
 using Emulator.Parameters;
 using Emulator.Parameters.Turntable;
@@ -167,7 +166,8 @@ public partial class TurntableEmulator : IDisposable
                 const uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
 
                 //UDP Connect to the host and turn off port unreachable ICMP abort on Windows.
-                udpClient.Client.IOControl(unchecked((int)SIO_UDP_CONNRESET), [Convert.ToByte(false)], null);
+                if (OperatingSystem.IsWindows())
+                    udpClient.Client.IOControl(unchecked((int)SIO_UDP_CONNRESET), [Convert.ToByte(false)], null);
                 udpClient.Connect(IPAddress.Parse(ip.HostIp), ip.HostPort);
 
                 // The TFTP server reads the live StatusWord each time through the delegate, not a
@@ -313,6 +313,55 @@ public partial class TurntableEmulator : IDisposable
 
     #endregion
 
+    #region tick
+
+    private int _ticking;
+    private uint _sequenceCount;
+
+    /// <summary>
+    /// One 10 ms tick: one step of the state machine and of the motion the last command asked
+    /// for, then the status frame to the host.
+    /// </summary>
+    private void OnTimedEvent(object? sender, System.Timers.ElapsedEventArgs e)
+    {
+        if (!_running || Interlocked.Exchange(ref _ticking, 1) != 0) return;
+        try
+        {
+            _time += Interval;
+            StatusWord = StateMachine(CommandWord);
+            CheckUnsupported();
+            if (CanSendMsg) SendStatus();
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Warning(ex, "Turntable tick failed");
+        }
+        finally
+        {
+            Volatile.Write(ref _ticking, 0);
+        }
+    }
+
+    /// <summary>
+    /// The angle goes out as the first stroke and as the demanded roll.
+    /// </summary>
+    private unsafe void SendStatus()
+    {
+        var m2h = new MotionToHost
+        {
+            SequenceCount = ++_sequenceCount,
+            SerialNumber = SerialNumber,
+            StatusWord = StatusWord,
+            MotionState = SubState,
+            Roll = _pos[0],
+        };
+        m2h.Stroke[0] = _pos[0];
+        _m2h = m2h;
+        _udpClient?.Send(m2h.StructToBytesSpan());
+    }
+
+    #endregion
+
     #region state machine
 
     //Commands whose behavior this emulator has not yet implemented.
@@ -346,7 +395,7 @@ public partial class TurntableEmulator : IDisposable
             input = CommandWord.ToString();
         else if (MsgID == eMessageID.Unknow)
             input = MsgID.ToString();
-        else if (StatusWord == eState.Running && UnsupportedRunningMsgIDs.Contains(MsgID))
+        else if (StatusWord == eState.STATE_Running && UnsupportedRunningMsgIDs.Contains(MsgID))
             input = MsgID.ToString();
 
         var report = input == null ? null : input + " (in " + StatusWord + ")";
@@ -368,98 +417,98 @@ public partial class TurntableEmulator : IDisposable
         var state = StatusWord;
         switch (state)
         {
-            case eState.PowerDown:
+            case eState.STATE_OFF:
             {
-                SubState = eSubState.State0;
+                SubState = eSubState.IDLE;
                 MotionMode = eMotionMode.None;
-                if (command == eCommandWord.StartM2H)
+                if (command == eCommandWord.COMMAND_PowerUp)
                 {
-                    state = eState.PoweringUp;
+                    state = eState.STATE_PoweringUp;
                     _time = 0;
                 }
 
                 break;
             }
-            case eState.PoweringUp:
+            case eState.STATE_PoweringUp:
             {
                 if (_time >= PoweringUpDuration)
-                    state = eState.Idle;
+                    state = eState.STATE_PoweredUp;
                 break;
             }
-            case eState.Idle:
+            case eState.STATE_PoweredUp:
             {
-                if (command == eCommandWord.Continuous)
+                if (command == eCommandWord.COMMAND_Run)
                 {
-                    state = eState.Running;
+                    state = eState.STATE_Running;
                     MotionMode = eMotionMode.None;
                 }
-                else if (command is eCommandWord.BackToZero or eCommandWord.ActualPosition
+                else if (command is eCommandWord.COMMAND_Neutral or eCommandWord.ActualPosition
                                  or eCommandWord.KEEP_POWER)
                 {
                     // Already within one tolerance of zero, so no homing move is needed.
                     if (MathF.Abs(_pos[0]) < Interval)
-                        state = eState.ReadyToStart;
+                        state = eState.STATE_Origin;
                     else
                     {
                         StartToNeutral();
-                        state = eState.ToNeutral;
+                        state = eState.STATE_MovingToNeutral;
                     }
                 }
-                else if (command == eCommandWord.StopM2H)
+                else if (command == eCommandWord.COMMAND_Off)
                 {
-                    state = eState.PowerDown;
+                    state = eState.STATE_OFF;
                 }
 
                 break;
             }
-            case eState.ReadyToStart:
+            case eState.STATE_Origin:
             {
-                if (command is eCommandWord.BackToZero or eCommandWord.Continuous)
-                    state = eState.WaitingStart;
-                else if (command == eCommandWord.StopM2H)
-                    state = eState.PowerDown;
+                if (command is eCommandWord.COMMAND_Neutral or eCommandWord.COMMAND_Run)
+                    state = eState.STATE_Neutral;
+                else if (command == eCommandWord.COMMAND_Off)
+                    state = eState.STATE_OFF;
 
                 break;
             }
-            case eState.WaitingStart:
+            case eState.STATE_Neutral:
             {
                 MotionMode = eMotionMode.None;
-                SubState = eSubState.State0;
-                if (command == eCommandWord.Continuous)
-                    state = eState.Running;
+                SubState = eSubState.IDLE;
+                if (command == eCommandWord.COMMAND_Run)
+                    state = eState.STATE_Running;
                 else if (command == eCommandWord.ActualPosition)
-                    state = eState.ReadyToStart;
-                else if (command == eCommandWord.StopM2H)
-                    state = eState.PowerDown;
+                    state = eState.STATE_Origin;
+                else if (command == eCommandWord.COMMAND_Off)
+                    state = eState.STATE_OFF;
 
                 break;
             }
-            case eState.Running:
+            case eState.STATE_Running:
             {
                 // Motion runs for this tick first; a BackToZero or StopM2H received in the same
                 // tick then overrides the result.
                 state = Action_Running();
-                if (command is eCommandWord.BackToZero or eCommandWord.ActualPosition)
+                if (command is eCommandWord.COMMAND_Neutral or eCommandWord.ActualPosition)
                 {
                     StartToNeutral();
-                    state = eState.ToNeutral;
+                    state = eState.STATE_MovingToNeutral;
                 }
-                else if (command == eCommandWord.StopM2H)
+                else if (command == eCommandWord.COMMAND_Off)
                 {
-                    state = eState.PowerDown;
+                    state = eState.STATE_OFF;
                     MotionMode = eMotionMode.None;
-                    SubState = eSubState.State0;
+                    SubState = eSubState.IDLE;
                 }
 
                 break;
             }
-            case eState.ToNeutral:
+            case eState.STATE_MovingToNeutral:
             {
                 state = Action_ToNeutral();
                 break;
             }
-            case eState.Homing:
-            case eState.Alarming:
+            case eState.STATE_Zeroing:
+            case eState.STATE_Fault:
                 //beyond what this emulator implements
                 break;
         }
@@ -480,7 +529,7 @@ public partial class TurntableEmulator : IDisposable
     /// </summary>
     private eState Action_ToNeutral()
     {
-        var state = eState.ToNeutral;
+        var state = eState.STATE_MovingToNeutral;
         var delta = -_toNeutralStart;
         _pos[0] = MathF.Abs(delta) < TrajectoryMinDistance
             ? 0
@@ -489,7 +538,7 @@ public partial class TurntableEmulator : IDisposable
         if (MathF.Abs(_pos[0]) < Interval)
         {
             _pos[0] = 0;
-            state = eState.WaitingStart;
+            state = eState.STATE_Neutral;
         }
 
         return state;
@@ -506,18 +555,18 @@ public partial class TurntableEmulator : IDisposable
         {
             case eMotionMode.None:
             {
-                SubState = eSubState.State0;
+                SubState = eSubState.IDLE;
                 switch (MsgID)
                 {
-                    case eMessageID.OnlyRoll:
+                    case eMessageID.DOF_CommandData:
                         MotionMode = eMotionMode.OnlyRoll;
                         break;
-                    case eMessageID.ptp:
+                    case eMessageID.PTP:
                         MotionMode = eMotionMode.Ptp;
                         // Starts ptp idle (State61), waiting for a rising edge on subCmd bit 0.
-                        _ptpPara.state = eSubState.State61;
+                        _ptpPara.state = eSubState.PTP_REACHED;
                         break;
-                    case eMessageID.sin:
+                    case eMessageID.Sine:
                         MotionMode = eMotionMode.Sine;
                         _sinPara.state = 0;
                         break;
@@ -527,7 +576,7 @@ public partial class TurntableEmulator : IDisposable
             }
             case eMotionMode.OnlyRoll: //OnlyRoll
             {
-                SubState = eSubState.State10;
+                SubState = eSubState.DOF;
                 Action_DOF();
                 break;
             }
@@ -538,13 +587,13 @@ public partial class TurntableEmulator : IDisposable
             }
             case eMotionMode.Sine: //sin
             {
-                SubState = eSubState.State70;
+                SubState = eSubState.SINE;
                 Action_Sine(SubCmd);
                 break;
             }
         }
 
-        return eState.Running;
+        return eState.STATE_Running;
     }
 
     /// <summary>
@@ -552,22 +601,22 @@ public partial class TurntableEmulator : IDisposable
     /// </summary>
     private void Action_DOF()
     {
-        if (MsgID == eMessageID.OnlyRoll && CommandWord == eCommandWord.Continuous)
+        if (MsgID == eMessageID.DOF_CommandData && CommandWord == eCommandWord.COMMAND_Run)
             _pos[0] = ClampAngle(H2MRoll);
     }
 
     private eSubState Action_Ptp(ushort subCmd)
     {
-        if (MsgID == eMessageID.ptp && CommandWord == eCommandWord.Continuous)
+        if (MsgID == eMessageID.PTP && CommandWord == eCommandWord.COMMAND_Run)
         {
             // Bit 7 overrides any move in progress; _pos is left as is, so the axis stops where it
             // is.
             if ((subCmd & 128) == 128) //Immediate interrupt: hold the current coordinate.
-                _ptpPara.state = eSubState.State62;
+                _ptpPara.state = eSubState.PTP_STOPPED;
 
             switch (_ptpPara.state)
             {
-                case eSubState.State60:
+                case eSubState.PTP_MOVING:
                 {
                     // Elapsed time is computed before the increment, so the first tick evaluates t
                     // = 0.
@@ -584,14 +633,14 @@ public partial class TurntableEmulator : IDisposable
                     if (MathF.Abs(_pos[0] - _ptpPara.targetPoint[0]) < Interval)
                     {
                         _pos[0] = _ptpPara.targetPoint[0];
-                        _ptpPara.state = eSubState.State61;
+                        _ptpPara.state = eSubState.PTP_REACHED;
                     }
 
                     break;
                 }
                 // Only a 0-to-1 edge of bit 0 starts a move; holding the bit high does not restart
                 // it.
-                case eSubState.State61 or eSubState.State62
+                case eSubState.PTP_REACHED or eSubState.PTP_STOPPED
                     when (_ptpPara.lastSubCmd & 1) == 0 && (subCmd & 1) == 1:
                 {
                     // A signed speed is clamped symmetrically to ±MaxAngularVel.
@@ -601,7 +650,7 @@ public partial class TurntableEmulator : IDisposable
                     _ptpPara.targetPoint[0] = ClampAngle(H2MRoll);
                     _ptpPara.stepCount = 0;
 
-                    _ptpPara.state = eSubState.State60;
+                    _ptpPara.state = eSubState.PTP_MOVING;
                     break;
                 }
             }
@@ -614,7 +663,7 @@ public partial class TurntableEmulator : IDisposable
 
     private void Action_Sine(ushort subCmd)
     {
-        if (MsgID != eMessageID.sin || CommandWord != eCommandWord.Continuous) return;
+        if (MsgID != eMessageID.Sine || CommandWord != eCommandWord.COMMAND_Run) return;
 
         // dt uses the count before the increment; state 0 resets the count so the motion in state
         // 1 starts at t = 0.

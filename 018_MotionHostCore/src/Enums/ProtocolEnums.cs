@@ -28,14 +28,28 @@ namespace MotionHost.Core.Enums
         STATE_Resetting = 19,
         STATE_FaultResetting = 20,
 
-        // 静止可写状态 (DeviceWritePolicy).
-        BOOT_READY = STATE_OFF,
-        XYZ_READY = STATE_Origin,
-        XYZ_READY_ENA_NULL = STATE_PoweredUp,
+        // 静止可写状态 (DeviceWritePolicy) 里, Core 没有对应的名字.
         XYZ_READY_DIS = 21,
         XYZ_READY_DIS_RE = 22,
         XYZ_READY_DIS_N = 23,
         XYZ_READY_DIS_PN = 24,
+
+        // 模拟器的跌落状态与参数服务的静止状态里, Core 没有对应的名字.
+        InitialDropOrDropProject = 25,
+        FreeDropping = 26,
+        DropFinished = 27,
+        FatalFault = 28,
+
+        // 002 脚本播放器判断的平台状态里, Core 没有对应的名字.
+        Initialize = 29,
+        DOF_HomeNotFinished = 30,
+        FollowHold = 31,
+
+        // 转台 (007 TurntableClient) 的上电/复位错误区间与停止输出区间: 区间内都算伺服未使能, 故按序取值.
+        eState_puResetError = 32,
+        eState_eEnableAxisPowerorPowerUpError = 33,
+        eStop_output_Start = 34,
+        eStop_output_Error = 35,
     }
 
     /// <summary>
@@ -83,6 +97,22 @@ namespace MotionHost.Core.Enums
         COMMAND_WriteMotionParam = 22,
         COMMAND_ResetRtError = 23,
         COMMAND_ReadDeviceInfo = 24,
+
+        // 模拟器与转台的控制字里, Core 没有对应的名字.
+        CommandWordNull = 0,
+        CommandWordHold = 5,
+        CommandWordFilePlay = 6,
+        CommandWordZeroing = 11,
+        CommandWordHomeRecord = 12,
+        StatesDropSpeedTwo = 30,
+        StatesDropAllSpeed = 31,
+        BreakMove = 32,
+        Continue = 33,
+        CalibrateZero = 34,
+        ActualPosition = 40,
+        KEEP_POWER = 41,
+        BackToOrigin = 42,
+        ResetArm = 43,
     }
 
     /// <summary>
@@ -101,5 +131,21 @@ namespace MotionHost.Core.Enums
         Sine = 9,
         ActuatorSine = 10,
         Maintenance = 11,
+        // 配置端口上实时下发洗出参数的 ApplyWashoutCommand 帧; Core 原有的名字里没有对应的.
+        msgid_ApplyWashout = 12,
+
+        // 模拟器与转台的消息 ID 里, Core 没有对应的名字.
+        PlatformFreezingCommandReceipt = 20,
+        MoveToTechnicalLowerLimit = 21,
+        MoveToTechnicalUpperLimit = 22,
+        StandbyPositionOperation = 23,
+        Header2Operation = 24,
+        BrakeOperation = 25,
+        OnlyCompZ = 30,
+        xyw = 31,
+        xyz = 32,
+        xyzw = 33,
+        xyzpsi = 34,
+        Unknow = 35,
     }
 }

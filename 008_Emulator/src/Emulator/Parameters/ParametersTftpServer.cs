@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using MotionHost.Core.Enums;
 using Serilog;
@@ -27,8 +28,8 @@ internal class ParametersTftpServer : IDisposable
     //允许写参数的静止状态，其余状态（运行中）拒绝参数写入
     private static readonly HashSet<eState> StationaryStates =
     [
-        eState.Free, eState.HomingInit, eState.Resetting, eState.CriticalFault, eState.EstopAll,
-        eState.Recovery, eState.FatalFault
+        eState.STATE_OFF, eState.STATE_PoweredUp, eState.STATE_Resetting, eState.STATE_Fault, eState.STATE_Emergency,
+        eState.STATE_FaultResetting, eState.FatalFault
     ];
 
     //固件侧合成的 TFTP 报错包
