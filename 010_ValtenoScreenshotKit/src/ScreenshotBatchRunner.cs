@@ -42,6 +42,13 @@ public static class ScreenshotBatchRunner
             {
                 // Cancellation propagates rather than being recorded as a failed capture.
                 ct.ThrowIfCancellationRequested();
+
+                // Like the tidy-up after the job, a throwing tidy-up before it escapes the runner.
+                if (job.CloseBefore && job.Cleanup is not null)
+                {
+                    await job.Cleanup(ct);
+                }
+
                 try
                 {
                     try
