@@ -128,8 +128,8 @@ public sealed class PoseSmoother
         HostToMotion h = motionBase.LastHostToMotion;
         // While a script is running, the last commanded percentages are used so the new smoother
         // continues from the command and not from the lagging feedback.
-        if (motionBase.StatusWord == eState.ePlatformAutoMode &&
-            h.CommandWord == eCommandWord.eExecuteScript)
+        if (motionBase.StatusWord == eState.STATE_ActuatorFollowUp &&
+            h.CommandWord == eCommandWord.COMMAND_ActuatorFollowUp)
         {
             seed[0] = h.Var11;
             seed[1] = h.Var12;

@@ -1,14 +1,9 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MotionHost.Devices;
-using MotionHost.Core.Utilities;
-using MotionHost.Core.Models.TmcCommands.TmcResponses.TmcRspDatas;
 using System.Text.Encodings.Web;
-using MotionHost.Core.ExtendMethods;
 using System.Linq;
 using System.Collections.Concurrent;
-using MotionHost.Core.Common;
-using MotionHost.Core.Common.Constants;
 using MathNet.Numerics.LinearAlgebra;
 
 namespace MotionHost.Script;

@@ -466,7 +466,7 @@ public partial class ScriptPlayer : ViewModelBase
             if (IsPlaying) return false;
             if (IsPreparing) return false;
             if (MotionBase is not { IsConnected: true, IsSelfChecking: false, IsFrozen: false }) return false;
-            if (IsPlatformSelected && MotionBase.StatusWord == eState.FaultClear) return false;
+            if (IsPlatformSelected && MotionBase.StatusWord == eState.STATE_FaultResetting) return false;
             if (IsPlayBlocked) return false;
             // A run with the platform deselected needs at least one other channel that has data
             // and an enabled device. Otherwise there is nothing to drive.
@@ -665,17 +665,17 @@ public partial class ScriptPlayer : ViewModelBase
             if (Script.MotionMode == MotionModes.Pose)
             {
                 // 已处于随动状态时，将位姿脚本换算为行程百分比脚本
-                if (MotionBase.StatusWord == eState.FollowUp)
+                if (MotionBase.StatusWord == eState.STATE_ActuatorFollowUp)
                 {
                     // In follow-up state a pose script is converted to a stroke-percent script.
                     // After this, Script.MotionMode decides the final state check and the smoother
                     // type.
                     this.Script = ScriptConverter.PoseToStrokePercent(MotionBase, this.Script);
                 }
-                else if (!(MotionBase.StatusWord == eState.Run && MotionBase.MotionState is eSubState.None or eSubState.Run))
+                else if (!(MotionBase.StatusWord == eState.STATE_Running && MotionBase.MotionState is eSubState.IDLE or eSubState.DOF))
                 {
                     // 运行中但子状态不对时，先回中位复位子状态
-                    if (MotionBase.StatusWord == eState.Run)
+                    if (MotionBase.StatusWord == eState.STATE_Running)
                     {
                         Log.Information($"[ScriptPlayer] Running but sub-state is {MotionBase.MotionState}, " +
                                         "go neutral first to reset it before DOF ramp");
@@ -689,15 +689,15 @@ public partial class ScriptPlayer : ViewModelBase
 
             if (Script.MotionMode == MotionModes.StrokePercent)
             {
-                if (MotionBase.StatusWord != eState.FollowUp || MotionBase.MotionState == eSubState.ResonanceButtonPress)
+                if (MotionBase.StatusWord != eState.STATE_ActuatorFollowUp || MotionBase.MotionState == eSubState.ACTUATOR_SINE)
                 {
-                    if (MotionBase.StatusWord == eState.FollowUp)
+                    if (MotionBase.StatusWord == eState.STATE_ActuatorFollowUp)
                     {
                         Log.Information("[ScriptPlayer] Follow-up but sub-state is ACTUATOR_SINE, re-enter follow-up (descend first) to reset it before stroke ramp");
                     }
-                    // Descending is skipped only when the platform is already in Neutral or
+                    // Descending is skipped only when the platform is already at the origin or in
                     // FollowHold, from which follow-up can be entered directly.
-                    if (MotionBase.StatusWord is not (eState.Neutral or eState.FollowHold))
+                    if (MotionBase.StatusWord is not (eState.STATE_Origin or eState.FollowHold))
                     {
                         await MotionBase.DescendAndWait();
                     }
@@ -707,7 +707,7 @@ public partial class ScriptPlayer : ViewModelBase
 
             // The result is true only if the platform ended in the state the script mode needs:
             // FollowUp for stroke percent, otherwise Run.
-            return MotionBase.StatusWord == (Script.MotionMode == MotionModes.StrokePercent ? eState.FollowUp : eState.Run);
+            return MotionBase.StatusWord == (Script.MotionMode == MotionModes.StrokePercent ? eState.STATE_ActuatorFollowUp : eState.STATE_Running);
         }
         finally
         {
@@ -859,6 +859,40 @@ public partial class ScriptPlayer : ViewModelBase
         WillPlayStartMovePlatform = away;
     }
 
+    /// <summary>开始播放时平台要去的那一帧的六轴行程百分比 (位姿脚本经逆解换算)；换算不出时返回 false.
+    /// 每个状态帧都会问一次，故按脚本、起始帧、速度与平台几何缓存.</summary>
+    private bool TryGetStartHintFrame(Span<float> strokes)
+    {
+        var current = Script;
+        if (current == null || current.Length == 0) return false;
+        // Play restarts at frame 0 when it starts on the last scaled frame (PlayAsync). Index counts
+        // scaled frames, so the source frame it stands for is Index * Speed.
+        var start = Index == ScaledLength - 1 ? 0 : Index;
+        var frameIndex = Math.Clamp((int)(start * Speed), 0, current.Length - 1);
+        var structure = MotionBase.StructureData;
+        lock (_startHintLock)
+        {
+            if (!ReferenceEquals(_startHintScript, current) || _startHintFrameIndex != frameIndex || _startHintSpeed != Speed
+                || _startHintMaxStroke != MotionBase.MaxStroke || _startHintShortest != structure.ActuatorShortest
+                || _startHintBaseLongSide != structure.BaseLongSide)
+            {
+                var item = current.Items[frameIndex];
+                _startHintFrameOk = current.MotionMode == MotionModes.StrokePercent
+                    ? CopyFrameStrokes(item, _startHintFrameStrokes)
+                    : ScriptConverter.TryPoseFrameToStrokePercent(MotionBase, item, _startHintFrameStrokes);
+                _startHintScript = current;
+                _startHintFrameIndex = frameIndex;
+                _startHintSpeed = Speed;
+                _startHintMaxStroke = MotionBase.MaxStroke;
+                _startHintShortest = structure.ActuatorShortest;
+                _startHintBaseLongSide = structure.BaseLongSide;
+            }
+            if (!_startHintFrameOk) return false;
+            _startHintFrameStrokes.CopyTo(strokes);
+            return true;
+        }
+    }
+
     /// <summary>复制一帧的六轴行程值；含非有限值时返回 false.</summary>
     private static bool CopyFrameStrokes(ScriptItem item, Span<float> strokes)
     {
@@ -876,7 +910,7 @@ public partial class ScriptPlayer : ViewModelBase
 
     private DelegateCommand? _pauseCommand;
     /// <summary>暂停播放</summary>
-    public DelegateCommand PauseCommand => _pauseCommand ??= new DelegateCommand(Pause, () => IsPlaying && MotionBase is { IsConnected: true, IsSelfChecking: false, IsFrozen: false } && MotionBase.StatusWord != eState.FaultClear && Script != null)
+    public DelegateCommand PauseCommand => _pauseCommand ??= new DelegateCommand(Pause, () => IsPlaying && MotionBase is { IsConnected: true, IsSelfChecking: false, IsFrozen: false } && MotionBase.StatusWord != eState.STATE_FaultResetting && Script != null)
         .ObservesProperty(() => IsPlaying)
         .ObservesProperty(() => Script)
         .ObservesProperty(() => MotionBase.IsConnected)
@@ -894,7 +928,7 @@ public partial class ScriptPlayer : ViewModelBase
 
     private DelegateCommand? _stopCommand;
     /// <summary>停止播放并回到起始帧</summary>
-    public DelegateCommand StopCommand => _stopCommand ??= new DelegateCommand(Stop, () => Index > 0 && MotionBase is { IsConnected: true, IsSelfChecking: false, IsFrozen: false } && MotionBase.StatusWord != eState.FaultClear && Script != null)
+    public DelegateCommand StopCommand => _stopCommand ??= new DelegateCommand(Stop, () => Index > 0 && MotionBase is { IsConnected: true, IsSelfChecking: false, IsFrozen: false } && MotionBase.StatusWord != eState.STATE_FaultResetting && Script != null)
         .ObservesProperty(() => Index)
         .ObservesProperty(() => Script)
         .ObservesProperty(() => MotionBase.IsConnected)
@@ -920,7 +954,7 @@ public partial class ScriptPlayer : ViewModelBase
             // While playing the platform, any state outside Run, FollowUp, Initialize or
             // DOF_HomeNotFinished pauses playback. A lost connection pauses any run.
             if (!MotionBase.IsConnected
-                || (_playingPlatform && MotionBase.StatusWord is not (eState.Run or eState.FollowUp or eState.Initialize or eState.DOF_HomeNotFinished)))
+                || (_playingPlatform && MotionBase.StatusWord is not (eState.STATE_Running or eState.STATE_ActuatorFollowUp or eState.Initialize or eState.DOF_HomeNotFinished)))
             {
                 Pause();
             }

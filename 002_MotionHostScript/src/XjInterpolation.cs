@@ -44,6 +44,20 @@ public class ScriptItem
     /// </summary>
     public bool?[] Y = new bool?[4];
 
+    public ScriptItem()
+    {
+    }
+
+    /// <summary>
+    /// A null turntable value becomes NaN, the "no turntable value" mark that Script.HasTurntableData tests.
+    /// </summary>
+    public ScriptItem(float[] values, bool?[] y, double? turntable)
+    {
+        Values = values;
+        Y = y;
+        Turntable = (float)(turntable ?? double.NaN);
+    }
+
     /// <summary>
     /// New arrays are built so the clone can be edited without changing the source item.
     /// </summary>

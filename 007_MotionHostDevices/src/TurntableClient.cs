@@ -73,14 +73,14 @@ namespace MotionHost.Devices
             // three are notified with it.
             set { if (_statusWord != value) { _statusWord = value; OnPropertyChanged(nameof(StatusStr)); OnPropertyChanged(nameof(IsServoOff)); OnPropertyChanged(nameof(IsServoEnabled)); OnPropertyChanged(nameof(StatusWord)); } }
         }
-        public bool IsServoOff => StatusWord == eState.eState_None;
+        public bool IsServoOff => StatusWord == eState.STATE_OFF;
         /// <summary>
         /// The None state, the power-up/reset error range and the stop-output range all count as
         /// not enabled. Every other state counts as enabled.
         /// </summary>
         public bool IsServoEnabled => StatusWord switch
         {
-            eState.eState_None
+            eState.STATE_OFF
                 or (>= eState.eState_puResetError
                 and <= eState.eState_eEnableAxisPowerorPowerUpError)
                 or (>= eState.eStop_output_Start
@@ -345,8 +345,8 @@ namespace MotionHost.Devices
             {
                 var kind = deviceErrorKind.Value switch
                 {
-                    DeviceTftpErrorKind.CommunicationFailed => TurntableParametersFailureKind.TftpCommunication,
-                    DeviceTftpErrorKind.FileMissing => TurntableParametersFailureKind.FileMissing,
+                    DeviceTftpErrorKind.Network => TurntableParametersFailureKind.TftpCommunication,
+                    DeviceTftpErrorKind.FileNotFound => TurntableParametersFailureKind.FileMissing,
                     _ => TurntableParametersFailureKind.FileUnreadable,
                 };
                 return new TurntableParametersFailure(kind, readingFile, exception.Message);
@@ -472,7 +472,7 @@ namespace MotionHost.Devices
             HostToMotion htm = new HostToMotion
             {
                 PacketLength = 128u,
-                MessageID = eMessageID.eMessageID_EstablishDailyFunctionConnection,
+                MessageID = eMessageID.msgid_connect_request,
             };
 
             _autoUdpClient.SendData(StructExt.StructToBytes(htm));
@@ -486,7 +486,7 @@ namespace MotionHost.Devices
                 var mth = StructExt.BytesToStructV2<MotionToHost>(receiveBytes.Data);
                 StatusWord = mth.StatusWord;
                 ErrorCode = mth.ErrorCode;
-                Angle = mth.Stroke.FixedElementField;
+                unsafe { Angle = mth.Stroke[0]; }
                 UpdateAngularVelocity(mth.SequenceCount, Angle);
                 // Torque is shown as a magnitude. The sign from the driver is dropped.
                 Torque = Math.Abs(mth.Driver1_torque);
@@ -533,15 +533,15 @@ namespace MotionHost.Devices
             if (_autoUdpClient.IsConnected)
             {
                 _htm.PacketLength = 128u;
-                _htm.MessageID = eMessageID.eMessageID_DailyFunctionControl;
-                _htm.CommandWord = eCommandWord.eCommandWord_Location;
+                _htm.MessageID = eMessageID.DOF_CommandData;
+                _htm.CommandWord = eCommandWord.COMMAND_Run;
                 _htm.Roll = value;
                 var bs = StructExt.StructToBytes(_htm);
                 _autoUdpClient?.SendData(bs);
             }
         }
-        public void PowerUp() => SendCommand(eCommandWord.eCommandWord_ServoEnable);
-        public void PowerOff() => SendCommand(eCommandWord.eCommandWord_ServoOff);
+        public void PowerUp() => SendCommand(eCommandWord.COMMAND_PowerUp);
+        public void PowerOff() => SendCommand(eCommandWord.COMMAND_Off);
         private void SendCommand(eCommandWord command)
         {
             CancelPendingRamp();
@@ -550,7 +550,7 @@ namespace MotionHost.Devices
                 var htm = new HostToMotion
                 {
                     PacketLength = 128u,
-                    MessageID = eMessageID.eMessageID_DailyFunctionControl,
+                    MessageID = eMessageID.DOF_CommandData,
                     CommandWord = command,
                     Roll = (float)TargetValue,
                 };

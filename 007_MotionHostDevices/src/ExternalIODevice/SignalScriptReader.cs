@@ -5,10 +5,10 @@ namespace MotionHost.Devices.ExternalIODevice;
 
 public class SignalScriptReader : ViewModelBase
 {
-    private static readonly string? ErrorMsg = ResourcesProvider.GetResource("LangResSignalScriptDataError") as string;
-    private static readonly string? UnrecognizedTimestamp = ResourcesProvider.GetResource("LangResUnrecognizedTimestamp") as string;
-    private static readonly string? UnrecognizedSignalNumber = ResourcesProvider.GetResource("LangResUnrecognizedSignalNumber") as string;
-    private static readonly string? UnrecognizedSignalValue = ResourcesProvider.GetResource("LangResUnrecognizedSignalValue") as string;
+    private static readonly string? ErrorMsg = ResourcesProvider.GetResource?.Invoke("LangResSignalScriptDataError") as string;
+    private static readonly string? UnrecognizedTimestamp = ResourcesProvider.GetResource?.Invoke("LangResUnrecognizedTimestamp") as string;
+    private static readonly string? UnrecognizedSignalNumber = ResourcesProvider.GetResource?.Invoke("LangResUnrecognizedSignalNumber") as string;
+    private static readonly string? UnrecognizedSignalValue = ResourcesProvider.GetResource?.Invoke("LangResUnrecognizedSignalValue") as string;
     
     public string SignalScriptFileErrorMessage
     {

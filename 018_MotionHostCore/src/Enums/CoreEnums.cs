@@ -10,6 +10,8 @@ namespace MotionHost.Core
         TwinCat = 2,
         Emulator = 3,
         Simulatr = 4,
+        // 021 状态栏的搜索应答网络检查里, Core 没有对应的名字: 经串口接入、由搜索方代答的控制器.
+        SerialPort = 5,
     }
 
     /// <summary>
@@ -20,6 +22,8 @@ namespace MotionHost.Core
         Neutral,
         FollowUp,
         Origin,
+        // 002 脚本播放: 位姿脚本要 Running, 行程脚本要随动, 两个可达集合都算 (MotionStartPolicy 的宽集合).
+        ScriptPlayback,
     }
 
     /// <summary>

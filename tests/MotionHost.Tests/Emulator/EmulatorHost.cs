@@ -5,6 +5,7 @@ using Emulator.Parameters.Dofs;
 using Emulator.Parameters.Turntable;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
+using MotionHost.Devices;
 using MotionHost.Core.kinematic;
 using MotionHost.Tests.Core;
 
@@ -109,18 +110,30 @@ public sealed class EmulatorHost : IDisposable
     }
 
     /// <summary>A turntable client set to the emulated turntable, as the user enters its addresses.</summary>
-    /// <summary>
-    /// The emulated platform back in OFF from any state. Its state machine has no way out of actuator
-    /// follow-up, nor Off while running, so a test that ends there puts it back itself.
-    /// </summary>
-    public async Task PlatformOffAsync()
+    public static TurntableClient PointAtTurntable(TurntableClient client)
     {
-        while (Platform.StatusWord != eState.STATE_OFF)
-        {
-            Platform.StatusWord = eState.STATE_OFF;
-            await Task.Delay(50);
-        }
+        var tt = TurntableIPAddressSettings.Default;
+        client.LocalIP = tt.HostIp;
+        client.LocalPort = tt.HostPort;
+        client.RemoteIP = tt.BaseIp;
+        client.RemotePort = tt.BasePort;
+        client.TftpPort = tt.TftpPort;
+        return client;
     }
+
+    /// <summary>
+    /// The emulated platform back in OFF at once from any state (running, follow-up), without driving
+    /// it down first, where the next test expects it. Off becomes the command the device keeps acting
+    /// on (sent by <paramref name="motion"/> too when given), so nothing powers it up again.
+    /// </summary>
+    public Task PlatformOffAsync(MotionBase? motion = null) => TestEnvironment.WaitUntil(() =>
+    {
+        if (Platform.StatusWord == eState.STATE_OFF && Platform.CommandWord == eCommandWord.COMMAND_Off) return true;
+        motion?.PowerOff();
+        Platform.CommandWord = eCommandWord.COMMAND_Off;
+        Platform.StatusWord = eState.STATE_OFF;
+        return false;
+    }, what: "the platform OFF");
 
     public void Dispose()
     {
