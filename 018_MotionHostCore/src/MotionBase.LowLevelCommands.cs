@@ -147,4 +147,39 @@ public partial class MotionBase
         Test_OnReset?.Invoke();
         _udpSetting.SendData(command.StructToBytesSpan());
     }
+
+    /// <summary>经配置端口把洗出参数实时下发给控制器 (不改设备上的 Washout.json); 未连接时抛异常.</summary>
+    public Task ApplyWashoutAsync(WashoutParameters parameters)
+    {
+        // The settings link drops packets silently while closed, so a send without a link would
+        // look applied; the caller reports the exception as a failed apply.
+        if (!IsConnected)
+        {
+            throw new InvalidOperationException("Not connected to the motion controller.");
+        }
+        // Same setting-port header as Reset's SettingCommand; like it, this bypasses UdpSend and
+        // the interlock filter.
+        var command = new ApplyWashoutCommand
+        {
+            SequenceCount = PacketCount,
+            MessageID = eMessageID.msgid_ApplyWashout,
+            AccHpDamp = parameters.hp_damp_acc,
+            AccHpCutoff = parameters.hp_cutoff_acc,
+            AccLpDamp = parameters.lp_damp_acc,
+            AccLpCutoff = parameters.lp_cutoff_acc,
+            KpTiltPitch = parameters.kp_tilt,
+            KpTiltRoll = parameters.kp_tilt,
+            MaxAngularVel = parameters.angVel_max,
+            AngVelHpDamp = parameters.hp_damp_angVel,
+            AngVelHpCutoff = parameters.hp_cutoff_angVel,
+            KpRoll = parameters.kp_ang_x,
+            KpPitch = parameters.kp_ang_y,
+            KpYaw = parameters.kp_ang_z,
+            KpSurge = parameters.kp_acc_x,
+            KpSway = parameters.kp_acc_y,
+            KpHeave = parameters.kp_acc_z,
+        };
+        _udpSetting.SendData(command.StructToBytesSpan());
+        return Task.CompletedTask;
+    }
 }

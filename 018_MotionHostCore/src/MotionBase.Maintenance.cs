@@ -116,6 +116,9 @@ public partial class MotionBase
         Reset();
     }
 
+    /// <summary>退出维护模式: 控制器只能靠重启离开维护, 所以就是 <see cref="RestartController"/>.</summary>
+    public void ExitMaintenanceMode() => RestartController();
+
     public bool SetMaintenanceEnable(int axis, bool enable)
     {
         // The uint cast rejects negative axes and those of 6 or more in one comparison.

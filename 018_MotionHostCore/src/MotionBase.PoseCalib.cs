@@ -20,6 +20,9 @@ public partial class MotionBase
     private float[] _RRP = new float[6];
     private float[] legs = new float[6];
 
+    /// <summary>坐标变换参考 (roll, pitch, yaw, x, y, z); <see cref="ZAxisAngle"/> 是其中的 z 轴角.</summary>
+    public float[] RRP => _RRP;
+
     public float[] NewNeutral
     {
         get => NewNeutral_;

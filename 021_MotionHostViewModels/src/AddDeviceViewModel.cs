@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using MotionHost.AppServices;
 using MotionHost.Core;
 using Prism.Commands;
 using ValteNo.CommonModule.Json;
@@ -167,7 +166,7 @@ public class AddDeviceViewModel : ViewModelBase
         // used wherever the list is loaded.
         var file = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "ExampleVendor",
+            "Torlalin",
             nameof(MotionHost),
             "ManuallyAddedDevices.json");
         ManuallyAddedDevices.ToJsonFile(file);

@@ -135,8 +135,8 @@ public class CommandButtonsViewModel : ViewModelBase
     /// </summary>
     public DelegateCommand ServoToggleCommand =>
         _servoToggleCommand ?? (_servoToggleCommand = new DelegateCommand(ServoToggle, () => MotionBase is { SupportsServoToggle: true, IsSelfChecking: false }
-            && (MotionBase.StatusWord is eState.NOT_READY_TO_SWITCH_ON or eState.SWITCH_ON_DISABLED
-                || MotionBase is { StatusWord: eState.INVALID_STATUS_WORD, IsMotionBlocked: false }))
+            && (MotionBase.StatusWord is eState.STATE_OFF or eState.STATE_PoweredUp
+                || MotionBase is { IsStatusWordValid: false, IsMotionBlocked: false }))
         .ObservesProperty(() => MotionBase.SupportsServoToggle)
         .ObservesProperty(() => MotionBase.IsSelfChecking)
         .ObservesProperty(() => MotionBase.IsMotionBlocked)

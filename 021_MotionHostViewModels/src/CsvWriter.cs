@@ -44,7 +44,7 @@ public class CsvWriter
         ++Length;
     }
 
-    public void LogData(float[] data)
+    public void LogData(ReadOnlySpan<float> data)
     {
         if (IsDisposed || _streamWriter == null)
         {

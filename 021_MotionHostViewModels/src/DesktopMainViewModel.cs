@@ -16,7 +16,6 @@ using MotionHost.ViewModels.Settings;
 using MotionHost.ViewModels.Platform;
 using ValteNo.CommonModule;
 using MotionHost.ViewModels.ThreeD;
-using MotionHost.AppServices;
 
 namespace MotionHost.ViewModels
 {
@@ -185,7 +184,7 @@ namespace MotionHost.ViewModels
             ioSettingsViewModel.WriteCommand.CanExecuteChanged -= cwChanged;
         }
 
-        public DelegateCommand SelfCheckCommand => _selfCheckCommand ??= new(SelfCheck, () => MotionBase is { IsConnected: true, IsSelfChecking: false, IsFrozen: false })
+        public DelegateCommand SelfCheckCommand => _selfCheckCommand ??= new DelegateCommand(SelfCheck, () => MotionBase is { IsConnected: true, IsSelfChecking: false, IsFrozen: false })
             .ObservesProperty(() => MotionBase.IsConnected)
             .ObservesProperty(() => MotionBase.IsSelfChecking)
             .ObservesProperty(() => MotionBase.IsFrozen);
@@ -194,7 +193,7 @@ namespace MotionHost.ViewModels
         private void SelfCheck()
         {
             // 开始前阻塞检查:假闲置/维护/故障,开始会以误导报错失败,自检是唯一出口
-            if (MotionBase.GetStartBlockedReason(MotionStartTarget.SelfCheck) is { } blocked)
+            if (MotionBase.GetStartBlockedReason(MotionStartTarget.Origin) is { } blocked)
             {
                 MessageBoxManager.Default.ShowOkMessage(blocked);
                 return;
@@ -211,7 +210,7 @@ namespace MotionHost.ViewModels
             () => _container.Resolve<IPopupService>().OpenMaintenance());
         private DelegateCommand? _maintenanceWindowCommand;
 
-        public DelegateCommand ResetCommand => _resetCommand ??= new(Reset, () => MotionBase.IsConnected)
+        public DelegateCommand ResetCommand => _resetCommand ??= new DelegateCommand(Reset, () => MotionBase.IsConnected)
             .ObservesProperty(() => MotionBase.IsConnected);
         private DelegateCommand? _resetCommand;
         private void Reset()
@@ -291,7 +290,7 @@ namespace MotionHost.ViewModels
                 {
                     OnPropertyChanged(nameof(StatusStr));
                     OnPropertyChanged(nameof(IsNotInMaintenance));
-                    if (MotionBase.StatusWord == eState.InMaintenanceMode)
+                    if (MotionBase.StatusWord == eState.STATE_Maintenance)
                     {
                         _ea.GetEvent<ShowMaintenanceWindowEvent>().Publish();
                     }

@@ -1,4 +1,3 @@
-using MotionHost.AppServices;
 using MotionHost.Core;
 using Prism.Commands;
 using Prism.Ioc;

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using MotionHost.AppServices;
 using ValteNo.CommonModule;
 using ValteNo.CommonModule.Json;
 

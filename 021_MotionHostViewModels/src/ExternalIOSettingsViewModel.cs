@@ -1,6 +1,6 @@
+using MotionHost.Core;
 using System;
 using System.Collections.ObjectModel;
-using MotionHost.AppServices;
 using MotionHost.Devices.ExternalIODevice;
 using MotionHost.ViewModels.MotionSettings;
 using MotionHost.ViewModels.MovementCommands;

@@ -1,5 +1,5 @@
 using MessageBox.Shared;
-using MotionHost.AppServices.CrossPlatform;
+using MotionHost.ViewModels.CrossPlatform;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
 using MotionHost.Maintenance;
@@ -43,7 +43,7 @@ namespace MotionHost.ViewModels
         private MessageBoxViewModel _messageBoxViewModel;
         private AsyncDelegateCommand _startUpdateCommand;
         private DelegateCommand _pickBackupFirmwareFileCommand;
-        private readonly MotionHost.AppServices.CrossPlatform.ISaveFileDialog _saveFileDialog;
+        private readonly CrossPlatform.ISaveFileDialog _saveFileDialog;
         private AsyncDelegateCommand _exportCommand;
         private DelegateCommand _backCommand;
 

@@ -154,7 +154,7 @@ namespace MotionHost.ViewModels
             var motionBase = MotionBase;
             return motionBase?.IsConnected is true && motionBase.IsSelfChecking is false
                 && motionBase.IsFrozen is false
-                && motionBase.StatusWord == eState.OperationEnabled;
+                && motionBase.StatusWord == eState.STATE_Running;
         }
     }
 }

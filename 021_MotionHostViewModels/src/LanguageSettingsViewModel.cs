@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
-using MotionHost.AppServices;
-using MotionHost.AppServices.CrossPlatform;
+using MotionHost.ViewModels.CrossPlatform;
 using MotionHost.ViewModels.Settings;
 
 namespace MotionHost.ViewModels

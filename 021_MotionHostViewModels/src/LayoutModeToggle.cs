@@ -1,6 +1,5 @@
 using MessageBox.Shared;
-using MotionHost.AppServices;
-using MotionHost.AppServices.CrossPlatform;
+using MotionHost.ViewModels.CrossPlatform;
 using MotionHost.ViewModels.Settings;
 
 namespace MotionHost.ViewModels

@@ -53,7 +53,7 @@ namespace MotionHost.ViewModels
         public ModuleLicense()
         { }
 
-        public ModuleLicense(string key, string title, bool isLicensed, DateTime? expirationDate)
+        public ModuleLicense(string key, string title, bool isLicensed = false, DateTime? expirationDate = null)
         {
             Key = key; Title = title; IsLicensed = isLicensed; ExpirationDate = expirationDate;
         }

@@ -5,8 +5,7 @@ using System.Linq;
 using ValteNo.CommonModule.Json;
 using Prism.Commands;
 using MessageBox.Shared;
-using MotionHost.AppServices;
-using MotionHost.AppServices.CrossPlatform;
+using MotionHost.ViewModels.CrossPlatform;
 using MotionHost.Core;
 using MotionHost.Core.Json;
 

@@ -7,14 +7,13 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Prism.Commands;
 using Prism.Ioc;
-using MotionHost.AppServices.Contributors;
+using MotionHost.ViewModels.Contributors;
 using MotionHost.AppServices.Services;
 using MotionHost.Core;
 using MotionHost.Devices.ExternalIODevice;
 using MotionHost.ViewModels.Settings;
 using Prism.Events;
 using MessageBox.Shared;
-using MotionHost.AppServices;
 using MotionHost.Script;
 using Serilog;
 
@@ -48,7 +47,7 @@ namespace MotionHost.ViewModels
         /// </summary>
         private ScriptPlayer ScriptPlayer => _container.Resolve<ScriptPlayer>();
 
-        public ObservableCollection<MotionHost.AppServices.ToolMenuItem> ToolsMenu { get; } = new ObservableCollection<MotionHost.AppServices.ToolMenuItem>();
+        public ObservableCollection<ToolMenuItem> ToolsMenu { get; } = new ObservableCollection<ToolMenuItem>();
 
         public MotionBase MotionBase { get; }
 
@@ -70,7 +69,7 @@ namespace MotionHost.ViewModels
         /// existing item with the same order, so equal orders keep their arrival order. Example:
         /// with orders 1,2,2,5, a new item of order 2 lands at index 3, just before the 5.
         /// </summary>
-        public void AddToolMenuItem(MotionHost.AppServices.ToolMenuItem item)
+        public void AddToolMenuItem(ToolMenuItem item)
         {
             var insertAt = 0;
             while (insertAt < ToolsMenu.Count && ToolsMenu[insertAt].DisplayOrder <= item.DisplayOrder)
@@ -347,7 +346,7 @@ namespace MotionHost.ViewModels
             var script = ScriptReader.Read(scriptFile);
             // Percent-mode scripts are rejected here because they belong to the stroke playback
             // path.
-            if (script.MotionMode == MotionModes.Percent)
+            if (script.MotionMode == MotionModes.StrokePercent)
             {
                 Log.Warning("[IO] 输入触发的脚本 {File} 是行程百分比脚本, 文件播放不支持, 已忽略", scriptFile);
                 return;

@@ -120,7 +120,7 @@ public class MaintenanceLegViewModel : ViewModelBase
 
     public bool CanEnable =>
         MotionBase is { IsConnected: true, IsSelfChecking: false, IsFrozen: false }
-        && MotionBase.StatusWord == eState.Maintenance;
+        && MotionBase.StatusWord == eState.STATE_Maintenance;
 
     /// <summary>
     /// A negative MaintenanceJoggingAxis means nothing is jogging. Otherwise only the axis that is

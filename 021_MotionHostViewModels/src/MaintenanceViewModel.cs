@@ -2,8 +2,8 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Prism.Commands;
 using MessageBox.Shared;
-using MotionHost.AppServices.CrossPlatform;
-using MotionHost.AppServices.Toasts;
+using MotionHost.ViewModels.CrossPlatform;
+using MotionHost.ViewModels.Toasts;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
 using MotionHost.Core.Json;
@@ -83,7 +83,7 @@ public class MaintenanceViewModel : ViewModelBase
         }
     }
 
-    public bool IsInMaintenance => MotionBase.StatusWord == eState.Maintenance;
+    public bool IsInMaintenance => MotionBase.StatusWord == eState.STATE_Maintenance;
 
     /// <summary>
     /// Turns off every other enabled leg through its Enable setter, so the device is told too. This

@@ -6,9 +6,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using MessageBox.Shared;
-using MotionHost.AppServices;
-using MotionHost.AppServices.CrossPlatform;
-using MotionHost.AppServices.Toasts;
+using MotionHost.ViewModels.CrossPlatform;
+using MotionHost.ViewModels.Toasts;
 using MotionHost.Core;
 using MotionHost.Core.DataStruct;
 using MotionHost.Devices;
@@ -89,7 +88,7 @@ namespace MotionHost.ViewModels
         /// </summary>
         private static string L(string key)
         {
-            Func<string, object> getResource = MotionHost.AppServices.CrossPlatform.CurrentPlatform.GetResource;
+            Func<string, object> getResource = CrossPlatform.CurrentPlatform.GetResource;
             return getResource?.Invoke(key) as string ?? key;
         }
 
@@ -98,7 +97,7 @@ namespace MotionHost.ViewModels
         /// </summary>
         private static string Res(string key)
         {
-            Func<string, object> getResource = MotionHost.AppServices.CrossPlatform.CurrentPlatform.GetResource;
+            Func<string, object> getResource = CrossPlatform.CurrentPlatform.GetResource;
             return getResource?.Invoke(key) as string;
         }
         /// <summary>Underlying device motion object (IP, port, etc.).</summary>

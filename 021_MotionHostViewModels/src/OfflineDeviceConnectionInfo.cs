@@ -1,4 +1,3 @@
-using MotionHost.AppServices;
 using MotionHost.Core;
 using MotionHost.Devices;
 
@@ -57,7 +56,7 @@ public sealed class OfflineDeviceConnectionInfo : IDeviceConnectionInfo
     /// Offline items always report this controller type and a non-dynamic session, since no device
     /// was ever queried.
     /// </summary>
-    public MotionControllerTypes MotionControllerType => MotionControllerTypes.H315_H324;
+    public MotionControllerTypes MotionControllerType => MotionControllerTypes.STM32;
     public bool DynamicSession => false;
 
     /// <summary>

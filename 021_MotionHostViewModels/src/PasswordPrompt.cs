@@ -1,5 +1,4 @@
 using MessageBox.Shared;
-using MotionHost.AppServices;
 using Prism.Ioc;
 using ValteNo.CommonModule;
 

@@ -2,7 +2,6 @@ using MessageBox.Shared;
 using MotionHost.Core;
 using Prism.Commands;
 using System.Collections.ObjectModel;
-using MotionHost.AppServices;
 
 namespace MotionHost.ViewModels;
 

@@ -1,7 +1,6 @@
 using MessageBox.Shared;
-using MotionHost.AppServices;
-using MotionHost.AppServices.CrossPlatform;
-using MotionHost.AppServices.Toasts;
+using MotionHost.ViewModels.CrossPlatform;
+using MotionHost.ViewModels.Toasts;
 using MotionHost.Core;
 using Prism.Ioc;
 using System;
@@ -88,12 +87,12 @@ public class SettingsWindowViewModel : ViewModelBase
     public bool IsSdoEnabled => MotionBase.IsConnected;
 
     /// <summary>
-    /// None, LD and Lite use the in-window motion page; every other controller type opens its own
-    /// popup instead.
+    /// STM32, Emulator and Simulatr use the in-window motion page; every other controller type opens
+    /// its own popup instead.
     /// </summary>
-    private bool IsBuiltInController => MotionBase.MotionControllerType == MotionControllerTypes.None
-                                        || MotionBase.MotionControllerType is MotionControllerTypes.LD
-                                            or MotionControllerTypes.Lite;
+    private bool IsBuiltInController => MotionBase.MotionControllerType == MotionControllerTypes.STM32
+                                        || MotionBase.MotionControllerType is MotionControllerTypes.Emulator
+                                            or MotionControllerTypes.Simulatr;
     public MessageBoxManager? MessageBoxManager
     {
         get => field;

@@ -30,7 +30,7 @@ public class SineActuatorViewModel : ViewModelBase
     public SineActuatorViewModel(MotionBase motionBase)
     {
         MotionBase = motionBase;
-        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.SineActuator);
+        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.Neutral);
     }
 
     private DelegateCommand? _sineStartCommand;

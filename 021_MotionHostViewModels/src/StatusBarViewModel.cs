@@ -1,4 +1,3 @@
-using MotionHost.AppServices;
 using MotionHost.AppServices.Status;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
@@ -210,7 +209,7 @@ namespace MotionHost.ViewModels
                 sb.Append('(');
                 sb.Append((ushort)this.MotionBase.StatusWord);
                 sb.Append(')');
-                if (this.MotionBase.StatusWord == eState.Run)
+                if (this.MotionBase.StatusWord == eState.STATE_Running)
                 {
                     sb.Append("  |  ");
                     sb.Append(CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResMotionState"));
@@ -637,7 +636,7 @@ namespace MotionHost.ViewModels
                 : L("LangResIpConflictDetailFromSearch")
                     .Replace("{IP}", string.Join(", ", this.DeviceSelector.MultiChannelMotionControllerSearcher.DuplicateDeviceIPs))
                     .Replace("{r}", Environment.NewLine);
-            MotionHost.AppServices.MessageBoxManagerExt.ShowOkMessage(MessageBox.Shared.MessageBoxManager.Default, msg, CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResIpConflict") as string);
+            MessageBoxManagerExt.ShowOkMessage(MessageBox.Shared.MessageBoxManager.Default, msg, CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResIpConflict") as string);
         }
 
         private DelegateCommand? _showPortConflictCommand;
@@ -650,7 +649,7 @@ namespace MotionHost.ViewModels
         {
             var msg = L("LangResPortConflictDetail")
                 .Replace("{IP}", MotionBase.HostIP).Replace("{Port}", MotionBase.HostPort.ToString());
-            MotionHost.AppServices.MessageBoxManagerExt.ShowOkMessage(MessageBox.Shared.MessageBoxManager.Default, msg, CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResPortConflict") as string);
+            MessageBoxManagerExt.ShowOkMessage(MessageBox.Shared.MessageBoxManager.Default, msg, CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResPortConflict") as string);
         }
 
         private void MotionBase_M2HReceived(object? sender, EventArgs e)

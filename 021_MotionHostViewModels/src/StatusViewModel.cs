@@ -1,3 +1,4 @@
+using MotionHost.Core;
 using Prism.Ioc;
 
 namespace MotionHost.ViewModels;

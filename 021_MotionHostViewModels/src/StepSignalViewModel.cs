@@ -1,3 +1,6 @@
+using MotionHost.Core;
+using Prism.Commands;
+
 namespace MotionHost.ViewModels;
 
 /// <summary>
@@ -21,7 +24,7 @@ public class StepSignalViewModel : ViewModelBase
     public StepSignalViewModel(MotionBase motionBase)
     {
         MotionBase = motionBase;
-        StartAvailability = new MotionStartAvailability(motionBase);
+        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.Neutral);
     }
 
     public MotionStartAvailability StartAvailability { get; }

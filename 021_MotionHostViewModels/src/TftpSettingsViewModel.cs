@@ -3,7 +3,6 @@ using MotionHost.Core;
 using MotionHost.Core.DataStruct;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Schema;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Ioc;
@@ -15,7 +14,6 @@ using System.Threading.Tasks;
 using ValteNo.CommonModule;
 using System.Reflection;
 using Serilog;
-using Prism.Mvvm;
 
 namespace MotionHost.ViewModels
 {
@@ -432,14 +430,12 @@ namespace MotionHost.ViewModels
             var props = obj.GetType().GetProperties();
             foreach (var prop in props)
             {
-                var custom = prop.CustomAttributes
-                    .FirstOrDefault(v => v.AttributeType == typeof(JsonPropertyAttribute));
+                var custom = prop.GetCustomAttribute<JsonPropertyAttribute>();
                 if (custom is null) { continue; }
 
-                // The alias is read from the first named argument of [JsonProperty]; a property
-                // whose attribute sets no named argument (for example only a constructor argument)
-                // makes this index throw. The alias must match the key in the file exactly.
-                var alias = (string)custom.NamedArguments![0].TypedValue.Value!;
+                // The alias is the name [JsonProperty] gives, in either form ([JsonProperty("x")] or
+                // PropertyName = "x"). The alias must match the key in the file exactly.
+                var alias = custom.PropertyName ?? prop.Name;
 
                 var value = prop.GetValue(obj);
                 if (value is null) { continue; }
@@ -713,13 +709,12 @@ namespace MotionHost.ViewModels
         }
 
         /// <summary>
-        /// Only parse errors matter here: JSchema.Parse is used as a syntax check, and callers
-        /// catch only JsonReaderException. Any other exception thrown by schema parsing propagates
-        /// to the caller.
+        /// Only parse errors matter here: JToken.Parse is used as a syntax check, and callers
+        /// catch only JsonReaderException.
         /// </summary>
         private static void CheckJson(string json)
         {
-            JSchema.Parse(json);
+            JToken.Parse(json);
         }
 
         private static void ShowJsonError(string title, JsonReaderException e)

@@ -1,3 +1,4 @@
+using MotionHost.Core;
 using Prism.Ioc;
 using System.Net;
 using System.Net.Sockets;
@@ -22,9 +23,8 @@ public class TurntableSettingsViewModel : ViewModelBase
         DeviceSelector = new DeviceSelectorViewModel(
             container,
             v => v.DeviceType == DeviceTypes.Turntable,
-            allowModify: false,
-            allowRemove: false,
-            offlineSeed: seed);
+            canManuallyAdd: false,
+            offlineFallbackDevice: seed);
 
         TempIsEnabled = ts.IsEnabled;
         TempIsManual = ts.IsManual;
@@ -151,7 +151,7 @@ public class TurntableSettingsViewModel : ViewModelBase
             string? message = ValidateManualEndpoint(ManualHostIP, ManualHostPort, ManualMotionBaseIP, ManualMotionBasePort, ManualTftpPort);
             // When no resource lookup is set, or it returns nothing, the raw resource key is
             // shown.
-            return message is null ? null : AppServices.CrossPlatform.CurrentPlatform.GetResource?.Invoke(message) as string ?? message;
+            return message is null ? null : CrossPlatform.CurrentPlatform.GetResource?.Invoke(message) as string ?? message;
         }
     }
 
@@ -269,7 +269,7 @@ public class TurntableSettingsViewModel : ViewModelBase
         };
         vm.ButtonBehaviors.Add(new MessageBox.Shared.ButtonBehavior
         {
-            ButtonContent = AppServices.CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResOK") as string,
+            ButtonContent = CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResOK") as string,
             IsDefault = true,
             ClickAction = () => MessageBox.Shared.MessageBoxManager.Default.CloseMessageBox(vm)
         });

@@ -1,3 +1,4 @@
+using MotionHost.Core;
 namespace MotionHost.ViewModels;
 
 /// <summary>

@@ -1,3 +1,8 @@
+using System.Collections.ObjectModel;
+using MotionHost.Core;
+using Enums = MotionHost.Core.Enums;
+using DeviceCodes = MotionHost.Core.DeviceCodes;
+
 namespace MotionHost.ViewModels
 {
     public class WarningHisViewModel : ViewModelBase

@@ -102,6 +102,8 @@ namespace Emulator
         private eCommandWord _latchedCommand;
         /// <summary>Set once the host returns CommandWord to a non-start command after latching.</summary>
         private bool _commandReturned;
+        /// <summary>Set by the receive thread for a PTP frame with bit 0 clear, taken by the next start.</summary>
+        private volatile bool _ptpBit0Cleared;
         /// <summary>False when the platform is not powered, true when power is on</summary>
         public bool CanSendMsg { get; set; } = true;
         public MotionToHost M2H;
@@ -141,6 +143,7 @@ namespace Emulator
         private System.Collections.Generic.List<float[]> _playbackRows = [];
         private int _playbackRow;
         private eSubState _playbackState;
+        private uint _playbackStartId;
         #endregion
 
         #region structure data
@@ -279,6 +282,10 @@ namespace Emulator
                                 h2m_Var3[3] = H2M.Var34;
                                 h2m_Var3[4] = H2M.Var35;
                                 h2m_Var3[5] = H2M.Var36;
+
+                                // A PTP frame with bit 0 clear arms the next start even when no
+                                // tick ran while it was the latest frame.
+                                if (H2M.MessageID == eMessageID.PTP && (H2M.SubCmd & 0x01) == 0) _ptpBit0Cleared = true;
                             }
                         }
                         catch (Exception e)
@@ -613,6 +620,10 @@ namespace Emulator
             eState current = StatusWord;
             eCommandWord cmd = command;
 
+            // Emergency stop holds the motion where it is, from every state but power-off.
+            if (cmd == eCommandWord.COMMAND_Emergency && current is not (eState.STATE_OFF or eState.STATE_Emergency))
+                return eState.STATE_Emergency;
+
             switch (current)
             {
                 case eState.STATE_OFF:
@@ -639,6 +650,7 @@ namespace Emulator
                         if (MotionPermit) { current = eState.STATE_Zeroing; time = 0; }
                     }
                     else if (cmd == eCommandWord.COMMAND_Off) current = eState.STATE_OFF;
+                    else if (IsMaintenanceRequest(cmd)) current = eState.STATE_Maintenance;
                     break;
 
                 case eState.STATE_Zeroing:
@@ -703,8 +715,56 @@ namespace Emulator
                 case eState.STATE_Descending:
                     current = Action_Descending();
                     break;
+
+                case eState.STATE_ActuatorToSettled:
+                    current = Action_ToSettled();
+                    break;
+
+                case eState.STATE_Maintenance:
+                    // Only a controller restart leaves maintenance.
+                    Action_Maintenance();
+                    break;
+
+                case eState.STATE_Fault:
+                    if (cmd == eCommandWord.COMMAND_ClearError) current = eState.STATE_OFF;
+                    else if (IsMaintenanceRequest(cmd)) current = eState.STATE_Maintenance;
+                    break;
+
+                case eState.STATE_Emergency:
+                    // The motion holds until the host clears the error.
+                    if (cmd == eCommandWord.COMMAND_ClearError) current = eState.STATE_OFF;
+                    break;
             }
             return current;
+        }
+
+        private bool IsMaintenanceRequest(eCommandWord cmd) =>
+            cmd == eCommandWord.COMMAND_Maintain && MsgID == eMessageID.Maintenance;
+
+        /// <summary>
+        /// Moves the platform to the given leg lengths, each kept within the stroke; the pose
+        /// follows by forward kinematics started from the current pose.
+        /// </summary>
+        private void SetLegs(float[] legs)
+        {
+            for (int i = 0; i < 6; i++)
+                legs[i] = Math.Clamp(legs[i], _structureData.ActuatorShortest, _structureData.ActuatorLongest);
+            Pos = StewartKinematicV2.FK(_structureData, legs, new MathNet.Numerics.LinearAlgebra.Single.DenseVector(Pos.ToArray()), _fkWorkspace);
+        }
+
+        /// <summary>
+        /// Maintenance: Var11..16 enable the axes (1/0), Var21..26 give the jog speed in mm/s of an
+        /// enabled axis, whose leg moves by speed × one tick.
+        /// </summary>
+        private void Action_Maintenance()
+        {
+            if (MsgID != eMessageID.Maintenance || CommandWord != eCommandWord.COMMAND_Maintain) return;
+            StewartKinematicV2.IK(_structureData, new MathNet.Numerics.LinearAlgebra.Single.DenseVector(Pos.ToArray()), _legCmd, _jacobian);
+            for (int i = 0; i < 6; i++)
+            {
+                if (h2m_Var1[i] != 0) _legCmd[i] += h2m_Var2[i] * interval;
+            }
+            SetLegs(_legCmd);
         }
 
         private eState Action_AcFollowUp()
@@ -716,6 +776,32 @@ namespace Emulator
                 _ = CommandWord;
             }
 
+            if (!MotionPermit) return after;
+            // Var11..16 are stroke percents: each leg goes to its shortest length plus that share of
+            // the stroke.
+            if (MsgID == eMessageID.ActuatorFollowUp_CommandData && CommandWord == eCommandWord.COMMAND_ActuatorFollowUp)
+            {
+                for (int i = 0; i < 6; i++)
+                    _legCmd[i] = _structureData.ActuatorShortest + h2m_Var1[i] / 100 * _structureData.MaxStroke;
+                SetLegs(_legCmd);
+            }
+            // Descend takes the legs back to the settled pose; the pose is copied as its start.
+            else if (CommandWord == eCommandWord.COMMAND_Descend)
+            {
+                after = eState.STATE_ActuatorToSettled; time = 0;
+                Array.Copy(Pos, ToNeutralPara.startPoint, 6);
+            }
+            return after;
+        }
+
+        private eState Action_ToSettled()
+        {
+            // Linear return from the follow-up pose to the settled pose over 2 s.
+            const float settleDuration = 2.0f;
+            eState after = eState.STATE_ActuatorToSettled;
+            float[] p1 = [0, 0, 0, 0, 0, _structureData.SettledPos];
+            Pos = TrajectPlan(ToNeutralPara.startPoint, p1, settleDuration, time);
+            if (time >= settleDuration) after = eState.STATE_Origin;
             return after;
         }
 
@@ -770,22 +856,124 @@ namespace Emulator
                         case eMessageID.DOF_CommandData: MotionMode = eMotionMode.Translation; break;
                         case eMessageID.PTP: MotionMode = eMotionMode.Ptp; PtpPara.state = eSubState.PTP_REACHED; break;
                         case eMessageID.Sine: MotionMode = eMotionMode.Sine; SinPara.state = 0; break;
+                        case eMessageID.Actuator_CommandData: MotionMode = eMotionMode.Actuator; break;
+                        case eMessageID.ActuatorSine: MotionMode = eMotionMode.ActuatorSine; SinPara.state = 0; break;
+                        case eMessageID.Playback_CommandData: MotionMode = eMotionMode.Playback; _playbackState = eSubState.IDLE; _playbackStartId = 0; break;
                     }
                     break;
                 case eMotionMode.Translation: SubState = eSubState.DOF; Action_DOF(); break;
                 case eMotionMode.Ptp: SubState = Action_ptp(SubCmd); break;
-                case eMotionMode.Sine: SubState = eSubState.SINE; Action_Sine(SubCmd); break;
+                case eMotionMode.Sine:
+                    Action_Sine(SubCmd, eMessageID.Sine, h2m_DOF, h2m_Var1, h2m_Var2, maxPos, Pos);
+                    // Moving from the start of the ramp-up to the end of the ramp-down.
+                    SubState = SinPara.state == 0 ? eSubState.SINE : eSubState.SINE_MOVING;
+                    break;
+                case eMotionMode.Actuator: SubState = eSubState.ActuatorPos; Action_Actuator(); break;
+                case eMotionMode.ActuatorSine:
+                    // Var1x amplitudes (mm), Var2x frequencies, Var3x phases; the legs swing about
+                    // their neutral lengths.
+                    if (Action_Sine(SubCmd, eMessageID.ActuatorSine, h2m_Var1, h2m_Var2, h2m_Var3, _legAmpLimit, _legOffsets))
+                    {
+                        for (int i = 0; i < 6; i++) _legCmd[i] = _neutralLegs[i] + _legOffsets[i];
+                        SetLegs(_legCmd);
+                    }
+                    SubState = SinPara.state == 0 ? eSubState.ACTUATOR_SINE : eSubState.ACTUATOR_SINE_moving;
+                    break;
+                case eMotionMode.Playback: SubState = Action_Playback(SubCmd); break;
             }
             return after;
         }
 
-        private void Action_Sine(ushort subCmd)
+        /// <summary>
+        /// Actuator jog: Var11..16 are per-leg stroke offsets (mm) from the neutral legs.
+        /// </summary>
+        private void Action_Actuator()
+        {
+            if (MsgID == eMessageID.Actuator_CommandData && CommandWord == eCommandWord.COMMAND_Run)
+            {
+                for (int i = 0; i < 6; i++) _legCmd[i] = _neutralLegs[i] + h2m_Var1[i];
+                SetLegs(_legCmd);
+            }
+        }
+
+        /// <summary>
+        /// Device-side playback: subCmd 1 starts file PlaybackFileID (or resumes a paused one), 0
+        /// pauses, 0x8000 stops. Each start frame (command id) is taken once, so a start held after
+        /// the end does not replay the file. One row of the file is played per tick.
+        /// </summary>
+        private eSubState Action_Playback(ushort subCmd)
+        {
+            if (MsgID == eMessageID.Playback_CommandData && CommandWord == eCommandWord.COMMAND_Run)
+            {
+                if (subCmd == 0x8000) _playbackState = eSubState.PLAYBACK_STOPPED;
+                else if (subCmd == 0 && _playbackState == eSubState.PLAYBACK_PLAYING) _playbackState = eSubState.PLAYBACK_PAUSED;
+                // A start frame not yet taken resumes a paused playback or opens the file, also
+                // over a finished or failed one whose stop came and went between two ticks.
+                else if (subCmd == 1 && _playbackState != eSubState.PLAYBACK_PLAYING && H2M.SequenceCount != _playbackStartId)
+                {
+                    _playbackStartId = H2M.SequenceCount;
+                    _playbackState = _playbackState == eSubState.PLAYBACK_PAUSED ? eSubState.PLAYBACK_PLAYING : OpenPlayback(H2M.PlaybackFileID);
+                }
+
+                if (_playbackState == eSubState.PLAYBACK_PLAYING)
+                {
+                    if (_playbackRow < _playbackRows.Count)
+                    {
+                        var row = _playbackRows[_playbackRow++];
+                        for (int i = 0; i < 6; i++) Pos[i] = Math.Clamp(row[i], -maxPos[i], maxPos[i]);
+                    }
+                    else _playbackState = eSubState.PLAYBACK_FINISHED;
+                }
+            }
+            return _playbackState;
+        }
+
+        /// <summary>
+        /// Reads "{fileId}.csv" (files are numbered from 1) from the parameter folder, the TFTP
+        /// root: rows of roll, pitch, yaw, surge, sway, heave; a row that does not parse, such as a
+        /// header, is skipped.
+        /// </summary>
+        private eSubState OpenPlayback(ushort fileId)
+        {
+            var path = System.IO.Path.Combine(JsonStorage.DefaultStorageDirectory, $"{fileId}.csv");
+            try
+            {
+                _playbackRows = System.IO.File.ReadLines(path).Select(ParsePoseRow).OfType<float[]>().ToList();
+            }
+            catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+            {
+                Serilog.Log.Warning(e, "Playback file {File} could not be opened", path);
+                return eSubState.PLAYBACK_ERROR;
+            }
+            _playbackRow = 0;
+            return eSubState.PLAYBACK_PLAYING;
+        }
+
+        private static float[]? ParsePoseRow(string line)
+        {
+            var fields = line.Split(',', StringSplitOptions.TrimEntries);
+            var pose = new float[6];
+            if (fields.Length < 6) return null;
+            for (int i = 0; i < 6; i++)
+            {
+                if (!float.TryParse(fields[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pose[i])) return null;
+            }
+            return pose;
+        }
+
+        /// <summary>
+        /// One tick of the sine of message msgId: amplitudes (clamped to ampLimit), frequencies and
+        /// phases are taken from amp, fre and pha; the sine is written to output. Returns whether
+        /// output was written this tick.
+        /// </summary>
+        private bool Action_Sine(ushort subCmd, eMessageID msgId, float[] amp, float[] fre, float[] pha, float[] ampLimit, float[] output)
         {
             // A local that hides the class field `time`; the sine uses its own step counter as its
             // clock.
             float time = 0;
             float stopTime = 0;
-            if (MsgID == eMessageID.Sine && CommandWord == eCommandWord.COMMAND_Run)
+            bool written = false;
+            if (MsgID == msgId && CommandWord == eCommandWord.COMMAND_Run)
             {
                 // Sine time counts from the step at which the parameters were accepted, because
                 // sinCount is reset to 0 there.
@@ -801,9 +989,9 @@ namespace Emulator
                             // Amplitudes are clamped to the Max Position limits.
                             for (int i = 0; i < 6; i++)
                             {
-                                SinPara.amp[i] = Math.Clamp(h2m_DOF[i], -maxPos[i], maxPos[i]);
-                                SinPara.fre[i] = h2m_Var1[i];
-                                SinPara.pha[i] = h2m_Var2[i];
+                                SinPara.amp[i] = Math.Clamp(amp[i], -ampLimit[i], ampLimit[i]);
+                                SinPara.fre[i] = fre[i];
+                                SinPara.pha[i] = pha[i];
                             }
                             SinPara.state = 1; // The parameters are accepted.
                             break;
@@ -812,8 +1000,9 @@ namespace Emulator
                         // The posture is generated.
                         for (int i = 0; i < 6; i++)
                         {
-                            Pos[i] = SineTraj(SinPara.amp[i], SinPara.fre[i], SinPara.pha[i], time, stopTime);
+                            output[i] = SineTraj(SinPara.amp[i], SinPara.fre[i], SinPara.pha[i], time, stopTime);
                         }
+                        written = true;
                         // When subCmd drops to 0, a 5 s ramp-down starts while the sine keeps its
                         // phase.
                         if (subCmd == 0)
@@ -827,8 +1016,9 @@ namespace Emulator
                         SinPara.stopCount++;
                         for (int i = 0; i < 6; i++)
                         {
-                            Pos[i] = SineTraj(SinPara.amp[i], SinPara.fre[i], SinPara.pha[i], time, stopTime);
+                            output[i] = SineTraj(SinPara.amp[i], SinPara.fre[i], SinPara.pha[i], time, stopTime);
                         }
+                        written = true;
                         // After 5 s of ramp-down the amplitude is zero, and state 0 waits for the
                         // next subCmd of 1.
                         if (stopTime >= 5)
@@ -838,6 +1028,7 @@ namespace Emulator
                         break;
                 }
             }
+            return written;
         }
 
         private eSubState Action_ptp(ushort subCmd)
@@ -870,7 +1061,7 @@ namespace Emulator
                     case eSubState.PTP_STOPPED:
                         // A new move starts only on a 0 to 1 edge of bit 0 of subCmd, so holding
                         // the bit at 1 does not restart the move.
-                        if ((PtpPara.lastSubCmd & 0x01) == 0x00 && (subCmd & 0x01) == 0x01) // 0 -> 1 rising edge
+                        if (((PtpPara.lastSubCmd & 0x01) == 0x00 || _ptpBit0Cleared) && (subCmd & 0x01) == 0x01) // 0 -> 1 rising edge
                         {
                             for (int i = 0; i < 6; i++)
                             {
@@ -886,6 +1077,7 @@ namespace Emulator
                 // Kept only while PTP frames arrive, so the edge is measured across PTP frames
                 // only.
                 PtpPara.lastSubCmd = subCmd;
+                if ((subCmd & 0x01) == 0x01) _ptpBit0Cleared = false;
             }
             return PtpPara.state;
         }

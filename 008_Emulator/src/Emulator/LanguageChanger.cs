@@ -56,10 +56,11 @@ namespace Emulator
         }
 
         /// <summary>
-        /// Localized text by resource key; the key itself when missing.
+        /// Localized text by resource key (the App points the provider at its resources); the key
+        /// itself when missing.
         /// </summary>
         public static string Text(string key) =>
-            Application.Current?.TryFindResource(key) as string ?? key;
+            MotionHost.Core.ResourcesProvider.GetResource?.Invoke(key) as string ?? key;
 
         /// <summary>
         /// Removes the other language first, then inserts the wanted one at index 0 unless it is

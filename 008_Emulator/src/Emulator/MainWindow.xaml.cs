@@ -61,11 +61,11 @@ namespace Emulator
             // InitStructure.
             SixDof3DView.InitExtModels = ra =>
             {
-                string basePath = ".\\Models\\";
-                string modelPath = basePath + "ZALROVEX.stl";
+                string basePath = Path.Combine(AppContext.BaseDirectory, "Models");
+                string modelPath = Path.Combine(basePath, "ZALROVEX.stl");
 
-                // This throws if the STL file is missing under the working directory's Models
-                // folder.
+                // This throws if the STL file is missing from the Models folder beside the
+                // program.
                 Model3DGroup m3g = new ModelImporter().Load(modelPath);
                 MaterialGroup mg = new MaterialGroup();
                 mg.Children.Add(new EmissiveMaterial(new SolidColorBrush(Colors.DodgerBlue)));
@@ -200,7 +200,7 @@ namespace Emulator
                 HostPort = Parameters.Dofs.IPAddressSettings.Default.HostPort,
                 TFTPPort = 10069,
                 ControllerType = "Emulator",
-                DeviceType = MotionHost.Core.eDeviceType.BASE,
+                DeviceType = 0, // the six-axis platform
             };
             // The turntable is announced only while its emulator runs. This ties it to the Enabled
             // setting checked at startup.
@@ -215,7 +215,7 @@ namespace Emulator
                 HostPort = tt.HostPort,
                 TFTPPort = tt.TftpPort,
                 ControllerType = "Emulator",
-                DeviceType = MotionHost.Core.eDeviceType.TURNTABLE,
+                DeviceType = MotionHost.Core.DeviceTypes.Turntable,
             };
         }
 

@@ -15,7 +15,7 @@ public partial class SettingsWindow
         InitializeComponent();
         // Dialogs are owned by this window so that they stay modal to it.
         var vm = new SettingsWindowViewModel((message, title, buttons, image) =>
-            MessageBox.Show(this, message, title, buttons, image));
+            System.Windows.MessageBox.Show(this, message, title, buttons, image));
         DataContext = vm;
         // Warnings wait for Loaded so the window already exists as the dialog owner.
         Loaded += (_, _) => vm.ReportLoadWarnings();

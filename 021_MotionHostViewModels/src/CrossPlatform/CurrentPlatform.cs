@@ -14,6 +14,10 @@ public static class CurrentPlatform
     /// Used to queue work onto the UI thread without waiting for it, as ToastManager does.
     /// </summary>
     public static Action<Action>? UIDispatcherInvokeAsync;
+    /// <summary>
+    /// Set once the application is shutting down; background work then stops queueing UI work.
+    /// </summary>
+    public static volatile bool IsShuttingDown;
     public static Func<IOpenFileDialog>? CreateOpenFileDialog;
     public static Func<IOpenFolderDialog>? CreateOpenFolderDialog;
     public static Func<ISaveFileDialog>? CreateSaveFileDialog;

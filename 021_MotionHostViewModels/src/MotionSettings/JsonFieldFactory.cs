@@ -90,17 +90,17 @@ public static class JsonFieldFactory
         JsonSlot slot,
         string jsonKey,
         JsonNode? value,
-        FieldMetadata? meta) => value.Classify() switch
+        FieldMetadata? meta) => JsonDom.Classify(value) switch
     {
-        JsonScalarKind.Boolean => new JsonBoolFieldViewModel(jsonKey, slot, meta),
-        JsonScalarKind.Integer or JsonScalarKind.Number => new JsonNumberFieldViewModel(jsonKey, slot, meta),
+        JsonScalarKind.Bool => new JsonBoolFieldViewModel(jsonKey, slot, meta),
+        JsonScalarKind.Integer or JsonScalarKind.Float => new JsonNumberFieldViewModel(jsonKey, slot, meta),
         JsonScalarKind.String when meta?.ValueType == FieldValueType.Ip
             => new JsonIpFieldViewModel(jsonKey, slot, meta),
         JsonScalarKind.String => new JsonStringFieldViewModel(jsonKey, slot, meta),
         // Non-empty arrays of numbers are edited inline; an empty array is shown
         // read-only (no element to take a type from, and nothing to show anyway).
         JsonScalarKind.Array when value is JsonArray { Count: > 0 } array
-            && array.All(t => t.Classify() is JsonScalarKind.Integer or JsonScalarKind.Number)
+            && array.All(t => JsonDom.Classify(t) is JsonScalarKind.Integer or JsonScalarKind.Float)
             => new JsonNumberArrayFieldViewModel(jsonKey, array, meta),
         // Objects and other arrays are shown, never editable, never losing their raw form.
         _ => new JsonRawFieldViewModel(jsonKey, value, meta),

@@ -271,7 +271,7 @@ public sealed class JsonIpFieldViewModel : JsonFieldViewModel
     }
 
     private static string? Res(string key)
-        => MotionHost.AppServices.CrossPlatform.CurrentPlatform.GetResource?.Invoke(key) as string;
+        => CrossPlatform.CurrentPlatform.GetResource?.Invoke(key) as string;
 }
 
 /// <summary>
@@ -293,7 +293,7 @@ public sealed class JsonNumberArrayFieldViewModel : JsonFieldViewModel
         {
             // The factory only passes all-numeric arrays, so this check never skips anything for
             // arrays it builds; editor index i still maps to array index i.
-            if (array[i].Classify() is not (JsonScalarKind.Integer or JsonScalarKind.Number)) continue;
+            if (JsonDom.Classify(array[i]) is not (JsonScalarKind.Integer or JsonScalarKind.Float)) continue;
             var editor = new NumericValueEditor(JsonSlot.For(array, i), meta);
             editor.PropertyChanged += HandleItemPropertyChanged;
             Items.Add(editor);

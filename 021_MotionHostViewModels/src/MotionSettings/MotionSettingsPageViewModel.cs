@@ -68,7 +68,7 @@ public sealed class MotionSettingsPageViewModel : ViewModelBase, System.Componen
     {
         get
         {
-            var resolved = MotionHost.AppServices.CrossPlatform.CurrentPlatform.GetResource?.Invoke(TitleResourceKey) as string;
+            var resolved = CrossPlatform.CurrentPlatform.GetResource?.Invoke(TitleResourceKey) as string;
             return string.IsNullOrWhiteSpace(resolved) ? PageKey : resolved;
         }
     }
@@ -214,7 +214,7 @@ public sealed class MotionSettingsPageViewModel : ViewModelBase, System.Componen
         }
         catch (JsonException ex)
         {
-            return (MotionHost.AppServices.CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResJsonSyntaxError") as string)
+            return (CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResJsonSyntaxError") as string)
                 + ".\r\n" + ex.Message;
         }
     }

@@ -29,7 +29,7 @@ public sealed class NumericValueEditor : ViewModelBase
         _slot = slot;
         // Recorded at build time so an undeclared field that came in as an integer can stay one on
         // commit.
-        _originalIsInteger = slot.Node.Classify() == JsonScalarKind.Integer;
+        _originalIsInteger = JsonDom.Classify(slot.Node) == JsonScalarKind.Integer;
         _declared = meta?.ValueType ?? FieldValueType.Unspecified;
 
         MinValue = meta?.MinValue;
@@ -177,5 +177,5 @@ public sealed class NumericValueEditor : ViewModelBase
            && long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
 
     private static string? Res(string key)
-        => MotionHost.AppServices.CrossPlatform.CurrentPlatform.GetResource?.Invoke(key) as string;
+        => CrossPlatform.CurrentPlatform.GetResource?.Invoke(key) as string;
 }

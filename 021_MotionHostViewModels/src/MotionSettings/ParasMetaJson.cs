@@ -57,7 +57,7 @@ namespace MotionHost.ViewModels.MotionSettings
         internal static FieldMetadataSet Parse(
             string json,
             FieldMetadataSet baseline,
-            DuplicateKeyPolicy duplicateKeys = DuplicateKeyPolicy.Strict)
+            DuplicateKeyPolicy duplicateKeys = DuplicateKeyPolicy.Reject)
         {
             var root = JsonDom.ParseObject(json, duplicateKeys);
             WarnIfNewerSchema(root);
@@ -139,7 +139,7 @@ namespace MotionHost.ViewModels.MotionSettings
 
             if (TryGet(o, "readOnly", out var readOnly))
             {
-                if (JsonDom.Classify(readOnly) == JsonScalarKind.Boolean)
+                if (JsonDom.Classify(readOnly) == JsonScalarKind.Bool)
                     merged = merged with { IsReadOnly = readOnly.GetValue<bool>() };
                 else
                     Skip($"ParasMeta '{context}.readOnly' is not a boolean; it is ignored");
@@ -332,9 +332,9 @@ namespace MotionHost.ViewModels.MotionSettings
 
         private static bool Matches(FieldValueType declared, JsonScalarKind actual) => declared switch
         {
-            FieldValueType.Float => actual is JsonScalarKind.Number or JsonScalarKind.PossibleInteger,
-            FieldValueType.Int => actual == JsonScalarKind.PossibleInteger,
-            FieldValueType.Bool => actual == JsonScalarKind.Boolean,
+            FieldValueType.Float => actual is JsonScalarKind.Float or JsonScalarKind.Integer,
+            FieldValueType.Int => actual == JsonScalarKind.Integer,
+            FieldValueType.Bool => actual == JsonScalarKind.Bool,
             FieldValueType.String or FieldValueType.Ip => actual == JsonScalarKind.String,
             _ => true,
         };
@@ -348,7 +348,7 @@ namespace MotionHost.ViewModels.MotionSettings
                 return null;
 
             var kind = JsonDom.Classify(token);
-            if (kind is JsonScalarKind.Number or JsonScalarKind.PossibleInteger)
+            if (kind is JsonScalarKind.Float or JsonScalarKind.Integer)
                 return token.GetValue<double>();
 
             Skip($"ParasMeta '{context}.{name}' is neither a number nor null; the built-in bound is kept");
@@ -394,7 +394,7 @@ namespace MotionHost.ViewModels.MotionSettings
         {
             // '$schemaVersion' is an integer by definition; any number kind is accepted.
             var present = TryGet(root, "$schemaVersion", out var node)
-                && JsonDom.Classify(node) is JsonScalarKind.Number or JsonScalarKind.PossibleInteger;
+                && JsonDom.Classify(node) is JsonScalarKind.Float or JsonScalarKind.Integer;
             return present ? (int)node!.GetValue<double>() : null;
         }
     }

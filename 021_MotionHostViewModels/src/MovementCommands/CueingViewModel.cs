@@ -305,13 +305,13 @@ namespace MotionHost.ViewModels.MovementCommands
         /// </summary>
         public bool IsSecondOrderIntegrator
         {
-            get { return HighPassIntegratorOrder == HighPassIntegratorOrder.Second; }
+            get { return HighPassIntegratorOrder == HighPassIntegratorOrder.SecondOrder; }
             set
             {
                 if (IsSecondOrderIntegrator == value)
                     return;
                 if (value)
-                    HighPassIntegratorOrder = HighPassIntegratorOrder.Second;
+                    HighPassIntegratorOrder = HighPassIntegratorOrder.SecondOrder;
                 // Raised even when value is false and the order stayed the same, which lets the
                 // bound control re-read the unchanged state.
                 OnPropertyChanged(nameof(IsSecondOrderIntegrator));
@@ -323,20 +323,20 @@ namespace MotionHost.ViewModels.MovementCommands
         /// </summary>
         public bool IsThirdOrderIntegrator
         {
-            get { return HighPassIntegratorOrder == HighPassIntegratorOrder.Third; }
+            get { return HighPassIntegratorOrder == HighPassIntegratorOrder.ThirdOrder; }
             set
             {
                 if (IsThirdOrderIntegrator == value)
                     return;
                 if (value)
-                    HighPassIntegratorOrder = HighPassIntegratorOrder.Third;
+                    HighPassIntegratorOrder = HighPassIntegratorOrder.ThirdOrder;
                 OnPropertyChanged(nameof(IsThirdOrderIntegrator));
             }
         }
         /// <summary>
         /// Defaults to second order, so IsSecondOrderIntegrator reads true before any reload.
         /// </summary>
-        private HighPassIntegratorOrder _highPassIntegratorSecond = HighPassIntegratorOrder.Second;
+        private HighPassIntegratorOrder _highPassIntegratorSecond = HighPassIntegratorOrder.SecondOrder;
         public HighPassIntegratorOrder HighPassIntegratorOrder
         {
             get { return _highPassIntegratorSecond; }

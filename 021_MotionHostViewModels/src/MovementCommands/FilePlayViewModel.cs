@@ -1,6 +1,5 @@
 using MessageBox.Shared;
-using MotionHost.AppServices;
-using MotionHost.AppServices.CrossPlatform;
+using MotionHost.ViewModels.CrossPlatform;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
 using MotionHost.Devices;
@@ -39,7 +38,7 @@ public class FilePlayViewModel : ViewModelBase
     {
         MotionBase = motionBase;
         ScriptPlayer = scriptPlayer;
-        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.File);
+        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.ScriptPlayback);
 
         // Fails construction when the platform supplies no open-file dialog, since picking a
         // script depends on it.
@@ -283,13 +282,13 @@ public class FilePlayViewModel : ViewModelBase
             return
                 MotionBase.IsConnected &&
                 StartAvailability.IsAvailable &&
-                ( MotionBase.StatusWord == eState.Ready ||
+                ( MotionBase.StatusWord == eState.STATE_Neutral ||
                   MotionBase.MotionState switch
                   {
-                      eSubState.FilePlayready or
-                      eSubState.FilePause or
-                      eSubState.PosScriptEnd or
-                      eSubState.StrokeScriptEnd => true,
+                      eSubState.IDLE or
+                      eSubState.PLAYBACK_PAUSED or
+                      eSubState.PLAYBACK_FINISHED or
+                      eSubState.PLAYBACK_FINISHED => true,
                       _ => false,
                   } ) ;
         }).
@@ -311,9 +310,9 @@ public class FilePlayViewModel : ViewModelBase
                 return
                     MotionBase.IsConnected &&
                     MotionBase.MotionState is
-                        eSubState.PosScriptPlay or
-                        eSubState.StrokeScriptPlay or
-                        eSubState.PosScriptHold;
+                        eSubState.PLAYBACK_PLAYING or
+                        eSubState.PLAYBACK_PLAYING or
+                        eSubState.PLAYBACK_PLAYING;
             }).
             ObservesProperty(() => MotionBase.IsConnected).
             ObservesProperty(() => MotionBase.MotionState);

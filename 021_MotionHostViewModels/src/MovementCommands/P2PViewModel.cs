@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using MessageBox.Shared;
-using MotionHost.AppServices;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
 using Prism.Commands;
@@ -37,7 +36,7 @@ public class P2PViewModel : ViewModelBase
     public P2PViewModel(MotionBase motionBase)
     {
         MotionBase = motionBase;
-        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.Trajectory);
+        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.Neutral);
         // Speeds start at one tenth of the platform maximum only when connected at construction;
         // for example, MaxAngVel 20 gives 2 for each angular axis. Otherwise the field defaults of
         // 1 and 50 remain.
@@ -251,15 +250,15 @@ public class P2PViewModel : ViewModelBase
     {
         get
         {
-            if (MotionBase.StatusWord == eState.Normal)
+            if (MotionBase.StatusWord == eState.STATE_Neutral)
             {
                 return true;
             }
 
-            // AutoStopping counts as ready only while the substate is None or one of the neutral
-            // substates; any other substate during auto-stop forces a neutral move first.
-            return MotionBase.StatusWord == eState.AutoStopping
-                && MotionBase.MotionState is eSubState.None or eSubState.Neutral or eSubState.NeutralBack or eSubState.NeutralMoving or eSubState.NeutralAngle;
+            // Running counts as ready only while no motion mode is engaged (substate IDLE); any
+            // other substate forces a neutral move first.
+            return MotionBase.StatusWord == eState.STATE_Running
+                && MotionBase.MotionState is eSubState.IDLE;
         }
     }
 
@@ -302,14 +301,14 @@ public class P2PViewModel : ViewModelBase
         _commandParameters.Vel[5] = Vel5;
 
         // Readiness is checked only after the parameters are copied, so a neutral move started
-        // below never changes which targets are sent. Outside Normal, or AutoStopping in one of
-        // the listed neutral substates, the platform is first sent to neutral.
+        // below never changes which targets are sent. Outside Neutral, or Running with substate
+        // IDLE, the platform is first sent to neutral.
         if (!IsReadyForPtp)
         {
             await MotionBase.NeutralAndWait();
-            // NeutralAndWait may finish without reaching Normal; in that case the move is dropped
+            // NeutralAndWait may finish without reaching Neutral; in that case the move is dropped
             // without a message, and the operator has to press start again.
-            if (MotionBase.StatusWord != eState.Normal)
+            if (MotionBase.StatusWord != eState.STATE_Neutral)
             {
                 return;
             }

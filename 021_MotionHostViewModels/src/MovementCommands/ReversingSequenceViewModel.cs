@@ -3,7 +3,6 @@ using Prism.Events;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using MotionHost.AppServices;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
 using MessageBox.Shared;
@@ -87,7 +86,7 @@ public class ReversingSequenceViewModel : ViewModelBase
         MotionBase = motionBase;
         MotionBase.PropertyChanged += MotionBase_PropertyChanged;
         MotionBase.MotionOutputMustStop += MotionBase_MotionOutputMustStop;
-        StartAvailability = new MotionStartAvailability(motionBase);
+        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.Neutral);
         Poses.Add(NewPose(1));
         Poses.Add(NewPose(2));
         SelectedPose = Poses[0];
@@ -150,7 +149,7 @@ public class ReversingSequenceViewModel : ViewModelBase
     /// </summary>
     private static bool IsAbortedState(eState state) => state switch
     {
-        eState.fault or eState.aborting or eState.aborted or eState.errStop or eState.rollErr or eState.exitErr => true,
+        eState.STATE_Fault or eState.STATE_Emergency or eState.FatalFault => true,
         _ => false,
     };
 
@@ -279,8 +278,8 @@ public class ReversingSequenceViewModel : ViewModelBase
         try
         {
             // 任意状态能开始播放 — 先回中 (回中期间免疫过渡态停止)。
-            // 中位 eState.neutral = 5。只有非中位才需回中；已在中位直接播。
-            if (MotionBase.StatusWord != eState.neutral)
+            // 中位 eState.STATE_Neutral = 5。只有非中位才需回中；已在中位直接播。
+            if (MotionBase.StatusWord != eState.STATE_Neutral)
             {
                 _isGoingNeutral = true;
                 try
@@ -297,7 +296,7 @@ public class ReversingSequenceViewModel : ViewModelBase
                 // The state is checked again after the wait, because NeutralAndWait can return
                 // without reaching neutral. Returning here still runs the finally below, which
                 // clears the flags and calls PtpStop.
-                if (MotionBase.StatusWord != eState.neutral)
+                if (MotionBase.StatusWord != eState.STATE_Neutral)
                 {
                     Serilog.Log.Warning("[ReversingSequence] 未能到达中位, 不启动. StatusWord={StatusWord}", MotionBase.StatusWord);
                     return;
@@ -423,13 +422,13 @@ public class ReversingSequenceViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// 依次(Forward)绕环; 往复(PingPong)端点换向。单姿态退化: 恒 (0, dir)。
+    /// 依次(Loop)绕环; 往复(PingPong)端点换向。单姿态退化: 恒 (0, dir)。
     /// </summary>
     public static (int idx, int dir) Advance(int idx, int dir, int count, SequenceOrder order)
     {
         if (count <= 1)
             return (0, dir);
-        if (order == SequenceOrder.Forward)
+        if (order == SequenceOrder.Loop)
             return ((idx + 1) % count, dir);
 
         // PingPong
@@ -459,7 +458,7 @@ public class ReversingSequenceViewModel : ViewModelBase
     private async Task WaitLeaveDoneAsync(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested && MotionBase.IsLastCommandMine(_commandId) &&
-               MotionBase.MotionState == eSubState.readyDone)
+               MotionBase.MotionState == eSubState.PTP_REACHED)
             await Task.Delay(50, ct).ConfigureAwait(false);
     }
 
@@ -467,7 +466,7 @@ public class ReversingSequenceViewModel : ViewModelBase
     private async Task WaitPtpDoneAsync(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested && MotionBase.IsLastCommandMine(_commandId) &&
-               MotionBase.MotionState != eSubState.readyDone)
+               MotionBase.MotionState != eSubState.PTP_REACHED)
             await Task.Delay(50, ct).ConfigureAwait(false);
     }
 

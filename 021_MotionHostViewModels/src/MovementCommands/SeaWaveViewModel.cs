@@ -1,6 +1,5 @@
 using MessageBox.Shared;
 
-using MotionHost.AppServices.UI;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
 using MotionHost.Script;
@@ -16,7 +15,7 @@ using System.Text;
 
 using ValteNo.CommonModule;
 
-using MotionHost.AppServices.CrossPlatform;
+using MotionHost.ViewModels.CrossPlatform;
 namespace MotionHost.ViewModels.MovementCommands;
 
 /// <summary>
@@ -189,7 +188,7 @@ public class SeaWaveViewModel : ViewModelBase
         MotionBase = motionBase;
         MotionBase.M2HReceived += MotionBase_M2HReceived;
         MotionBase.MotionOutputMustStop += MotionBase_MotionOutputMustStop;
-        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.CurrentPlatform);
+        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.Neutral);
 
         RebuildSeaStates();
         // Rebuilding replaces SelectSeaState with a new instance, so bindings see a change even
@@ -266,11 +265,11 @@ public class SeaWaveViewModel : ViewModelBase
         }
 
         // 启动前须处于 ServoOn 状态，否则先回零位并等待。
-        if (MotionBase.StatusWord != eState.ServoOn)
+        if (MotionBase.StatusWord != eState.STATE_Neutral)
         {
             await MotionBase.NeutralAndWait();
             // 等待结束后重新读取状态，未到 ServoOn 则不启动。
-            if (MotionBase.StatusWord != eState.ServoOn)
+            if (MotionBase.StatusWord != eState.STATE_Neutral)
                 return;
         }
         // Created only after ServoOn is confirmed, so that smoothing starts from the pose the

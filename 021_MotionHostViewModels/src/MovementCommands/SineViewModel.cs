@@ -1,7 +1,6 @@
 using MessageBox.Shared;
 
-using MotionHost.AppServices.CrossPlatform;
-using MotionHost.AppServices.UI;
+using MotionHost.ViewModels.CrossPlatform;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
 using MotionHost.ViewModels.MovementCommands;
@@ -109,7 +108,7 @@ public partial class SineViewModel : ViewModelBase
         // Subscribes to a static event and never unsubscribes, so this instance stays reachable
         // for the life of the platform.
         CurrentPlatform.OnFrameUpdate += OnFrameUpdate;
-        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.CurrentPlatform);
+        StartAvailability = new MotionStartAvailability(motionBase, MotionStartTarget.Neutral);
 
         Amp.CollectionChanged += (_, _) => RecomputeStats();
         Freq.CollectionChanged += (_, _) => RecomputeStats();
@@ -127,7 +126,7 @@ public partial class SineViewModel : ViewModelBase
         // this is used to detect that the run has ended.
         if (e.PropertyName == nameof(MotionBase.StatusWord))
         {
-            if (IsRunning && MotionBase.StatusWord != eState.LoadRunning)
+            if (IsRunning && MotionBase.StatusWord != eState.STATE_Running)
             {
                 IsRunning = false;
                 IsPreparing = false;
@@ -180,13 +179,13 @@ public partial class SineViewModel : ViewModelBase
         }
 
         // 启动前须处于 ServoOn 状态，否则先回零位并等待。
-        if (MotionBase.StatusWord != eState.ServoOn)
+        if (MotionBase.StatusWord != eState.STATE_Neutral)
         {
             IsPreparing = true;
             await MotionBase.NeutralAndWait();
             // SineStop clears IsPreparing, so a stop during the wait is seen here and the start is
             // dropped.
-            if (!IsPreparing || MotionBase.StatusWord != eState.ServoOn)
+            if (!IsPreparing || MotionBase.StatusWord != eState.STATE_Neutral)
             {
                 // 等待期间可能已被停止，或未到 ServoOn，则不启动。
                 IsPreparing = false;
@@ -394,7 +393,7 @@ public partial class SineViewModel : ViewModelBase
     {
         if (IsCountdownEnabled && IsRunning)
         {
-            if (MotionBase.StatusWord == eState.LoadRunning)
+            if (MotionBase.StatusWord == eState.STATE_Running)
             {
                 if (_startTime.HasValue) _elapsed = DateTime.Now - _startTime.Value;
                 if (_countdownStarted)

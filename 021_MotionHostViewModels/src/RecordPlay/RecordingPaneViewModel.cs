@@ -1,4 +1,4 @@
-using MotionHost.AppServices.CrossPlatform;
+using MotionHost.ViewModels.CrossPlatform;
 using MotionHost.Core;
 using MotionHost.Devices;
 using MotionHost.ViewModels.Settings;

@@ -1,4 +1,4 @@
-using MotionHost.AppServices.Settings;
+using MotionHost.ViewModels.Settings;
 using MotionHost.Core;
 using Serilog;
 
@@ -50,6 +50,11 @@ public class MainSettings : JsonStorage
     public bool ScriptsMigrated { get; set; }
 
     public bool IsRecordPanelVisible { get; set; } = true;
+
+    /// <summary>
+    /// The RRP sets the user saved (six values each); the all-zero default is not stored.
+    /// </summary>
+    public List<float[]> RRPList { get; set; } = [];
 
     /// <summary>
     /// Unlike the other settings classes, Default here does not load the file; callers must call

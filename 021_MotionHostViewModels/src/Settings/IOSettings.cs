@@ -1,5 +1,4 @@
-using MotionHost.AppServices;
-using MotionHost.AppServices.Settings;
+using MotionHost.ViewModels.Settings;
 using System.Text.Json.Serialization;
 using ValteNo.CommonModule.Json;
 

@@ -1,4 +1,4 @@
-using MotionHost.AppServices.Settings;
+using MotionHost.ViewModels.Settings;
 using Serilog;
 
 namespace MotionHost.ViewModels.Settings;

@@ -1,7 +1,4 @@
 using Prism.Events;
-using MotionHost.AppServices.InputSignals;
-using MotionHost.Core.AppEnvironment;
-using MotionHost.Core.Messaging;
 using MotionHost.Devices;
 using Serilog;
 

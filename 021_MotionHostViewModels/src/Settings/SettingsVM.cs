@@ -1,10 +1,7 @@
 using MotionHost.Core;
-using MotionHost.Core.Simshaker;
 using MotionHost.ViewModels.Settings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Prism.Mvvm;
-using MVVM = Prism.Mvvm;
 
 namespace MotionHost.ViewModels.Settings
 {

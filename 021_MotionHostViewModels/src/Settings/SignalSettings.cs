@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using MotionHost.AppServices.Settings;
+using MotionHost.ViewModels.Settings;
 
 namespace MotionHost.ViewModels.Settings;
 

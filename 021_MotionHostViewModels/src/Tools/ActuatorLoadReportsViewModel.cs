@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using MotionHost.AppServices.CrossPlatform;
+using MotionHost.ViewModels.CrossPlatform;
 using MotionHost.Core;
 using MotionHost.Core.Diagnostics;
 using MotionHost.LoadStatistics;

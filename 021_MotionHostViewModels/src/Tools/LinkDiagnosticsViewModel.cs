@@ -1,5 +1,4 @@
-using MotionHost.AppServices;
-using MotionHost.AppServices.Contributors;
+using MotionHost.ViewModels.Contributors;
 using MotionHost.Core;
 using MotionHost.Core.Diagnostics;
 using MotionHost.Diagnostics;
@@ -13,6 +12,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Threading.Tasks;
 using ValteNo.CommonModule;
 
@@ -187,7 +187,7 @@ namespace MotionHost.ViewModels.Tools
                 // On failure the panel shows only this verdict; Items stay empty and no report is
                 // produced.
                 Verdict = new DiagnosticItem(DiagnosticText.Get("LangResDiagCategoryVerdict", "综合判定"), DiagnosticText.Get("LangResDiagRunFailed", "诊断过程出错"),
-                    DiagnosticLevel.Fail, ex.Message);
+                    DiagnosticLevel.Error, ex.Message);
             }
             finally
             {
@@ -202,18 +202,18 @@ namespace MotionHost.ViewModels.Tools
         {
             var list = new System.Collections.Generic.List<DeviceStatus>
             {
-                new DeviceStatus(DiagnosticText.Get("LangResDiagDevicePlatform", "运动平台"), DeviceLink.TcpClient,
+                new DeviceStatus(DiagnosticText.Get("LangResDiagDevicePlatform", "运动平台"), DeviceLink.Ethernet,
                     !string.IsNullOrWhiteSpace(_motionBase.MotionBaseIP), _motionBase.IsConnected,
                     FormatEndpoint(_motionBase.MotionBaseIP, _motionBase.MotionBasePort),
                     _motionBase.IsConnecting ? Connecting : null),
 
-                new DeviceStatus(DiagnosticText.Get("LangResDiagDeviceTurntable", "转台"), DeviceLink.TcpClient,
+                new DeviceStatus(DiagnosticText.Get("LangResDiagDeviceTurntable", "转台"), DeviceLink.Ethernet,
                     Settings.TurntableSettings.Default.IsEnabled,
                     Devices.TurntableClient.Default.IsConnected,
                     FormatEndpoint(Settings.TurntableSettings.Default.MotionBaseIP, Settings.TurntableSettings.Default.MotionBasePort),
                     Devices.TurntableClient.Default.IsConnecting ? Connecting : null),
 
-                new DeviceStatus(DiagnosticText.Get("LangResDiagDeviceExternalIO", "外部 IO"), DeviceLink.TcpClient,
+                new DeviceStatus(DiagnosticText.Get("LangResDiagDeviceExternalIO", "外部 IO"), DeviceLink.Ethernet,
                     Settings.ExternalIOSettings.Default.IsEnabled,
                     Devices.ExternalIODevice.ExternalIOClient.Default.IsConnected, null,
                     Devices.ExternalIODevice.ExternalIOClient.Default.IsConnecting ? Connecting : null),

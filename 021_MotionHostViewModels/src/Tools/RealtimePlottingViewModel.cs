@@ -14,8 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using MessageBox.Shared;
-using MotionHost.AppServices;
-using MotionHost.ViewModels.Events;
 
 namespace MotionHost.ViewModels.Tools;
 
@@ -91,7 +89,7 @@ public class RealtimePlottingViewModel : ViewModelBase, IRegionAware
             LegendPlacement = LegendPlacement.Inside,
             LegendOrientation = LegendOrientation.Horizontal,
             LegendItemOrder = LegendItemOrder.Normal,
-            LegendItemAlignment = HorizontalAlignment.Left,
+            LegendItemAlignment = OxyPlot.HorizontalAlignment.Left,
             LegendSymbolPlacement = LegendSymbolPlacement.Left
         };
         plotModel.Legends.Add(legend);

@@ -1,15 +1,15 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using MotionHost.AppServices;
 using MotionHost.Script;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Legends;
 using OxyPlot.Series;
 using Prism.Navigation.Regions;
-using Prism.Mvvm;
 
 namespace MotionHost.ViewModels.Tools;
+
+using Script = MotionHost.Script.Script;
 
 public class ScriptViewerViewModel : MotionHost.Core.ViewModelBase, IRegionAware
 {
@@ -213,7 +213,7 @@ public class ScriptViewerViewModel : MotionHost.Core.ViewModelBase, IRegionAware
     {
         // Motion mode decides whether the first six curves are labelled as rotations or as
         // actuator strokes; the point data is added the same way in both cases.
-        if (script.MotionMode == MotionModes.RotaryMoition)
+        if (script.MotionMode == MotionModes.Pose)
         {
             SeriesName[0] = L("LangResPitch_Caps");
             SeriesName[1] = L("LangResRoll_Caps");

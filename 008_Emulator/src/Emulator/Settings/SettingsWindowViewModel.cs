@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Emulator.Parameters.Dofs;
 using Emulator.Parameters.Turntable;

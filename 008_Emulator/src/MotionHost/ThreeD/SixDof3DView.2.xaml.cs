@@ -239,12 +239,12 @@ namespace MotionHost.ThreeD
             var transformedPoints = actuatorShellPoints.Select(point => Transform(AtJoint(point), upperHingeOffset, rz, mirror, mirrorAxis)).ToArray();
 
             const float pushrodPartsLength = 161.3983f;
-            // The pushrod's length offset depends on the adaptation mode: None uses a fixed 120,
+            // The pushrod's length offset depends on the adaptation mode: Off uses a fixed 120,
             // LengthsAndParts uses 370 * _lengthScale like the shell, and any other mode uses the
             // parts length scaled by _modelScale, for example 161.3983 × 1.5 ≈ 242.1.
             var pushrodLengthOffset = AdaptiveModel switch
             {
-                AdaptiveModelMode.None => 120f,
+                AdaptiveModelMode.Off => 120f,
                 AdaptiveModelMode.LengthsAndParts => 370f * _lengthScale,
                 _ => pushrodPartsLength * _modelScale,
             };

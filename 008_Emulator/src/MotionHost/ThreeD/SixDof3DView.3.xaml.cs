@@ -278,7 +278,7 @@ namespace MotionHost.ThreeD
             // The frame is only shown when the top-table form is selected, when all forms are
             // kept, or when the adaptive mode is not LengthsAndParts. Otherwise _topTableModel is
             // built but not added to _ra.
-            if (TableForm == TableFormMode.TopTable || KeepAllTableForms || AdaptiveModel != AdaptiveModelMode.LengthsAndParts)
+            if (TableForm == TableFormMode.Grid || KeepAllTableForms || AdaptiveModel != AdaptiveModelMode.LengthsAndParts)
                 _ra.Children.Add(_topTableModel);
         }
     }

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using HelixToolkit.Wpf;
-using MotionHost.Core.Util;
 using MaterialGroup = System.Windows.Media.Media3D.MaterialGroup;
 using Point = System.Windows.Point;
 using Vector3 = System.Numerics.Vector3;

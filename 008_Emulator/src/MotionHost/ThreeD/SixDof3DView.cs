@@ -10,9 +10,7 @@ using HelixToolkit.Wpf;
 using Serilog;
 using System.Numerics;
 using ValteNo.CommonModule;
-using PrismCommon.Events;
 using ModelVisual3D = System.Windows.Media.Media3D.ModelVisual3D;
-using MotionHost.Core.Services;
 
 namespace MotionHost.ThreeD;
 
@@ -85,15 +83,15 @@ public partial class SixDof3DView
         // Each of the nine camera components (look, up, position × X, Y, Z) animates separately
         // with the same cubic ease-out and duration, so they stay in step and reach the target
         // together.
-        _daArray[0] = new ValteNo.CommonModule.DoubleAnimation(cam.LookDirection.X, target.LookDirection.X, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
-        _daArray[1] = new ValteNo.CommonModule.DoubleAnimation(cam.LookDirection.Y, target.LookDirection.Y, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
-        _daArray[2] = new ValteNo.CommonModule.DoubleAnimation(cam.LookDirection.Z, target.LookDirection.Z, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
-        _daArray[3] = new ValteNo.CommonModule.DoubleAnimation(cam.UpDirection.X, target.UpDirection.X, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
-        _daArray[4] = new ValteNo.CommonModule.DoubleAnimation(cam.UpDirection.Y, target.UpDirection.Y, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
-        _daArray[5] = new ValteNo.CommonModule.DoubleAnimation(cam.UpDirection.Z, target.UpDirection.Z, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
-        _daArray[6] = new ValteNo.CommonModule.DoubleAnimation(cam.Position.X, target.Position.X, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
-        _daArray[7] = new ValteNo.CommonModule.DoubleAnimation(cam.Position.Y, target.Position.Y, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
-        _daArray[8] = new ValteNo.CommonModule.DoubleAnimation(cam.Position.Z, target.Position.Z, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[0] = new DoubleAnimation(cam.LookDirection.X, target.LookDirection.X, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[1] = new DoubleAnimation(cam.LookDirection.Y, target.LookDirection.Y, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[2] = new DoubleAnimation(cam.LookDirection.Z, target.LookDirection.Z, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[3] = new DoubleAnimation(cam.UpDirection.X, target.UpDirection.X, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[4] = new DoubleAnimation(cam.UpDirection.Y, target.UpDirection.Y, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[5] = new DoubleAnimation(cam.UpDirection.Z, target.UpDirection.Z, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[6] = new DoubleAnimation(cam.Position.X, target.Position.X, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[7] = new DoubleAnimation(cam.Position.Y, target.Position.Y, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
+        _daArray[8] = new DoubleAnimation(cam.Position.Z, target.Position.Z, CameraAnimationMs) { Easing = t => DoubleAnimation.CubicEaseOut(t, 0, 1, 1) };
         // Only start values, targets and the start time are set here. The camera moves in whatever
         // per-frame handler reads _daArray and _isCameraAnimationRunning.
         _cameraAnimationStartTime = DateTime.Now;

@@ -5,7 +5,7 @@ namespace MotionHost.ViewModels.Settings.GameSourceSettings;
 
 /// <summary>
 /// Sets no StorageFileName, so it keeps whatever default JsonStorage gives; the cueing mode stays
-/// the base Direct.
+/// the base Flight.
 /// </summary>
 public class AssettoCorsaSettings : GameSettings
 {
@@ -19,5 +19,5 @@ public class AssettoCorsaSettings : GameSettings
     /// Declared JsonIgnore so the cueing mode comes only from the type and is never read from or
     /// written to the stored file.
     /// </summary>
-    [JsonIgnore] public override CueingMode CueingMode => CueingMode.MotionPlatform;
+    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Racing;
 }

@@ -16,8 +16,8 @@ public class Condor3Settings : GameSettings
     public Condor3Settings() { StorageFileName = "Condor3Settings.json"; }
 
     /// <summary>
-    /// Direct mode: the base already returns Direct, so this override only makes the choice
+    /// Flight mode: the base already returns Flight, so this override only makes the choice
     /// explicit.
     /// </summary>
-    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Direct;
+    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Flight;
 }

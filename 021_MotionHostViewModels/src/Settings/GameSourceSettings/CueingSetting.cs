@@ -1,4 +1,4 @@
-using MotionHost.AppServices.Settings;
+using MotionHost.ViewModels.Settings;
 using MotionHost.Cueing;
 
 namespace MotionHost.ViewModels.Settings.GameSourceSettings;

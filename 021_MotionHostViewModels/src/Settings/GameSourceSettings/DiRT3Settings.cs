@@ -17,5 +17,5 @@ public class DiRT3Settings : GameSettings
     /// <summary>
     /// The type fixes the mode; JsonIgnore keeps a saved file from overriding it.
     /// </summary>
-    [JsonIgnore] public override CueingMode CueingMode => CueingMode.MotionPlatform;
+    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Racing;
 }

@@ -14,5 +14,5 @@ public class FH5Settings : GameSettings
     /// <summary>
     /// Fixed by type and excluded from JSON, like the other game settings.
     /// </summary>
-    [JsonIgnore] public override CueingMode CueingMode => CueingMode.MotionPlatform;
+    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Racing;
 }

@@ -14,5 +14,5 @@ public class Limits2Settings : GameSettings
     /// <summary>
     /// Fixed by type and excluded from JSON, like the other game settings.
     /// </summary>
-    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Direct;
+    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Flight;
 }

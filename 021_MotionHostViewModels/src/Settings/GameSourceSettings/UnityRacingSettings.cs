@@ -13,5 +13,5 @@ public class UnityRacingSettings : GameSettings
     /// <summary>
     /// Fixed by type and excluded from JSON, like the other game settings.
     /// </summary>
-    [JsonIgnore] public override CueingMode CueingMode => CueingMode.MotionPlatform;
+    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Racing;
 }

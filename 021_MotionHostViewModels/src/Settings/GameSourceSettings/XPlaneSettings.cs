@@ -12,5 +12,5 @@ public class XPlaneSettings : GameSettings
     /// <summary>
     /// Fixed by type and excluded from JSON, like the other game settings.
     /// </summary>
-    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Direct;
+    [JsonIgnore] public override CueingMode CueingMode => CueingMode.Flight;
 }

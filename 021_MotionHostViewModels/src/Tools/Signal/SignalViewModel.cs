@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using MessageBox.Shared;
-using MotionHost.AppServices;
 using MotionHost.Core;
 using MotionHost.Script;
 using MotionHost.ViewModels.Settings;

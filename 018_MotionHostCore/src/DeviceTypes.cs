@@ -1,0 +1,14 @@
+namespace MotionHost.Core;
+
+/// <summary>
+/// Device types as devices report them (DeviceType in Hardware.json and in search replies). 0 and 1
+/// are six-axis platforms.
+/// </summary>
+public static class DeviceTypes
+{
+    /// <summary>The turntable.</summary>
+    public const int Turntable = 7;
+
+    /// <summary>The external I/O box; no platform reports it.</summary>
+    public const int ExternalIO = 8;
+}
