@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using MotionHost.AppServices.Status;
 using MotionHost.Core;
 using MotionHost.ViewModels;
 
@@ -10,7 +11,7 @@ namespace MotionHost.Modules.Mtc.ViewModels;
 /// state every 100 ms and trickles up the results so the layout binds
 /// straight to plain properties.
 /// </summary>
-public class MtcStatusViewModel : ViewModelBase, IDisposable
+public class MtcStatusViewModel : ViewModelBase, IMtcStatus, IDisposable
 {
     private readonly MidiService _service;
     private readonly Timer _refreshTimer;

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using MotionHost.AppServices.Status;
 using MotionHost.Core;
 using MotionHost.ViewModels;
 
@@ -9,7 +10,7 @@ namespace MotionHost.Modules.CinemaSeat.ViewModels;
 /// 影院凳状态区的视图模型。
 /// 汇总模块开关、在线状态与异常座位数。
 /// </summary>
-public class CinemaSeatStatusViewModel : ViewModelBase, IDisposable
+public class CinemaSeatStatusViewModel : ViewModelBase, ICinemaSeatStatus, IDisposable
 {
     private readonly CinemaSeatClient _client;
     private readonly Timer _refreshTimer;
@@ -29,7 +30,7 @@ public class CinemaSeatStatusViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>功能开关。</summary>
-    public bool IsEnable => _client.IsEnable;
+    public bool IsEnabled => _client.IsEnable;
 
     private bool _isOnline;
     /// <summary>在线状态。由定时对账在 UI 线程统一刷新（见 <see cref="RefreshOnUI"/>）。</summary>
@@ -85,9 +86,9 @@ public class CinemaSeatStatusViewModel : ViewModelBase, IDisposable
             {
                 IsOnline = online;
                 AbnormalCount = abnormal;
-                // IsEnable has no backing field or change event, so it is re-raised on every tick
+                // IsEnabled has no backing field or change event, so it is re-raised on every tick
                 // to keep the binding current.
-                OnPropertyChanged(nameof(IsEnable));
+                OnPropertyChanged(nameof(IsEnabled));
                 OnPropertyChanged(nameof(SummaryText));
             });
         }
@@ -95,7 +96,7 @@ public class CinemaSeatStatusViewModel : ViewModelBase, IDisposable
         {
             IsOnline = online;
             AbnormalCount = abnormal;
-            OnPropertyChanged(nameof(IsEnable));
+            OnPropertyChanged(nameof(IsEnabled));
             OnPropertyChanged(nameof(SummaryText));
         }
     }

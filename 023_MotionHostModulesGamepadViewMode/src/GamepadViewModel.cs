@@ -152,7 +152,7 @@ public class GamepadViewModel : ViewModelBase, IRegionAware
     private void Start()
     {
         SaveCurrentPose();
-        if (MotionBase.StatusWord != eState.CyclicPositionIsActive)
+        if (MotionBase.StatusWord != eState.STATE_Running)
         {
             // Run is only sent when cyclic position mode is not already active. Its id marks which
             // commands belong to this session.
@@ -177,7 +177,7 @@ public class GamepadViewModel : ViewModelBase, IRegionAware
     /// </summary>
     private void SaveCurrentPose()
     {
-        if (MotionBase.StatusWord == eState.CyclicPositionIsActive)
+        if (MotionBase.StatusWord == eState.STATE_Running)
         {
             for (var i = 0; i < _basePose.Length; i++)
             {
@@ -688,8 +688,8 @@ public class GamepadViewModel : ViewModelBase, IRegionAware
     {
         if (IsWorking)
         {
-            // Leaving EnableOperation, or losing the connection, ends the session.
-            if (e.PropertyName == "ControlWord" && MotionBase.ControlWord != eCommandWord.EnableOperation) Stop();
+            // Leaving COMMAND_Run, or losing the connection, ends the session.
+            if (e.PropertyName == "ControlWord" && MotionBase.ControlWord != eCommandWord.COMMAND_Run) Stop();
             if(e.PropertyName == "IsConnected" && !MotionBase.IsConnected) Stop();
         }
     }
@@ -716,7 +716,7 @@ public class GamepadViewModel : ViewModelBase, IRegionAware
     {
         Gamepad.PollGamepadState();
         PadDataChanged?.Invoke(this, EventArgs.Empty);
-        if (!IsWorking || MotionBase.StatusWord != eState.CyclicPositionIsActive) return;
+        if (!IsWorking || MotionBase.StatusWord != eState.STATE_Running) return;
         // If the platform's last command did not come from this session, something else has taken
         // control, so the session ends quietly without Stop.
         if (!MotionBase.IsLastCommandMine(_commandId))
@@ -727,8 +727,8 @@ public class GamepadViewModel : ViewModelBase, IRegionAware
         var test = Gamepad.CurrentState.Data.LeftThumbStickPosition;
         // Dead zone of 3000 out of 32767, about 9%. At full tilt with Speed 2, VRoll is 2, which
         // adds 0.2 per frame after the division by 10 below.
-        VRoll = Math.Abs(test.X) < 3000 ? 0 : test.X / 32767f * Speed;
-        VPitch = Math.Abs(test.Y) < 3000 ? 0 : test.Y / 32767f * Speed;
+        VRoll = Math.Abs((int)test.X) < 3000 ? 0 : test.X / 32767f * Speed;
+        VPitch = Math.Abs((int)test.Y) < 3000 ? 0 : test.Y / 32767f * Speed;
 
         var thumbLeft = Gamepad.CurrentState.Data.LeftTriggerPressure;
         var thumbRight = Gamepad.CurrentState.Data.RightTriggerPressure;
@@ -744,8 +744,8 @@ public class GamepadViewModel : ViewModelBase, IRegionAware
         {
             // The right stick has a smaller dead zone of 2000. Sway is negated, so pushing right
             // gives negative sway.
-            VSway = Math.Abs(test1.X) < 2000 ? 0 : -test1.X / 32767f * Speed * 1.0f;
-            VSurge = Math.Abs(test1.Y) < 2000 ? 0 : test1.Y / 32767f * Speed * 1.0f;
+            VSway = Math.Abs((int)test1.X) < 2000 ? 0 : -test1.X / 32767f * Speed * 1.0f;
+            VSurge = Math.Abs((int)test1.Y) < 2000 ? 0 : test1.Y / 32767f * Speed * 1.0f;
             // The D-pad gives a fixed heave of plus or minus Speed per frame. Up wins if both are
             // pressed.
             if (Gamepad.CurrentState.Data.IsDPadUpPressed)

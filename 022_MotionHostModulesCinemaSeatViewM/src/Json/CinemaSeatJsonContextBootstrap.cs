@@ -9,6 +9,6 @@ internal static class CinemaSeatJsonContextBootstrap
     [global::System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Register()
     {
-        ValteNo.CommonModule.Json.JsonExt2.Register(CinemaSeatJsonContext.Default);
+        global::ValteNo.CommonModule.Json.JsonExt2.Register(CinemaSeatJsonContext.Default);
     }
 }
