@@ -6,6 +6,9 @@ namespace MotionHost.Core;
 /// </summary>
 public static class DeviceTypes
 {
+    /// <summary>The four-axis platform (IPC); the 3D view shows it with FourAxisContainerView.</summary>
+    public const int IPC = 4;
+
     /// <summary>The turntable.</summary>
     public const int Turntable = 7;
 
