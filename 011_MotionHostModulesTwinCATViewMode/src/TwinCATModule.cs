@@ -35,7 +35,7 @@ public static class TwinCATPopupHandler
     {
         // The lambda captures the container, so the view, view model and motion base are resolved
         // again each time the popup is shown.
-        MotionControllerSettingsPopupRegistry.Register(MotionControllerTypes.TwinCAT, () => ShowAsync(container));
+        MotionControllerSettingsPopupRegistry.Register(MotionControllerTypes.TwinCat, () => ShowAsync(container));
     }
 
     static async Task ShowAsync(IContainerProvider container)
@@ -43,6 +43,8 @@ public static class TwinCATPopupHandler
         var motionBase = container.Resolve<MotionBase>();
         var view = container.Resolve<object>("TwinCATSettingsView");
         var tcViewModel = container.Resolve<TwinCatSettingsViewModel>();
+        // The popup reads and writes the controller it is opened for, as navigating to the view does.
+        tcViewModel.TwinCatSettings.IPAddress = motionBase.MotionBaseIP;
 
         // 让 View 的 DataContext 指向同一个 Singleton VM
         CurrentPlatform.SetDataContext?.Invoke(view, tcViewModel);

@@ -14,9 +14,9 @@ using Timer = System.Timers.Timer;
 namespace MotionHost.Modules.Joystick.ViewModels;
 
 //摇杆类,实现网络通讯协议,实现数据获取
-public class Joystick6AxesClient : ViewModelBase
+public class Joystick6AxesClient : ViewModelBase, IClient
 {
-    //摇杆端modbus tcp服务参数
+    //摇杆端modbus tcp服务参数 (默认值; 实际地址取自 JoystickSettings 的 DeviceIp/DevicePort)
     public const string DeviceIp = "192.168.1.7";
     public const int DevicePort = 8234;
     private TcpClient? _tcpClient = null;
@@ -174,7 +174,7 @@ public class Joystick6AxesClient : ViewModelBase
             _tcpClient = new TcpClient();
             _tcpClient.ReceiveTimeout = 1000;
             _tcpClient.SendTimeout = 1000;
-            _tcpClient.Connect(DeviceIp, DevicePort);
+            _tcpClient.Connect(JoystickSettings.Default.DeviceIp, JoystickSettings.Default.DevicePort);
 
             var master = ModbusIpMaster.CreateIp(_tcpClient);
             // The master and token are captured in locals for the thread, so a later Clear that
@@ -592,6 +592,10 @@ class JoystickSettings : MotionHost.ViewModels.Settings.JsonStorage
 
 
     public bool IsKnobEnable { get; set; }
+
+    /// <summary>摇杆端 Modbus TCP 服务的地址与端口</summary>
+    public string DeviceIp { get; set; } = Joystick6AxesClient.DeviceIp;
+    public int DevicePort { get; set; } = Joystick6AxesClient.DevicePort;
 
     public static JoystickSettings Default
     {

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Serilog;
 using MessageBox.Shared;
+using MotionHost.AppServices.Services;
 using MotionHost.Core;
 using MotionHost.Core.Enums;
 using MotionHost.Devices;
@@ -17,10 +18,11 @@ using OxyPlot.Series;
 using Prism.Events;
 using Prism.Navigation.Regions;
 using System.Diagnostics.CodeAnalysis;
+using ValteNo.CommonModule;
 
 namespace MotionHost.Modules.Joystick.ViewModels
 {
-    public class JoystickWindowViewModel : ViewModelBase
+    public class JoystickWindowViewModel : ViewModelBase, IStrokeScriptPlayback
     {
         private void Init6Axis()
         {
@@ -280,7 +282,7 @@ namespace MotionHost.Modules.Joystick.ViewModels
                     LegendPlacement = LegendPlacement.Inside,
                     LegendOrientation = LegendOrientation.Horizontal,
                     LegendItemOrder = LegendItemOrder.Normal,
-                    LegendItemAlignment = HorizontalAlignment.Left,
+                    LegendItemAlignment = OxyPlot.HorizontalAlignment.Left,
                     LegendSymbolPlacement = LegendSymbolPlacement.Left,
                 };
                 plotModel.Legends.Add(legend);
@@ -439,7 +441,7 @@ namespace MotionHost.Modules.Joystick.ViewModels
             }
         }
 
-        public bool IsRunning => MotionBase.StatusWord == eState.Run;
+        public bool IsRunning => MotionBase.StatusWord == eState.STATE_Running;
 
         public JoystickWindowViewModel(MotionBase motionBase, ScriptPlayer scriptPlayer,
             IRegionManager regionManager, IEventAggregator ea)
@@ -579,18 +581,18 @@ namespace MotionHost.Modules.Joystick.ViewModels
             {
                 switch (inputSetting.Signal)
                 {
-                    case InputSignals.Enable:
+                    case InputSignals.JoystickSwitch:
                         if (inputSetting.IsOn)
                         {
-                            // The Enable input follows the signal level in both directions.
+                            // The joystick switch input follows the signal level in both directions.
                             IsEnable = value;
                         }
 
                         break;
-                    case InputSignals.RunAndHold:
+                    case InputSignals.JoystickRun:
                         if (inputSetting.IsOn)
                         {
-                            // Run and Return-to-origin act only on a true level, while Descend
+                            // Joystick run and hold act only on a true level, while Descend
                             // reacts to any change of its input, whatever its value.
                             if (CanSwitchToRun && value)
                             {
@@ -606,7 +608,7 @@ namespace MotionHost.Modules.Joystick.ViewModels
                         }
 
                         break;
-                    case InputSignals.ReturnToOrigin:
+                    case InputSignals.JoystickHold:
                         if (inputSetting.IsOn)
                         {
                             if (CanSwitchToHold && value)
@@ -692,14 +694,14 @@ namespace MotionHost.Modules.Joystick.ViewModels
                 {
                     IsManualModeSelected = true;
                 }
-                // Every output configured as EnableIsEnable mirrors the new enable state, but only
+                // Every output configured as JoystickSwitch mirrors the new enable state, but only
                 // while the external I/O device is enabled and connected.
                 var ex = ExternalIOClient;
                 if (ex != null && ex.IsEnable && ex.IsConnected)
                 {
                     foreach (var y in ExternalIOSettings.Default.EnumerableY())
                     {
-                        if (y != null && y.IsOn && y.Signal == OutputSignals.EnableIsEnable)
+                        if (y != null && y.IsOn && y.Signal == OutputSignals.JoystickSwitch)
                         {
                             ExternalIOClient.SwitchY((byte)y.Index, _isEnable);
                         }
@@ -1001,6 +1003,67 @@ namespace MotionHost.Modules.Joystick.ViewModels
 
 
         public ScriptPlayer ScriptPlayer { get; }
+
+        #region IStrokeScriptPlayback
+
+        /// <summary>
+        /// Plays a stroke-percent script file on this window's script player, as asked by a digital
+        /// input of the main screen. A running or preparing playback is never interrupted, and a
+        /// file that is not a stroke script is refused.
+        /// </summary>
+        public bool TryPlayStrokeScript(string scriptFile, bool resumeIfLoaded)
+        {
+            if (ScriptPlayer.IsPlaying || ScriptPlayer.IsPreparing || !File.Exists(scriptFile))
+            {
+                return false;
+            }
+
+            // A paused script from the same file resumes where it stopped; otherwise the file is
+            // read again and replaces whatever was loaded.
+            if (!(resumeIfLoaded && ScriptPlayer.Index > 0 && IsLoaded(scriptFile)))
+            {
+                var script = ScriptReader.Read(scriptFile);
+                if (script.MotionMode != MotionModes.StrokePercent)
+                {
+                    Log.Warning("Stroke script playback refused {File}: it is not a stroke-percent script", scriptFile);
+                    return false;
+                }
+                ScriptPlayer.OpenScript(script, scriptFile);
+            }
+
+            if (!ScriptPlayer.CanPlay)
+            {
+                return false;
+            }
+            ScriptPlayer.PlayAsync().Forget();
+            return true;
+        }
+
+        public bool TryStopStrokeScript(string scriptFile)
+        {
+            if (!IsLoaded(scriptFile))
+            {
+                return false;
+            }
+            ScriptPlayer.Stop();
+            return true;
+        }
+
+        public bool TryPauseStrokeScript(string scriptFile)
+        {
+            if (!IsLoaded(scriptFile))
+            {
+                return false;
+            }
+            ScriptPlayer.Pause();
+            return true;
+        }
+
+        /// <summary>File names compare case-insensitively, as the main screen compares them.</summary>
+        private bool IsLoaded(string scriptFile)
+            => string.Equals(ScriptPlayer.SourceFileName, scriptFile, StringComparison.OrdinalIgnoreCase);
+
+        #endregion
 
         private string _recordingFileName = string.Empty;
         private MessageBoxManager? _messageBoxManager;

@@ -16,7 +16,7 @@ namespace MotionHost.Modules.Joystick.ViewModels;
 /// Reads a rotary knob over serial: a 30ms timer writes a read-register request each tick, a 600ms
 /// watchdog marks the link lost when ticks stop, and IsEnable starts or stops a reconnect loop.
 /// </summary>
-public class KnobClient : ViewModelBase, IDisposable
+public class KnobClient : ViewModelBase, IClient, IDisposable
 {
     private readonly System.Timers.Timer _serialPortCheckingTimer = new (600);
     private readonly System.Timers.Timer _serialReadTimer;
