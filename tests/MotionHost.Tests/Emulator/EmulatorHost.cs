@@ -130,6 +130,7 @@ public sealed class EmulatorHost : IDisposable
     {
         if (Platform.StatusWord == eState.STATE_OFF && Platform.CommandWord == eCommandWord.COMMAND_Off) return true;
         motion?.PowerOff();
+        Platform.DigitalInputs = 0;
         Platform.CommandWord = eCommandWord.COMMAND_Off;
         Platform.StatusWord = eState.STATE_OFF;
         return false;

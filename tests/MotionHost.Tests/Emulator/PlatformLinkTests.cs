@@ -91,11 +91,11 @@ public class PlatformLinkTests(EmulatorHost emulator)
 
         motion.PowerUp();
         await WaitUntil(() => motion.StatusWord == eState.STATE_PoweredUp, what: "PoweredUp");
-        await motion.NeutralAndWait();
+        await motion.NeutralAndWait().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(eState.STATE_Neutral, motion.StatusWord);
         Assert.All(motion.DOFs, d => Assert.Equal(0, d.ActualValue, 0.1f));
 
-        await motion.RunAndWait();
+        await motion.RunAndWait().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(eState.STATE_Running, motion.StatusWord);
 
         // Follow-up needs the origin first.
@@ -103,7 +103,7 @@ public class PlatformLinkTests(EmulatorHost emulator)
 
         motion.Neutral();
         await WaitUntil(() => motion.StatusWord == eState.STATE_Neutral, what: "back to neutral");
-        await motion.DescendAndWait();
+        await motion.DescendAndWait().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(eState.STATE_Origin, motion.StatusWord);
         Assert.Equal(motion.BottomPose[5], motion.DOFs[5].ActualValue, 0.5f);
 

@@ -26,6 +26,9 @@ internal static class ViewModelsHost
     /// <summary>The file the next save-file dialog chooses; null cancels it.</summary>
     public static string? NextSaveFile { get; set; }
 
+    /// <summary>The folder the next open-folder dialog picks; null cancels it.</summary>
+    public static string? NextFolder { get; set; }
+
     /// <summary>Held while "the UI thread" runs: one UI action at a time, as on the real one.</summary>
     public static readonly object Ui = new();
 
@@ -37,6 +40,7 @@ internal static class ViewModelsHost
         CurrentPlatform.SetDataContext = (view, viewModel) => ((View)view).DataContext = viewModel;
         CurrentPlatform.CreateOpenFileDialog = () => new OpenFileDialog();
         CurrentPlatform.CreateSaveFileDialog = () => new SaveFileDialog();
+        CurrentPlatform.CreateOpenFolderDialog = () => new OpenFolderDialog();
         CurrentPlatform.GetDeviceId = () => DeviceId;
         CurrentPlatform.IsShuttingDown = false;
         CloseAllMessageBoxes();
@@ -56,7 +60,7 @@ internal static class ViewModelsHost
         container.RegisterSingleton<MovementCommandsViewModel>();
         container.RegisterSingleton<MaintenanceViewModel>();
         container.RegisterSingleton<FilePlayViewModel>();
-        foreach (var name in new[] { "LicenseView", "AboutView", "IOSettingsView", "AddDeviceView", "WarningHisView", "ManualCommandView" })
+        foreach (var name in new[] { "LicenseView", "AboutView", "IOSettingsView", "AddDeviceView", "WarningHisView", "ManualCommandView", "CueingView" })
             container.Register<object, View>(name);
         return container;
     }
@@ -103,6 +107,21 @@ internal static class ViewModelsHost
         {
             FileName = NextOpenFile;
             return FileName is not null;
+        }
+    }
+
+    private sealed class OpenFolderDialog : IOpenFolderDialog
+    {
+        public string? Title { get; set; }
+        public string? InitialDirectory { get; set; }
+        public bool Multiselect { get; set; }
+        public string? FolderName { get; set; }
+
+        public bool? ShowDialog()
+        {
+            if (NextFolder is null) return false;
+            FolderName = NextFolder;
+            return true;
         }
     }
 

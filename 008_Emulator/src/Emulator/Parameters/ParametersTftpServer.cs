@@ -84,7 +84,7 @@ internal class ParametersTftpServer : IDisposable
         return true;
     }
 
-    //写请求：校验来源、注入的错误与平台状态，文件已存在则拒绝，否则新建文件接收数据
+    //写请求：校验来源、注入的错误与平台状态，新建或覆盖文件接收数据
     private void server_OnWriteRequest(ITftpTransfer transfer, EndPoint? client)
     {
         if (RejectUnauthorized(transfer, client)) return;
@@ -113,16 +113,9 @@ internal class ParametersTftpServer : IDisposable
             CancelTransfer(transfer, TftpErrorPacket.AccessViolation);
             return;
         }
-        // Writes only create new files; FileMode.CreateNew below also fails if the file appears in
-        // between.
-        if (File.Exists(filePath))
-        {
-            CancelTransfer(transfer, TftpErrorPacket.FileAlreadyExists);
-            return;
-        }
-
         OutputTransferStatus(transfer, $"Accepting write request from {client}");
-        StartTransfer(transfer, new FileStream(filePath, FileMode.CreateNew));
+        // A write replaces the file of that name: the host writes the parameter files back.
+        StartTransfer(transfer, new FileStream(filePath, FileMode.Create));
     }
 
     private void server_OnReadRequest(ITftpTransfer transfer, EndPoint? client)
