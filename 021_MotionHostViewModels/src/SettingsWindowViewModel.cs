@@ -337,9 +337,9 @@ public class SettingsWindowViewModel : ViewModelBase
 
         // 密码访问
         var result = await PasswordPrompt.ShowAsync(_container, MessageBoxManager, static () => { }, static s => s == "<SDO_PASSWORD>");
-        // Any result other than OK, cancel or a wrong password, leaves Sdo unset so the gate asks
-        // again next time.
-        if (result != MessageBoxResults.OK)
+        // Any result other than Yes (the prompt's answer to a correct password), cancel or a wrong
+        // password, leaves Sdo unset so the gate asks again next time.
+        if (result != MessageBoxResults.Yes)
         {
             return false;
         }

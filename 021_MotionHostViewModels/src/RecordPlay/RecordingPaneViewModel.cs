@@ -22,6 +22,7 @@ public class RecordingPaneViewModel : ViewModelBase
     {
         Service                      = service;
         MotionBase                   = motionBase;
+        Service.Attach(motionBase);
         Service.RecordingChanged     += Service_RecordingChanged;
         MotionBase.PropertyChanged   += MotionBase_PropertyChanged;
         Service.Turntable.PropertyChanged += Turntable_PropertyChanged;

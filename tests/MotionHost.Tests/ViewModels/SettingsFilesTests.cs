@@ -84,6 +84,7 @@ public class SettingsFilesTests
         Directory.CreateDirectory(Root);
         File.WriteAllText(Path.Combine(oldDir, "settings.json"), "{\"HelixSetting\":{\"MaxStroke\":123}}");
         File.Delete(Path.Combine(Root, "MainSettings.json"));
+        File.Delete(Path.Combine(Root, "JoystickSettings.json"));
         File.WriteAllText(Path.Combine(oldDir, "RockerSettings.json"), "{\"rocker\":1}");
         File.WriteAllText(Path.Combine(oldDir, "XPlaneSettings.json"), "{\"old\":1}");
         File.WriteAllText(Path.Combine(Root, "XPlaneSettings.json"), "{\"new\":1}");

@@ -88,7 +88,7 @@ public class SignalViewModel : ViewModelBase
 
         // The watchdog starts only after the connect completes and the receive loop has been
         // launched.
-        await _tcpClient.ConnectAsync("192.168.1.8", 8234);
+        await _tcpClient.ConnectAsync(ExternalIOSettings.Default.ServerHost, ExternalIOSettings.Default.ServerPort);
         _ = ReceiveDataAsync(_tcpClient);
 
         _timer.Start();
