@@ -10,6 +10,18 @@ public enum AC_MEMORY_STATUS
     CONNECTED = 2 /* connected to AC */
 }
 
+/// <summary>
+/// The game's state in the graphics map. Only OFF's value (0, the default) is implied by the code;
+/// the others follow in the order AssettoCorsa.StatusNameLookup lists them.
+/// </summary>
+public enum AC_STATUS
+{
+    AC_OFF = 0,
+    AC_LIVE = 1,
+    AC_PAUSE = 2,
+    AC_REPLAY = 3
+}
+
 public enum AC_FLAG_TYPE
 {
     AC_NO_FLAG = 0,

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace MotionHost.Modules.GameData.ViewModels;
 

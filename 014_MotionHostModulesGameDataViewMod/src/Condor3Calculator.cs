@@ -17,7 +17,7 @@ public class Condor3Calculator
     /// This is 180/π, so 1 rad becomes about 57.3 degrees.
     /// </summary>
     private const float RadToDeg = 57.295776f;
-    private readonly AngularRateCalculator _yawRateCalculator = new AngularRateCalculator(AngularRateCalculator.AngleRange.Range360, 10);
+    private readonly AngularRateCalculator _yawRateCalculator = new AngularRateCalculator(AngularRateCalculator.AngleRange.ZeroTo360, 10);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorX = new MultiFrameAccelerationCalculator(30);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorY = new MultiFrameAccelerationCalculator(30);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorZ = new MultiFrameAccelerationCalculator(30);

@@ -18,8 +18,8 @@ public class DiRT3Calculator
     /// <summary>
     /// Pitch and roll lie in -180..180, so the rate calculators are told that range.
     /// </summary>
-    private readonly AngularRateCalculator _pitchRateCalculator = new (AngularRateCalculator.AngleRange.M180P180, 10);
-    private readonly AngularRateCalculator _rollRateCalculator = new (AngularRateCalculator.AngleRange.M180P180, 10);
+    private readonly AngularRateCalculator _pitchRateCalculator = new (AngularRateCalculator.AngleRange.Negative180To180, 10);
+    private readonly AngularRateCalculator _rollRateCalculator = new (AngularRateCalculator.AngleRange.Negative180To180, 10);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorX = new (100);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorY = new (100);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorZ = new (100);

@@ -19,6 +19,9 @@ using ValteNo.CommonModule;
 
 namespace MotionHost.Modules.GameData.ViewModels;
 
+// The static Cueing class, which the namespace MotionHost.Cueing would otherwise shadow here.
+using Cueing = global::MotionHost.Cueing.Cueing;
+
 /// <summary>
 /// 游戏数据监视画面的ViewModel
 /// </summary>
@@ -32,6 +35,9 @@ public class GameDataViewModel : ViewModelBase, IDisposable
     /// 运动平台数据
     /// </summary>
     public MotionBase MotionBase { get; }
+
+    /// <summary>The game-data window's own message boxes; without one they show in the main window.</summary>
+    public MessageBoxManager? MessageBoxManager { get; set; }
 
     /// <summary>
     /// 是否调试模式
@@ -152,7 +158,7 @@ public class GameDataViewModel : ViewModelBase, IDisposable
                 _csvLogger = new CsvLogger(RecordingFile);
                 // The header order must match the order of the six values Cueing.Calculate
                 // returns, because LogData writes outData as it is.
-                _csvLogger.LogData("Pitch", "Roll", "Yaw", "Sway", "Surge", "Heave");
+                _csvLogger.LogData(["Roll", "Pitch", "Yaw", "Surge", "Sway", "Heave"]);
             }
             else
             {
@@ -626,7 +632,7 @@ public class GameDataViewModel : ViewModelBase, IDisposable
         if ((Working || IsManuallySetGameData) && MotionBase is { IsConnected: true, IsSelfChecking: false, IsFrozen: false })
         {
             // Moves are sent only while the controller is in the RUN command state.
-            if (MotionBase.ControlWord == eCommandWord.MC_StateCmd_RUN) 
+            if (MotionBase.ControlWord == eCommandWord.COMMAND_Run) 
             {
                 // When DI2 is set, no move is sent, but the monitor packet below is still emitted.
                 if (!MotionBase.DI2)
@@ -688,9 +694,9 @@ public class GameDataViewModel : ViewModelBase, IDisposable
         if (!MotionBase.IsSelfChecking)
         {
             // DI2 takes priority and lowers the platform. Otherwise a working session with a
-            // connected game re-issues Run whenever the status is not STAYSERVO.
+            // connected game re-issues Run whenever the status is not Running.
             if (MotionBase is { DI2: true }) MotionBase.Descend();
-            else if (Working && SelectedGameSource is not null && SelectedGameSource.IsConnected && MotionBase.StatusWord != eState.MC_StateCmd_STAYSERVO && !MotionBase.DI2)
+            else if (Working && SelectedGameSource is not null && SelectedGameSource.IsConnected && MotionBase.StatusWord != eState.STATE_Running && !MotionBase.DI2)
                 MotionBase.Run();
         }
         // The source is ticked on every frame, even during self-check, so its timing follows the
@@ -760,7 +766,7 @@ public class GameDataViewModel : ViewModelBase, IDisposable
             {
                 // The box is closed before publishing so the licence popup is not stacked under
                 // it.
-                MessageBoxManager.Default.CloseMessageBox(vm);
+                (MessageBoxManager ?? MessageBoxManager.Default).CloseMessageBox(vm);
                 _ea.GetEvent<ShowLicensePopupEvent>().Publish();
             }
         });
@@ -768,9 +774,9 @@ public class GameDataViewModel : ViewModelBase, IDisposable
         {
             ButtonContent = CurrentPlatform.GetResource?.Invoke("LangResOK") as string,
             IsDefault = true,
-            ClickAction = () => MessageBoxManager.Default.CloseMessageBox(vm)
+            ClickAction = () => (MessageBoxManager ?? MessageBoxManager.Default).CloseMessageBox(vm)
         });
-        MessageBoxManager.Default.ShowMessageBox(vm);
+        (MessageBoxManager ?? MessageBoxManager.Default).ShowMessageBox(vm);
     }
 
     /// <summary>
@@ -813,7 +819,7 @@ public class GameDataViewModel : ViewModelBase, IDisposable
         // The view is resolved once by the name "CueingView" and reused, so every dialog shares
         // one view and one _cueingViewModel.
         _cueingView ??= _container.Resolve<Object>("CueingView");
-        _cueingViewModel.ReloadFromGameSettings(SelectedGameSource.GameSettings.CueingSetting);
+        _cueingViewModel.ReloadFromGameSettings(SelectedGameSource.GameSettings);
         CurrentPlatform.SetDataContext?.Invoke(_cueingView, _cueingViewModel);
         MessageBoxViewModel vm = new()
         {
@@ -833,7 +839,7 @@ public class GameDataViewModel : ViewModelBase, IDisposable
                 // Reset only fills the editor with defaults. Nothing reaches Cueing or
                 // GameSettings until Apply or Apply and Save is clicked.
                 var vm = SelectedGameSource.NewDefaultGameSettings();
-                _cueingViewModel.ReloadFromGameSettings(vm.CueingSetting);
+                _cueingViewModel.ReloadFromGameSettings(vm);
             }
         });
         vm.ButtonBehaviors.Add(new ButtonBehavior()
@@ -866,9 +872,9 @@ public class GameDataViewModel : ViewModelBase, IDisposable
             ButtonContent = CurrentPlatform.GetResource?.Invoke("LangResClose") as string,
             Tooltip = CurrentPlatform.GetResource?.Invoke("LangResCueingCloseTip") as string,
             IsCancel = true,
-            ClickAction = () => MessageBoxManager.Default.CloseMessageBox(vm)
+            ClickAction = () => (MessageBoxManager ?? MessageBoxManager.Default).CloseMessageBox(vm)
         });
-        MessageBoxManager.Default.ShowMessageBox(vm);
+        (MessageBoxManager ?? MessageBoxManager.Default).ShowMessageBox(vm);
     }
 
     /// <summary>
@@ -879,7 +885,7 @@ public class GameDataViewModel : ViewModelBase, IDisposable
     {
         if (SelectedGameSource?.GameSettings is null) return;
         Log.Information("Load motion parameters for game: {0}", SelectedGameSource.Name);
-        Cueing.Mode = SelectedGameSource.GameSettings.CueingSetting.CueingMode;
+        Cueing.Mode = SelectedGameSource.GameSettings.CueingMode;
         Cueing.KSurgePitch = SelectedGameSource.GameSettings.CueingSetting.KpSurgeToPitch;
         Cueing.KSwayRoll = SelectedGameSource.GameSettings.CueingSetting.KpSwayToRoll;
         Cueing.DeadZone = SelectedGameSource.GameSettings.CueingSetting.DeadZone;
@@ -974,7 +980,6 @@ public class GameDataViewModel : ViewModelBase, IDisposable
         // Without GameSettings the edits are kept only in the editor and Cueing.
         if (SelectedGameSource?.GameSettings is null) return;
         var setting = SelectedGameSource.GameSettings.CueingSetting;
-        setting.CueingMode = _cueingViewModel.CueingMode;
         setting.KpSurgeToPitch = _cueingViewModel.KpSurgeToPitch;
         setting.KpSwayToRoll = _cueingViewModel.KpSwayToRoll;
         setting.DeadZone[0] = _cueingViewModel.AccXDeadZone;

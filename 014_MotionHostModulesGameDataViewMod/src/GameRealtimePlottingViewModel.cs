@@ -117,7 +117,7 @@ public class GameRealtimePlottingViewModel : ViewModelBase, IRegionAware
             LegendPlacement = LegendPlacement.Inside,
             LegendOrientation = LegendOrientation.Horizontal,
             LegendItemOrder = LegendItemOrder.Normal,
-            LegendItemAlignment = HorizontalAlignment.Left,
+            LegendItemAlignment = OxyPlot.HorizontalAlignment.Left,
             LegendSymbolPlacement = LegendSymbolPlacement.Left
         };
 

@@ -1,8 +1,5 @@
 using System;
 using System.Diagnostics;
-using MotionHost.MFS.ViewModels;
-using MotionHost.ViewModels.GameSourceDescription;
-using MotionHost.ViewModels.Models;
 using MotionHost.ViewModels.Settings.GameSourceSettings;
 using Serilog;
 using ValteNo.CommonModule;

@@ -5,7 +5,6 @@ using MotionHost.ViewModels.Settings;
 using MotionHost.ViewModels.Settings.GameSourceSettings;
 using System;
 using MessageBox.Shared;
-using MotionHost.ViewModels.Settings.Profiles;
 
 namespace MotionHost.Modules.GameData.ViewModels;
 

@@ -1,6 +1,5 @@
 using MotionHost.Core;
 using MotionHost.ViewModels.Settings.GameSourceSettings;
-using Prism.Mvvm;
 using System;
 using System.Diagnostics;
 using System.Net;

@@ -75,9 +75,9 @@ public class Limits2PoseCalculator
     }
 
     private readonly Stopwatch _stopwatch = new();
-    private readonly AngularRateCalculator _yawRateCalculator = new(AngularRateCalculator.AngleRange.NegativeOneEightyToOneEighty);
-    private readonly AngularRateCalculator _pitchRateCalculator = new(AngularRateCalculator.AngleRange.NegativeOneEightyToOneEighty);
-    private readonly AngularRateCalculator _rollRateCalculator = new(AngularRateCalculator.AngleRange.NegativeOneEightyToOneEighty);
+    private readonly AngularRateCalculator _yawRateCalculator = new(AngularRateCalculator.AngleRange.Negative180To180);
+    private readonly AngularRateCalculator _pitchRateCalculator = new(AngularRateCalculator.AngleRange.Negative180To180);
+    private readonly AngularRateCalculator _rollRateCalculator = new(AngularRateCalculator.AngleRange.Negative180To180);
 
     private TelemetryData? _previousTelemetryData;
     private DataToHost? _previousResult;

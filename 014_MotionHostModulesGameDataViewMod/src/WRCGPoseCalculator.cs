@@ -105,9 +105,9 @@ public class WRCGPoseCalculator
     /// Yaw is in the 0-360 range here (see 360 minus yaw below), so its rate calculator is set to
     /// wrap that range.
     /// </summary>
-    private readonly AngularRateCalculator _yawRateCalculator = new(AngularRateCalculator.AngleRange.ZeroToThreeSixty, 4);
-    private readonly AngularRateCalculator _pitchRateCalculator = new(AngularRateCalculator.AngleRange.NegativeOneEightyToOneEighty);
-    private readonly AngularRateCalculator _rollRateCalculator = new(AngularRateCalculator.AngleRange.NegativeOneEightyToOneEighty);
+    private readonly AngularRateCalculator _yawRateCalculator = new(AngularRateCalculator.AngleRange.ZeroTo360, 4);
+    private readonly AngularRateCalculator _pitchRateCalculator = new(AngularRateCalculator.AngleRange.Negative180To180);
+    private readonly AngularRateCalculator _rollRateCalculator = new(AngularRateCalculator.AngleRange.Negative180To180);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorX = new(4);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorY = new(4);
     private readonly MultiFrameAccelerationCalculator _accelerationCalculatorZ = new(4);

@@ -4,7 +4,11 @@ using CueingFilter = MotionHost.Cueing.Cueing;
 namespace MotionHost.Tests.Cueing;
 
 // The static Cueing keeps its state between calls, so every test here starts from Reset and the
-// defaults the game-data screen loads before it runs.
+// defaults the game-data screen loads before it runs; the game-data tests drive it too, so this
+// collection runs on its own.
+[CollectionDefinition(nameof(CueingTests), DisableParallelization = true)]
+public class CueingCollection;
+
 [Collection(nameof(CueingTests))]
 public class CueingTests
 {
@@ -12,6 +16,20 @@ public class CueingTests
 
     public CueingTests()
     {
+        // Cueing's own defaults, which the game-data tests change.
+        CueingFilter.HighPassDamping = 1;
+        CueingFilter.HighPassCutoffFrequency1 = CueingFilter.HighPassCutoffFrequency2 = 1.5;
+        CueingFilter.LowPassDamping = 1;
+        CueingFilter.LowPassCutoffFrequency = 3;
+        CueingFilter.KpPitch = CueingFilter.KpRoll = 1;
+        CueingFilter.KpYaw = 0;
+        CueingFilter.KpSway = CueingFilter.KpSurge = CueingFilter.KpHeave = 1;
+        CueingFilter.CoefKpPitch = CueingFilter.CoefKpRoll = 1;
+        CueingFilter.AngleHighPassDamping = 1;
+        CueingFilter.AngleHighPassCutoffFrequency = 1.5f;
+        CueingFilter.DirectAccLpCutoffFrequency = 10;
+        CueingFilter.KSurgePitchJerk = CueingFilter.KSwayRollJerk = 0;
+        CueingFilter.DirectRollMin = CueingFilter.DirectRollMax = 0;
         CueingFilter.Mode = CueingMode.Flight;
         CueingFilter.HighPassIntegratorOrder = HighPassIntegratorOrder.SecondOrder;
         CueingFilter.KSurgePitch = 0;
