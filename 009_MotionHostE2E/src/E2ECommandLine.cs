@@ -48,7 +48,7 @@ namespace MotionHost.E2E
                 all.Count, filter == null && only == null ? "" : ", 命中的标 ★");
             foreach (E2EScenario s in all)
             {
-                string hw = s.RequiredHardware == HardwareGate.None ? "" : $"  [需要 {s.RequiredHardware}]";
+                string hw = s.RequiredHardware == E2EHardware.None ? "" : $"  [需要 {s.RequiredHardware}]";
                 Log.Information("[E2E-CLI]   {Hit} {Chapter,-5} {Name}{Hw}", selected.Contains(s) ? "★" : " ",
                     s.Chapter, s.Name, hw);
             }

@@ -156,8 +156,8 @@ internal static class E2EManifest
                 ctx.Note($"采集 FollowUp(进随动): 从 {from} 出发");
 
                 var entering = ctx.MotionBase.FollowUpAndWait();
-                await ctx.WaitUntilAsync(() => ctx.MotionBase.StatusWord == eState.STATE_Loose,
-                    $"FollowUp 到达 {eState.STATE_Loose}", 90_000, ct);
+                await ctx.WaitUntilAsync(() => ctx.MotionBase.StatusWord == eState.STATE_ActuatorFollowUp,
+                    $"FollowUp 到达 {eState.STATE_ActuatorFollowUp}", 90_000, ct);
                 await entering;
 
                 string path;
@@ -217,9 +217,9 @@ internal static class E2EManifest
             }
 
             ctx.MotionBase.PtpStart(param);
-            await ctx.WaitUntilAsync(() => ctx.MotionBase.MotionState != eSubState.MOTION_STATE_PTP_REACHED,
+            await ctx.WaitUntilAsync(() => ctx.MotionBase.MotionState != eSubState.PTP_REACHED,
                 "下位机确认接收 PTP 命令(子状态离开 PTP_REACHED)", 20_000, ct);
-            await ctx.WaitSubStateAsync(eSubState.MOTION_STATE_PTP_REACHED, 60_000, ct);
+            await ctx.WaitSubStateAsync(eSubState.PTP_REACHED, 60_000, ct);
             await Task.Delay(500, ct);
 
             ctx.AssertPoseReached(target, "PTP 到位后姿态收敛到目标");
@@ -285,7 +285,7 @@ internal static class E2EManifest
 
             ctx.MotionBase.SineStart(param);
             await ctx.WaitUntilAsync(() => ctx.MotionBase.MotionState is
-                eSubState.MOTION_STATE_SINE_REACHED or eSubState.MOTION_STATE_SINE_MOVING,
+                eSubState.SINE or eSubState.SINE_MOVING,
                 "子状态进入 SINE", 30_000, ct);
 
             // 3 秒内 Roll 应当有明显摆动。
@@ -370,7 +370,7 @@ internal static class E2EManifest
             void OnState(object? _, PropertyChangedEventArgs e)
             {
                 if (e.PropertyName == nameof(MotionBase.MotionState)
-                    && ctx.MotionBase.MotionState == eSubState.MOTION_STATE_PTP_REACHED)
+                    && ctx.MotionBase.MotionState == eSubState.PTP_REACHED)
                     Interlocked.Increment(ref reached);
             }
 
@@ -467,7 +467,7 @@ internal static class E2EManifest
             // 240 行升沉:从 0 升到峰值再回到 0。
             var script = new MotionHost.Script.Script
             {
-                MotionMode = MotionModes.Line
+                MotionMode = MotionModes.Pose
             };
             for (int i = 0; i < 240; i++)
             {
@@ -773,7 +773,7 @@ internal static class E2EManifest
     /// <remarks>
     /// TCP 可达性探测 —— 连不上或超时都返回 false。
     /// </remarks>
-    private static async Task<bool> IsTcpReachableAsync(string host, int port, int timeoutMs)
+    internal static async Task<bool> IsTcpReachableAsync(string host, int port, int timeoutMs)
     {
         try
         {

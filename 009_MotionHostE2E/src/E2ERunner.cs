@@ -1,11 +1,6 @@
 using System.Diagnostics;
 
 using MotionHost.Core.Enums;
-using MotionHost.Devices.ChamberAlloc;
-
-using MotionHost.MtcControlModule.Services;
-using MotionHost.Services;
-using MotionHost.ViewModels.Main;
 
 using Serilog;
 
@@ -158,7 +153,7 @@ internal static class E2ERunner
         try
         {
             // 已经归位就立即返回
-            if (ctx.MotionBase.StatusWord == eState.Ready) return;
+            if (ctx.MotionBase.StatusWord == eState.STATE_Neutral) return;
             Log.Information("[E2E]   归位中 (当前 {StatusWord})…", ctx.MotionBase.StatusWord);
             // WaitAsync throws TimeoutException after 60 s; it is caught below, so a stuck base is
             // logged without blocking the run.

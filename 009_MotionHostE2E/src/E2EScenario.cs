@@ -19,12 +19,19 @@ internal sealed record E2EScenario(
     string Name,
     /// <summary>场景动作, 内部用 StepAsync*/WaitFor 完成断言, 断言失败抛 <see cref="E2EAssertException"/>。</summary>
     Func<E2EContext, CancellationToken, Task> RunAsync,
+    E2EHardware intent = E2EHardware.None,
+    Func<E2EContext, CancellationToken, Task>? onTeardown = null,
+    int timeoutMs = 60000)
+{
     /// <summary>场景依赖的硬件, 任一缺失则跳过本条。</summary>
-    E2EHardware RequiredHardware = E2EHardware.None,
+    public E2EHardware RequiredHardware { get; } = intent;
+
     /// <summary>忠实收尾回调 —— 关闭本场景开启的特殊模组/遥操。</summary>
-    Func<E2EContext, CancellationToken, Task>? Cleanup = null,
+    public Func<E2EContext, CancellationToken, Task>? Cleanup { get; } = onTeardown;
+
     /// <summary>单条超时(ms), 超时记失败并继续下一条 —— 防止某条卡死把整轮拖住。</summary>
-    int TimeoutMs = 60000);
+    public int TimeoutMs { get; } = timeoutMs;
+}
 
 /// <summary>场景断言失败 —— 执行器识别并记为 Failed 而非 Skipped。</summary>
 internal sealed class E2EAssertException(string message) : Exception(message);
