@@ -1,5 +1,4 @@
 using MahApps.Metro.Controls;
-using MotionHost.ViewModels.Functions;
 
 namespace MotionHost
 {

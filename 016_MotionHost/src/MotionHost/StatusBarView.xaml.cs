@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using MotionHost.Notifications;
 using MotionHost.ViewModels;
 
 namespace MotionHost

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using MotionHost.Controls;
-using MotionHost.Notifications;
 using MotionHost.ViewModels;
 
 namespace MotionHost

@@ -38,7 +38,7 @@ public partial class FourAxisContainerView
         // Rebuilds the structure only when IsConnected changes to true and the device type is IPC.
         if (e.PropertyName != nameof(_motionBase.IsConnected) ||
             !_motionBase.IsConnected ||
-            _motionBase.DeviceType != MotionHost.Core.Enums.eDeviceType.IPC)
+            _motionBase.DeviceType != MotionHost.Core.DeviceTypes.IPC)
             return;
         FourAxisView.InitStructure(1185, 650, 584, 150, 34, 40, 24.5f);
     }
@@ -49,7 +49,7 @@ public partial class FourAxisContainerView
         // DOF values are passed, and the last argument is fixed at 0.
         if (_fourAxisContainerViewModel is
             { IsModelVisible: true } &&
-            _motionBase.StatusWord != MotionHost.Core.Enums.eState.Fault)
+            _motionBase.StatusWord != MotionHost.Core.Enums.eState.STATE_Fault)
             FourAxisView.SetPose(
                 _motionBase.DOFs[0].ActualValue,
                 _motionBase.DOFs[1].ActualValue,

@@ -31,12 +31,12 @@ internal sealed class WpfE2EHost : IE2EHost
     /// Returns true only for OK. Cancel or closing the box yields false.
     /// </summary>
     public Task<bool> ConfirmAsync(string title, string message)
-        => Task.FromResult(MessageBox.Show(_mainWindow, message, title, MessageBoxButton.OKCancel, MessageBoxImage.Information)
+        => Task.FromResult(System.Windows.MessageBox.Show(_mainWindow, message, title, MessageBoxButton.OKCancel, MessageBoxImage.Information)
             == MessageBoxResult.OK);
 
     public Task ShowMessageAsync(string title, string message, bool warning)
     {
-        MessageBox.Show(_mainWindow, message, title, MessageBoxButton.OK,
+        System.Windows.MessageBox.Show(_mainWindow, message, title, MessageBoxButton.OK,
             warning ? MessageBoxImage.Warning : MessageBoxImage.Information);
         return Task.CompletedTask;
     }

@@ -117,7 +117,6 @@ public static class CaptureManifest
             MovementPaneJob("movement-reversing-sequence", "ReversingSequenceView", mainWindow, container),
             MovementPaneJob("movement-file-play", "FilePlayView", mainWindow, container),
             WindowJob<MotionHost.MovementCommands.GameData.GameDataWindow, GameDataViewModel>("movement-game-data", container),
-            GameDataPilotJob(container),
             MovementPaneJob("movement-gamepad", "GamepadView", mainWindow, container),
             WindowJob<MotionHost.Tools.Maintenance.MaintenanceWindow, MaintenanceViewModel>("maintenance", container),
             MaintenanceEnterConfirmJob(container),
@@ -402,7 +401,7 @@ public static class CaptureManifest
                 EnsureMainWindowSize(mainWindow);
                 object view = container.Resolve<object>("CueingView");
                 CueingViewModel cueingVm = new();
-                cueingVm.ReloadFromGameSettings(GameSourceXPlane.Default.NewDefaultGameSettings().CueingSetting);
+                cueingVm.ReloadFromGameSettings(GameSourceXPlane.Default.NewDefaultGameSettings());
                 CrossPlatform.CurrentPlatform.SetDataContext?.Invoke(view, cueingVm);
 
                 messageBoxVm = new MessageBoxViewModel
@@ -475,7 +474,6 @@ public static class CaptureManifest
     private static CaptureJob MtcStatusPanelJob(System.Windows.Window mainWindow, IContainerProvider container)
     {
         bool originalMidiEnabled = false;
-        bool originalMtcVisible = false;
         return new CaptureJob(
             "mtc-status-panel",
             async ct =>
@@ -483,21 +481,14 @@ public static class CaptureManifest
                 EnsureMainWindowSize(mainWindow);
                 MotionHost.Modules.Mtc.ViewModels.MidiService midi = MotionHost.Modules.Mtc.ViewModels.MidiService.Default;
                 originalMidiEnabled = midi.IsEnabled;
+                // The status panel shows the MTC panel while MTC is enabled.
                 midi.IsEnabled = true;
-                if (TryGetActiveViewModel<StatusViewModel>(container, MotionHost.ViewModels.NavigateAddresses.StatusViewRegion) is { } statusVm)
-                {
-                    originalMtcVisible = statusVm.IsMtcViewVisible;
-                    statusVm.IsMtcViewVisible = true;
-                }
 
                 await Task.Delay(300, ct);
                 return SnapshotOf(FindElementOrThrow(mainWindow, "MtcStatusPanel"));
             },
             async ct =>
             {
-                if (TryGetActiveViewModel<StatusViewModel>(container, MotionHost.ViewModels.NavigateAddresses.StatusViewRegion) is { } statusVm)
-                    statusVm.IsMtcViewVisible = originalMtcVisible;
-
                 MotionHost.Modules.Mtc.ViewModels.MidiService.Default.IsEnabled = originalMidiEnabled;
                 await Task.Delay(200, ct);
             },
@@ -530,7 +521,7 @@ public static class CaptureManifest
         MotionHost.Tools.Joystick.JoystickWindow? window = null;
         MotionHost.Modules.Joystick.ViewModels.JoystickWindowViewModel? vm = null;
         bool originalIsEnable = false;
-        MotionHost.Modules.Joystick.ViewModels.OperateModes originalOperateMode = MotionHost.Modules.Joystick.ViewModels.OperateModes.Unified;
+        MotionHost.Modules.Joystick.ViewModels.OperateModes originalOperateMode = MotionHost.Modules.Joystick.ViewModels.OperateModes.Run;
         return new CaptureJob(
             "joystick",
             async ct =>
@@ -553,7 +544,7 @@ public static class CaptureManifest
                 // The original mode and enable state are saved before being changed, so the
                 // restore step can put them back.
                 originalOperateMode = vm.OperateMode;
-                vm.OperateMode = MotionHost.Modules.Joystick.ViewModels.OperateModes.RandomMotion;
+                vm.OperateMode = MotionHost.Modules.Joystick.ViewModels.OperateModes.Run;
                 originalIsEnable = vm.IsEnable;
                 vm.IsEnable = true;
                 // Enabling can be refused by the view model. IsManualModeSelected staying false
@@ -588,8 +579,8 @@ public static class CaptureManifest
                 await Task.Delay(200, ct);
             },
             700,
-            closeBefore: true,
-            measureAnnotations: _ => Task.FromResult(JoystickAnnotations(window)));
+            CloseBefore: true,
+            Annotate: _ => Task.FromResult(JoystickAnnotations(window)));
     }
 
     private static IReadOnlyList<Annotation> JoystickAnnotations(System.Windows.Window? joystickWindow)
@@ -731,40 +722,6 @@ public static class CaptureManifest
             500);
     }
 
-    private static CaptureJob GameDataPilotJob(IContainerProvider container)
-    {
-        MotionHost.MovementCommands.GameData.GameDataWindow? window = null;
-        GameSourceBase? originalSource = null;
-        return new CaptureJob(
-            "movement-game-data-motion-pilot",
-            async ct =>
-            {
-                GameDataViewModel viewModel = container.Resolve<GameDataViewModel>();
-                originalSource = viewModel.SelectedGameSource;
-                // The original source is remembered and set back on the view model resolved in the
-                // restore step.
-                viewModel.SelectedGameSource = GameSourcePilot.Default;
-
-                window = new MotionHost.MovementCommands.GameData.GameDataWindow { DataContext = viewModel };
-                window.Show();
-                await Task.Delay(300, ct);
-                return window;
-            },
-            async ct =>
-            {
-                window?.Close();
-                window = null;
-                if (originalSource is not null)
-                {
-                    container.Resolve<GameDataViewModel>().SelectedGameSource = originalSource;
-                    originalSource = null;
-                }
-
-                await Task.Delay(200, ct);
-            },
-            600);
-    }
-
     private static CaptureJob WarningHistoryJob(System.Windows.Window mainWindow, IContainerProvider container)
     {
         MessageBoxViewModel? messageBoxVm = null;
@@ -806,7 +763,7 @@ public static class CaptureManifest
                 await Task.Delay(200, ct);
             },
             500,
-            closeBefore: true);
+            CloseBefore: true);
     }
 
     private static CaptureJob TwinCatSettingsJob(System.Windows.Window mainWindow)

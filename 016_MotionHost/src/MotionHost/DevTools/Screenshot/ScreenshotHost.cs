@@ -81,7 +81,7 @@ public static class ScreenshotHost
             ? $"截图批处理完成,成功 {results.Count} 张。\n\n输出目录:\n{outputRoot}"
             : $"截图批处理完成,成功 {results.Count - saved} / 共 {results.Count}。\n\n"
                 + $"以下 {saved} 张失败:\n{FailureDetails(failed)}\n\n输出目录:\n{outputRoot}";
-        MessageBox.Show(mainWindow, summary, "截图批处理", MessageBoxButton.OK,
+        System.Windows.MessageBox.Show(mainWindow, summary, "截图批处理", MessageBoxButton.OK,
             saved == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
     }
 
