@@ -5,12 +5,10 @@ using MotionHost.Core;
 using MotionHost.Core.DataStruct;
 using MotionHost.Core.Enums;
 using MotionHost.Core.Integration;
-using MotionHost.Core.kinematic;
-using MathNet.Numerics.LinearAlgebra;
-using MathNet.Numerics.LinearAlgebra.Single;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 using static MotionHost.Tests.TestEnvironment;
+using static MotionHost.Tests.ViewModels.MovementCards;
 
 namespace MotionHost.Tests.Emulator;
 
@@ -31,12 +29,12 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         await Platform.ToRunning(motion, eSubState.DOF);
 
         motion.Move(4, -3, 2, 20, -15, 10);
-        await Platform.PoseReached(motion, [4, -3, 2, 20, -15, 10]);
+        await PoseReached(motion, [4, -3, 2, 20, -15, 10]);
         Assert.Equal(eSubState.DOF, motion.MotionState);
 
         // The emulator clamps each axis to its limits: 20° for the angles, 300 mm for surge.
         motion.Move(30, 0, -25, 350, 0, 0);
-        await Platform.PoseReached(motion, [20, 0, -20, 300, 0, 0]);
+        await PoseReached(motion, [20, 0, -20, 300, 0, 0]);
 
         // The jog starts from its own zero offsets and adds 10°/s × 10 ms per frame while held.
         var cp = new CommandParameters();
@@ -44,7 +42,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         motion.JogPositiveDown(0, cp);
         await WaitUntil(() => motion.DOFs[0].ActualValue is > 1 and < 10 && MathF.Abs(motion.DOFs[3].ActualValue) < 0.05f, what: "the roll jog");
         motion.JogPositiveUp();
-        await Platform.Holds(motion, () => motion.DOFs[0].ActualValue);
+        await Holds(motion, () => motion.DOFs[0].ActualValue);
     }
 
     [Fact]
@@ -59,7 +57,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         var cp = new CommandParameters();
         cp.Pos[5] = start > 20 ? -40 : 40;
         motion.StepStart(cp);
-        await Platform.PoseReached(motion, [0, 0, 0, 0, 0, cp.Pos[5]]);
+        await PoseReached(motion, [0, 0, 0, 0, 0, cp.Pos[5]]);
 
         Assert.All(heaves, h => Assert.True(MathF.Abs(h - start) < 0.05f || MathF.Abs(h - cp.Pos[5]) < 0.05f, $"heave {h} between the levels"));
     }
@@ -77,7 +75,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         cp.Pos[5] = 30; cp.Vel[5] = 50;
         motion.PtpStart(cp);
         await WaitUntil(() => subStates.Contains(eSubState.PTP_MOVING) && motion.MotionState == eSubState.PTP_REACHED, what: "PTP reached");
-        await Platform.PoseReached(motion, [6, 0, 0, 0, 0, 30]);
+        await PoseReached(motion, [6, 0, 0, 0, 0, 30]);
 
         cp = new CommandParameters();
         cp.Pos[0] = -6; cp.Vel[0] = 3;
@@ -86,7 +84,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         await WaitUntil(() => motion.MotionState == eSubState.PTP_MOVING && motion.DOFs[0].ActualValue < 4, what: "the PTP move on its way");
         motion.PtpStop();
         await WaitUntil(() => motion.MotionState == eSubState.PTP_STOPPED, what: "PTP stopped");
-        var held = await Platform.Holds(motion, () => motion.DOFs[0].ActualValue);
+        var held = await Holds(motion, () => motion.DOFs[0].ActualValue);
         Assert.InRange(held, -5, 4);
     }
 
@@ -106,7 +104,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         Assert.Equal(0, motion.DOFs[1].ActualValue, 0.01f);
 
         await Platform.ToRunning(motion);
-        var neutral = Platform.NeutralStrokes(motion);
+        var neutral = NeutralStrokes(motion);
         cp = new CommandParameters();
         cp.Amp[0] = 20; cp.Freq[0] = 1;
         motion.ActuatorSineStart(cp);
@@ -122,7 +120,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
     {
         using var motion = await ConnectAsync();
         await Platform.ToRunning(motion);
-        var neutral = Platform.NeutralStrokes(motion);
+        var neutral = NeutralStrokes(motion);
 
         // The jog offsets count from the neutral strokes.
         var cp = new CommandParameters();
@@ -130,10 +128,10 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         motion.ActuatorJogPositiveDown(2, cp);
         await WaitUntil(() => motion.Actuators[2].Stroke > neutral[2] + 2, what: "stroke 3 to lengthen");
         motion.ActuatorJogPositiveUp();
-        await Platform.Holds(motion, () => motion.Actuators[2].Stroke);
+        await Holds(motion, () => motion.Actuators[2].Stroke);
 
         Assert.Equal(eSubState.ActuatorPos, motion.MotionState);
-        var after = Platform.Strokes(motion);
+        var after = Strokes(motion);
         foreach (var i in new[] { 0, 1, 3, 4, 5 }) Assert.Equal(neutral[i], after[i], 0.05f);
     }
 
@@ -152,7 +150,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
             await WaitUntil(() => motion.IsAutonomousPlaybackRunning && motion.DOFs[0].ActualValue > 0.5f, what: "playing");
             motion.AutonomousPlaybackPause();
             await WaitUntil(() => motion.MotionState == eSubState.PLAYBACK_PAUSED, what: "paused");
-            var paused = await Platform.Holds(motion, () => motion.DOFs[0].ActualValue);
+            var paused = await Holds(motion, () => motion.DOFs[0].ActualValue);
             motion.AutonomousPlaybackStart(3);
             await WaitUntil(() => motion.MotionState == eSubState.PLAYBACK_PLAYING && motion.DOFs[0].ActualValue > paused + 0.1f, what: "resumed");
             motion.AutonomousPlaybackStop();
@@ -190,7 +188,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         interlock.Set(true);
         await motion.RunAndWait();
         Assert.Equal(("LangResStartBlockedInterlock", Interlock.Why), (motion.GetStartBlockedReason(MotionStartTarget.Neutral), motion.MotionBlockReason));
-        await Platform.Frames(motion, 20);
+        await Frames(motion, 20);
         Assert.Equal(eState.STATE_Neutral, motion.StatusWord);
 
         interlock.Set(false);
@@ -204,7 +202,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         Assert.Equal(last, motion.Move(2, 0, 0, 0, 0, 0));
         interlock.Set(false);
         Assert.NotEqual(last, motion.Move(2, 0, 0, 0, 0, 0));
-        await Platform.PoseReached(motion, [2, 0, 0, 0, 0, 0]);
+        await PoseReached(motion, [2, 0, 0, 0, 0, 0]);
     }
 
     [Fact]
@@ -217,7 +215,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         await WaitUntil(() => { session.GetStatus(out status); return status.IsConnected; }, 15_000, "the session link");
         Assert.True(session.TryDequeueEvent(out var ev) && ev == MotionSessionEvent.Connected);
 
-        await Platform.Frames(session.MotionBase, 1);
+        await Frames(session.MotionBase, 1);
         await Platform.ToNeutral(session.MotionBase);
         Assert.Equal(MotionError.Ok, session.Run());
         await WaitUntil(() => { session.GetStatus(out status); return status.StatusWord == eState.STATE_Running; }, what: "running");
@@ -245,7 +243,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         using var motion = await ConnectAsync();
         await Platform.ToRunning(motion, eSubState.DOF);
         motion.Move(3, 0, 0, 0, 0, 0);
-        await Platform.PoseReached(motion, [3, 0, 0, 0, 0, 0]);
+        await PoseReached(motion, [3, 0, 0, 0, 0, 0]);
         var frozen = 0;
         motion.Frozen += (_, _) => frozen++;
 
@@ -258,7 +256,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
             Assert.Equal(1, frozen);
             Assert.Equal(0u, motion.SineStart(new CommandParameters()));
             motion.Move(6, 0, 0, 0, 0, 0);
-            Assert.Equal(3, await Platform.Holds(motion, () => motion.DOFs[0].ActualValue), 0.05f);
+            Assert.Equal(3, await Holds(motion, () => motion.DOFs[0].ActualValue), 0.05f);
         }
         finally
         {
@@ -276,7 +274,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         await WaitUntil(() => motion.DOFs[2].ActualValue > 1, what: "the yaw move");
         motion.Emergency();
         await WaitUntil(() => motion.StatusWord == eState.STATE_Emergency, what: "emergency");
-        var held = await Platform.Holds(motion, () => motion.DOFs[2].ActualValue);
+        var held = await Holds(motion, () => motion.DOFs[2].ActualValue);
         Assert.InRange(held, 1, 7);
         Assert.Equal("LangResStartBlockedEmergency", motion.GetStartBlockedReason(MotionStartTarget.Neutral));
 
@@ -332,7 +330,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         // Descend takes the legs back to the settled pose by way of ActuatorToSettled.
         await motion.DescendAndWait();
         Assert.Equal(eState.STATE_Origin, motion.StatusWord);
-        Assert.All(Platform.Strokes(motion), s => Assert.Equal(0, s, 0.05f));
+        Assert.All(Strokes(motion), s => Assert.Equal(0, s, 0.05f));
     }
 
     [Fact]
@@ -344,15 +342,15 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         Assert.True(motion.CanEnterMaintenanceMode);
         motion.EnterMaintenanceMode();
         await WaitUntil(() => motion.IsInMaintenance, what: "maintenance");
-        var before = Platform.Strokes(motion);
+        var before = Strokes(motion);
 
         Assert.False(motion.MaintenanceJogDown(1, 1, 10));
         Assert.True(motion.SetMaintenanceEnable(1, true));
         Assert.True(motion.MaintenanceJogDown(1, 1, 10));
         await WaitUntil(() => motion.Actuators[1].Stroke > before[1] + 2, what: "stroke 2 to lengthen");
         motion.MaintenanceJogUp();
-        await Platform.Holds(motion, () => motion.Actuators[1].Stroke);
-        var after = Platform.Strokes(motion);
+        await Holds(motion, () => motion.Actuators[1].Stroke);
+        var after = Strokes(motion);
         foreach (var i in new[] { 0, 2, 3, 4, 5 }) Assert.Equal(before[i], after[i], 0.05f);
 
         // The controller restarts: no status frames for 5 s, then it is back in power-off.
@@ -394,7 +392,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
     private async Task<MotionBase> ConnectAsync()
     {
         var motion = await emulator.ConnectAsync();
-        await Platform.Frames(motion, 1);
+        await Frames(motion, 1);
         return motion;
     }
 
@@ -423,7 +421,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         public async Task DisposeAsync()
         {
             using var motion = await emulator.ConnectAsync();
-            await Platform.Frames(motion, 1);
+            await Frames(motion, 1);
             await Platform.ToOff(motion);
         }
     }
@@ -474,36 +472,6 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
             await ToPoweredUp(motion);
             await motion.DescendAndWait();
             Assert.Equal(eState.STATE_Origin, motion.StatusWord);
-        }
-
-        public static float[] Strokes(MotionBase motion) => motion.Actuators.Select(a => a.Stroke).ToArray();
-
-        /// <summary>The strokes at the neutral (zero) pose, by the host's own inverse kinematics.</summary>
-        public static float[] NeutralStrokes(MotionBase motion)
-        {
-            var legs = new float[6];
-            StewartKinematicV2.IK(motion.StructureData, new DenseVector(6), legs, Matrix<float>.Build.Dense(6, 6));
-            return legs.Select(l => l - motion.ActuatorShortest).ToArray();
-        }
-
-        public static Task PoseReached(MotionBase motion, float[] pose) =>
-            WaitUntil(() => motion.DOFs[0].IsActualValueValid && Enumerable.Range(0, 6).All(i => MathF.Abs(motion.DOFs[i].ActualValue - pose[i]) < 0.05f),
-                what: "pose " + string.Join(", ", pose));
-
-        /// <summary>Waits for a value to stay put over 20 status frames and returns it.</summary>
-        public static async Task<float> Holds(MotionBase motion, Func<float> value)
-        {
-            await Frames(motion, 3);
-            var held = value();
-            await Frames(motion, 20);
-            Assert.Equal(held, value(), 0.01f);
-            return held;
-        }
-
-        public static Task Frames(MotionBase motion, uint frames)
-        {
-            var end = motion.ReceiveCount + frames;
-            return WaitUntil(() => motion.ReceiveCount >= end, what: "status frames");
         }
     }
 }

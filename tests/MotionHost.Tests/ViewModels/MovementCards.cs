@@ -79,7 +79,7 @@ internal static class MovementCards
     }
 
     public static Task PoseReached(MotionBase motion, float[] pose) =>
-        WaitUntil(() => Enumerable.Range(0, 6).All(i => MathF.Abs(motion.DOFs[i].ActualValue - pose[i]) < 0.05f),
+        WaitUntil(() => motion.DOFs[0].IsActualValueValid && Enumerable.Range(0, 6).All(i => MathF.Abs(motion.DOFs[i].ActualValue - pose[i]) < 0.05f),
             what: "pose " + string.Join(", ", pose));
 
     /// <summary>Waits for a value to stay put over 20 status frames and returns it.</summary>
