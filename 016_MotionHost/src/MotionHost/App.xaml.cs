@@ -259,6 +259,7 @@ public partial class App : PrismApplication
         LanguageChanger.EA = Container.Resolve<IEventAggregator>();
         LanguageChanger.EA.GetEvent<LanguageChangedEvent>().Subscribe(_ => ResourcesProvider.RaiseLanguageChanged());
         LanguageChanger.LoadDefaultLanguage();
+        DeviceLinks.Start(Container);
 
         return MainSettings.Default.UseCustomLayoutMode
             ? Container.Resolve<CustomLayoutMainWindow>()
@@ -283,6 +284,7 @@ public partial class App : PrismApplication
         if (_singleInstanceMutex is not null)
         {
             DiscoveryResponder.Default.Stop();
+            Container.Resolve<MotionBase>().Dispose();
             StartupTimer.Flush();
             _exceptionReporter?.Dispose();
             Log.Information("MotionHost exiting with code {Code}", e.ApplicationExitCode);

@@ -1,3 +1,5 @@
+extern alias MotionHostApp;
+
 using System.Net;
 using System.Net.Sockets;
 using MotionHost.Core;
@@ -78,9 +80,9 @@ public sealed class E2ECommandLineTests(EmulatorHost emulator) : IDisposable
         emulator.Platform.CommandWord = eCommandWord.COMMAND_PowerUp;
         await TestEnvironment.WaitUntil(() => emulator.Platform.StatusWord == eState.STATE_PoweredUp, what: "the platform powered up");
         using var motion = new MotionBase();
-        motion.Start();
         var container = ViewModelsHost.CreateContainer(motion);
         new GameDataModule().RegisterTypes(container);
+        MotionHostApp::MotionHost.DeviceLinks.Start(container);
         var report = Path.Combine(_dir, "report.md");
         var ip = emulator.PlatformConnection();
         try

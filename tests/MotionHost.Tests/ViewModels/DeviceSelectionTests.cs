@@ -1,10 +1,16 @@
+extern alias MotionHostApp;
+
 using System.Net;
 using System.Net.Sockets;
 using Emulator.Parameters.Turntable;
 using MotionHost.Core;
+using MotionHost.Devices;
+using MotionHost.Devices.ExternalIODevice;
+using MotionHost.Tests.Devices;
 using MotionHost.Tests.Emulator;
 using MotionHost.ViewModels;
 using MotionHost.ViewModels.CrossPlatform;
+using MotionHost.ViewModels.Settings;
 using Prism.Ioc;
 using ValteNo.CommonModule.Json;
 using static MotionHost.Tests.TestEnvironment;
@@ -22,12 +28,33 @@ public class DeviceSelectionTests(EmulatorHost emulator)
     [Fact]
     public async Task TheStatusBarListsSavedAndFoundDevicesAndConnectsToTheChosenOne()
     {
-        // The platform was added by hand in an earlier session.
+        // The platform was added by hand in an earlier session, the turntable and the IO box enabled.
         new List<ManuallyAddedDeviceConnectionInfo> { emulator.PlatformConnection() }.ToJsonFile(ManualDevicesFile);
+        var turntable = TurntableSettings.Default;
+        var tt = TurntableIPAddressSettings.Default;
+        (turntable.IsEnabled, turntable.HostIP, turntable.HostPort, turntable.MotionBaseIP, turntable.MotionBasePort, turntable.TftpPort)
+            = (true, tt.HostIp, tt.HostPort, tt.BaseIp, tt.BasePort, tt.TftpPort);
+        using var ioBox = new IOBox();
+        var externalIO = ExternalIOSettings.Default;
+        var ioAddress = (externalIO.ServerHost, externalIO.ServerPort);
+        (externalIO.IsEnabled, externalIO.ServerHost, externalIO.ServerPort) = (true, "127.0.0.1", ioBox.Port);
         using var motion = new MotionBase();
-        motion.Start();
-        var statusBar = CreateContainer(motion).Resolve<StatusBarViewModel>();
+        var container = CreateContainer(motion);
+        var statusBar = container.Resolve<StatusBarViewModel>();
         var list = statusBar.DeviceSelector.DeviceConnectionInfoList;
+
+        // The program's start: the controller links hooked, the saved devices reconnected.
+        try
+        {
+            MotionHostApp::MotionHost.DeviceLinks.Start(container);
+            await WaitUntil(() => TurntableClient.Default.IsConnected && ExternalIOClient.Default.IsConnected, what: "the saved devices");
+        }
+        finally
+        {
+            TurntableClient.Default.IsEnable = ExternalIOClient.Default.IsEnable = false;
+            turntable.IsEnabled = externalIO.IsEnabled = false;
+            (externalIO.ServerHost, externalIO.ServerPort) = ioAddress;
+        }
 
         await WaitUntil(() => { lock (Ui) return list.Any(d => d is SearchedReceiptDeviceConnectionInfo { DeviceType: DeviceTypes.Turntable }); }, 6_000, "the search replies");
         Assert.Equal(emulator.PlatformConnection(), Assert.IsType<ManuallyAddedDeviceConnectionInfo>(list[0]));
