@@ -44,6 +44,9 @@ public class AutoUdpClient : IDisposable
     /// <summary>Largest UDP payload plus headroom; nothing longer can arrive.</summary>
     private const int MaxDatagramSize = 65536;
 
+    /// <summary>Ports the system gave this program's clients (LocalPort 0); another client may bind them too.</summary>
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<int, bool> SharedPorts = new();
+
     private readonly object _stateLock = new();
     private Session? _session;
     private volatile Socket? _socket;
@@ -323,8 +326,23 @@ public class AutoUdpClient : IDisposable
                 socket.ReceiveBufferSize = ReceiveBufferSize;
             }
 
+            // A client that binds another's system-given endpoint (GameSourceXPlane's receiver on its
+            // requester's) shares it and, bound last, receives its datagrams. Only SO_REUSEADDR: on
+            // Linux, ReuseAddress would add SO_REUSEPORT, which spreads them over both sockets.
+            if (localPort == 0 || SharedPorts.ContainsKey(localPort))
+            {
+                if (OperatingSystem.IsLinux())
+                    socket.SetRawSocketOption(1 /* SOL_SOCKET */, 2 /* SO_REUSEADDR */, BitConverter.GetBytes(1));
+                else
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            }
+
             socket.Bind(new IPEndPoint(localIp, localPort));
             var endPoint = (IPEndPoint)socket.LocalEndPoint!;
+            if (localPort == 0)
+            {
+                SharedPorts[endPoint.Port] = true;
+            }
 
             bool portInUseChanged;
             lock (_stateLock)
