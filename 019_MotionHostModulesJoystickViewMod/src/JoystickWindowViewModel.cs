@@ -1006,12 +1006,20 @@ namespace MotionHost.Modules.Joystick.ViewModels
 
         #region IStrokeScriptPlayback
 
+        // The main screen's inputs reach the joystick module's player only while the module is
+        // licensed, as its window does.
+        public bool TryPlayStrokeScript(string scriptFile, bool resumeIfLoaded) => IsLicensed && PlayStrokeScript(scriptFile, resumeIfLoaded);
+
+        public bool TryStopStrokeScript(string scriptFile) => IsLicensed && StopStrokeScript(scriptFile);
+
+        public bool TryPauseStrokeScript(string scriptFile) => IsLicensed && PauseStrokeScript(scriptFile);
+
         /// <summary>
         /// Plays a stroke-percent script file on this window's script player, as asked by a digital
         /// input of the main screen. A running or preparing playback is never interrupted, and a
         /// file that is not a stroke script is refused.
         /// </summary>
-        public bool TryPlayStrokeScript(string scriptFile, bool resumeIfLoaded)
+        internal bool PlayStrokeScript(string scriptFile, bool resumeIfLoaded)
         {
             if (ScriptPlayer.IsPlaying || ScriptPlayer.IsPreparing || !File.Exists(scriptFile))
             {
@@ -1039,7 +1047,7 @@ namespace MotionHost.Modules.Joystick.ViewModels
             return true;
         }
 
-        public bool TryStopStrokeScript(string scriptFile)
+        internal bool StopStrokeScript(string scriptFile)
         {
             if (!IsLoaded(scriptFile))
             {
@@ -1049,7 +1057,7 @@ namespace MotionHost.Modules.Joystick.ViewModels
             return true;
         }
 
-        public bool TryPauseStrokeScript(string scriptFile)
+        internal bool PauseStrokeScript(string scriptFile)
         {
             if (!IsLoaded(scriptFile))
             {

@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using MessageBox.Shared;
 using MotionHost.Core;
+using MotionHost.AppServices.Services;
 using MotionHost.CustomLayout;
 using MotionHost.Desktop.Windows.HotKey;
 using MotionHost.E2E;
@@ -189,6 +190,7 @@ public partial class App : PrismApplication
         containerRegistry.RegisterSingleton<RecordingPaneViewModel>();
         containerRegistry.RegisterSingleton<MotionCompensationViewModel>();
         containerRegistry.RegisterSingleton<JoystickWindowViewModel>();
+        containerRegistry.RegisterSingleton<IStrokeScriptPlayback>(c => c.Resolve<JoystickWindowViewModel>());
         containerRegistry.RegisterSingleton<LinkDiagnosticsViewModel>();
         containerRegistry.RegisterSingleton<ActuatorLoadReportsViewModel>();
 

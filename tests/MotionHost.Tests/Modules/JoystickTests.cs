@@ -219,50 +219,40 @@ public sealed class JoystickTests(EmulatorHost emulator) : IDisposable
     }
 
     [Fact]
-    public async Task AStrokeScriptNamedByAnInputOfTheMainScreenPlaysPausesResumesAndStops()
+    public async Task BehindTheLicenceAStrokeScriptPlaysInFollowUpPausesResumesAndStops()
     {
         var file = Path.Combine(_dir, "stroke.csv");
         File.WriteAllLines(file, Enumerable.Range(0, 400).Select(i => $"{10 + i * 0.05f},{10 + i * 0.05f},{10 + i * 0.05f},{10 + i * 0.05f},{10 + i * 0.05f},{10 + i * 0.05f}")
             .Prepend("Stroke1,Stroke2,Stroke3,Stroke4,Stroke5,Stroke6"));
         using var motion = await emulator.ConnectAsync();
-        // The shell's container with the joystick module's playback, as the program joins them.
-        var container = CreateContainer(motion);
-        container.RegisterSingleton<JoystickWindowViewModel>();
-        container.RegisterSingleton<IStrokeScriptPlayback>(c => c.Resolve<JoystickWindowViewModel>());
-        container.Resolve<DesktopMainViewModel>();
-        var player = container.Resolve<ScriptPlayer>();
-        var input = IOSettings.Default.InputSetting1;
+        var (_, vm) = Join(motion);
+        var player = vm.ScriptPlayer;
         try
         {
             await emulator.PlatformOffAsync(motion);
             motion.PowerUp();
             await WaitUntil(() => motion.StatusWord == eState.STATE_PoweredUp, what: "PoweredUp");
-            (input.IsOn, input.Signal, input.StrokeScriptFileName, input.CancelAction) = (true, InputSignals.PlayStrokeScript, file, InputCancelActions.Pause);
 
-            // Input 1 on: the script plays in follow-up.
-            emulator.Platform.DigitalInputs = 1;
+            // As an input of the main screen asks it, past the licence check: the script plays in follow-up.
+            Assert.True(vm.PlayStrokeScript(file, resumeIfLoaded: true));
             await WaitUntil(() => player.IsPlaying && player.Index > 20, what: "the script to play");
             Assert.Equal(file, player.SourceFileName);
             Assert.Equal(eState.STATE_ActuatorFollowUp, motion.StatusWord);
 
-            // Off pauses it, on again goes on from there.
-            emulator.Platform.DigitalInputs = 0;
+            // Paused, then played again from the same file, it goes on from there.
+            Assert.True(vm.PauseStrokeScript(file));
             await WaitUntil(() => !player.IsPlaying, what: "the pause");
             var paused = player.Index;
             Assert.True(paused > 20);
-            emulator.Platform.DigitalInputs = 1;
+            Assert.True(vm.PlayStrokeScript(file, resumeIfLoaded: true));
             await WaitUntil(() => player.IsPlaying, what: "the script to go on");
             Assert.True(player.Index >= paused);
 
-            // With Stop as the cancel action, off stops and rewinds it.
-            input.CancelAction = InputCancelActions.Stop;
-            emulator.Platform.DigitalInputs = 0;
+            Assert.True(vm.StopStrokeScript(file));
             await WaitUntil(() => !player.IsPlaying && player.Index == 0, what: "the stop");
         }
         finally
         {
-            emulator.Platform.DigitalInputs = 0;
-            (input.IsOn, input.Signal, input.StrokeScriptFileName, input.CancelAction) = (false, InputSignals.None, null, InputCancelActions.None);
             player.Stop();
             await emulator.PlatformOffAsync(motion);
         }
@@ -272,26 +262,38 @@ public sealed class JoystickTests(EmulatorHost emulator) : IDisposable
     public void ThePlaybackTakesOnlyStrokeScriptsAndLeavesAnotherFilesScriptAlone()
     {
         using var motion = new MotionBase();
-        var (container, vm) = Join(motion);
-        IStrokeScriptPlayback playback = vm;
+        // As the App registers it: the joystick window's view model plays the main screen's stroke scripts.
+        var container = CreateContainer(motion);
+        container.RegisterSingleton<JoystickWindowViewModel>();
+        container.RegisterSingleton<IStrokeScriptPlayback>(c => c.Resolve<JoystickWindowViewModel>());
+        var playback = container.Resolve<IEnumerable<IStrokeScriptPlayback>>().Single();
+        var vm = container.Resolve<JoystickWindowViewModel>();
+        Assert.Same(vm, playback);
         var player = container.Resolve<ScriptPlayer>();
         var stroke = Path.Combine(_dir, "stroke.csv");
         File.WriteAllLines(stroke, ["Stroke1,Stroke2,Stroke3,Stroke4,Stroke5,Stroke6", "10,10,10,10,10,10", "20,20,20,20,20,20"]);
         var pose = Path.Combine(_dir, "pose.csv");
         File.WriteAllLines(pose, ["Pitch,Roll,Yaw,Sway,Surge,Heave", "1,0,0,0,0,100", "2,0,0,0,0,100"]);
 
-        Assert.False(playback.TryPlayStrokeScript(Path.Combine(_dir, "missing.csv"), false));
-        Assert.False(playback.TryPlayStrokeScript(pose, false));
+        // Without a joystick licence the service refuses every request and loads nothing.
+        Assert.False(vm.IsLicensed);
+        Assert.False(playback.TryPlayStrokeScript(stroke, false));
+        Assert.Null(player.Script);
+
+        // Behind the licence check.
+        Assert.False(vm.PlayStrokeScript(Path.Combine(_dir, "missing.csv"), false));
+        Assert.False(vm.PlayStrokeScript(pose, false));
         Assert.Null(player.Script);
 
         // Loaded, but the platform is not connected: not started.
-        Assert.False(playback.TryPlayStrokeScript(stroke, false));
+        Assert.False(vm.PlayStrokeScript(stroke, false));
         Assert.Equal(stroke, player.SourceFileName);
         Assert.False(player.IsPlaying);
 
-        Assert.False(playback.TryPauseStrokeScript(pose));
-        Assert.False(playback.TryStopStrokeScript(pose));
-        Assert.True(playback.TryStopStrokeScript(stroke.ToUpperInvariant()));
+        Assert.False(playback.TryStopStrokeScript(stroke));
+        Assert.False(vm.PauseStrokeScript(pose));
+        Assert.False(vm.StopStrokeScript(pose));
+        Assert.True(vm.StopStrokeScript(stroke.ToUpperInvariant()));
     }
 
     [Fact]

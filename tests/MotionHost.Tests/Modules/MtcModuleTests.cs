@@ -6,6 +6,7 @@ using MotionHost.Modules.Mtc.ViewModels;
 using MotionHost.Script;
 using MotionHost.Tests.Emulator;
 using MotionHost.ViewModels;
+using MotionHost.ViewModels.MovementCommands;
 using Prism.Ioc;
 using Prism.Modularity;
 using static MotionHost.Tests.TestEnvironment;
@@ -61,8 +62,9 @@ public sealed class MtcModuleTests(EmulatorHost emulator) : IDisposable
             var status = container.Resolve<StatusBarViewModel>().Mtc;
             Assert.Same(container.Resolve<MtcStatusViewModel>(), status);
             Assert.True(status.IsConnected);
-            source.IsActive = true;
-            Assert.True(player.IsExternallyDriven);
+            // The file-play page's MTC check box.
+            container.Resolve<FilePlayViewModel>().ScriptPlayer.PositionSource!.IsActive = true;
+            Assert.True(source.IsActive && player.IsExternallyDriven);
 
             await emulator.PlatformOffAsync(motion);
             motion.PowerUp();

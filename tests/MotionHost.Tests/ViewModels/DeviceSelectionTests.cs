@@ -169,12 +169,16 @@ public class DeviceSelectionTests(EmulatorHost emulator)
         Assert.Equal(emulator.PlatformConnection().MotionBaseIP, OpenMessageBoxes().Single().Message);
         CloseAllMessageBoxes();
 
-        using var squatter = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var squatter = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var port = ((IPEndPoint)squatter.Client.LocalEndPoint!).Port;
         motion.Connect(new ManuallyAddedDeviceConnectionInfo("127.0.0.1", port, "127.0.0.1", FreeUdpPort()));
         await WaitUntil(() => statusBar.MotionBase.IsPortInUse, what: "the port conflict");
         statusBar.ShowPortConflictCommand.Execute();
         Assert.Equal($"127.0.0.1:{port}", OpenMessageBoxes().Single().Message);
         CloseAllMessageBoxes();
+
+        // The flag (and the status bar's button bound to it) goes once the port is free.
+        squatter.Dispose();
+        await WaitUntil(() => !statusBar.MotionBase.IsPortInUse, what: "the port free again");
     }
 }
