@@ -16,6 +16,7 @@ public class StatusViewModel : ViewModelBase
     private bool _isOnboardIOViewVisible;
     private bool _isTurntableViewVisible;
     private bool _isExternalIOViewVisible;
+    private bool _isMtcViewVisible;
     private bool _isPrintViewVisible;
 
     public MotionBase MotionBase
@@ -99,6 +100,20 @@ public class StatusViewModel : ViewModelBase
         }
     }
 
+    /// <summary>动态显示/隐藏 MTC 视图，持久化到设置</summary>
+    public bool IsMtcViewVisible
+    {
+        get => _isMtcViewVisible;
+        set
+        {
+            if (value == _isMtcViewVisible) return;
+            _isMtcViewVisible = value;
+            OnPropertyChanged();
+            ViewModels.Settings.MainSettings.Default.IsMtcViewVisible = IsMtcViewVisible;
+            ViewModels.Settings.MainSettings.Default.Save();
+        }
+    }
+
     /// <summary>外部IO客户端</summary>
     public Devices.ExternalIODevice.ExternalIOClient ExternalIOClient => Devices.ExternalIODevice.ExternalIOClient.Default;
 
@@ -170,6 +185,9 @@ public class StatusViewModel : ViewModelBase
 
         _isExternalIOViewVisible = ViewModels.Settings.MainSettings.Default.IsExternalIOViewVisible;
         OnPropertyChanged(nameof(IsExternalIOViewVisible));
+
+        _isMtcViewVisible = ViewModels.Settings.MainSettings.Default.IsMtcViewVisible;
+        OnPropertyChanged(nameof(IsMtcViewVisible));
 
         _isPrintViewVisible = ViewModels.Settings.MainSettings.Default.IsPrintViewVisible;
         OnPropertyChanged(nameof(IsPrintViewVisible));

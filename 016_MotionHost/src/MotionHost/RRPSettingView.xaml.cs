@@ -49,4 +49,10 @@ public partial class RRPSettingView : UserControl
             _rrpSettingViewModel?.Remove(item);
         }
     }
+
+    /// <summary>Adds the six values entered as a new set (or picks the listed set that equals it).</summary>
+    private void AddButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        _rrpSettingViewModel?.AddNew();
+    }
 }

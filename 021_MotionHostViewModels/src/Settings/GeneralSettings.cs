@@ -30,6 +30,7 @@ public class MainSettings : JsonStorage
     public bool IsTurntableViewVisible { get; set; } = true;
     public bool IsActuatorSpeedVisible { get; set; }
     public bool IsExternalIOViewVisible { get; set; } = true;
+    public bool IsMtcViewVisible { get; set; } = true;
     public bool IsPrintViewVisible { get; set; } = true;
     /// <summary>
     /// Defaults apply when a key is missing from the stored JSON.

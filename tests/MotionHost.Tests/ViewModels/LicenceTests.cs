@@ -16,6 +16,9 @@ public class LicenceTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("licence-").FullName;
 
+    /// <summary>The installed licence file as found (null: none), put back as it was after each test.</summary>
+    private readonly byte[]? _licenceFound = File.Exists(LicenseLoader.CurrentLicenseFile) ? File.ReadAllBytes(LicenseLoader.CurrentLicenseFile) : null;
+
     [Fact]
     public async Task ARequestIsWrittenForThisDeviceAndAnImportedLicenceIsCheckedAtStart()
     {
@@ -86,5 +89,9 @@ public class LicenceTests : IDisposable
     {
         NextOpenFile = NextSaveFile = null;
         Directory.Delete(_dir, true);
+        if (_licenceFound is not null)
+            File.WriteAllBytes(LicenseLoader.CurrentLicenseFile, _licenceFound);
+        else if (File.Exists(LicenseLoader.CurrentLicenseFile))
+            File.Delete(LicenseLoader.CurrentLicenseFile);
     }
 }

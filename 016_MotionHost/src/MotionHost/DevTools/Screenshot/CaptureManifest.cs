@@ -474,6 +474,7 @@ public static class CaptureManifest
     private static CaptureJob MtcStatusPanelJob(System.Windows.Window mainWindow, IContainerProvider container)
     {
         bool originalMidiEnabled = false;
+        bool originalMtcVisible = false;
         return new CaptureJob(
             "mtc-status-panel",
             async ct =>
@@ -481,14 +482,21 @@ public static class CaptureManifest
                 EnsureMainWindowSize(mainWindow);
                 MotionHost.Modules.Mtc.ViewModels.MidiService midi = MotionHost.Modules.Mtc.ViewModels.MidiService.Default;
                 originalMidiEnabled = midi.IsEnabled;
-                // The status panel shows the MTC panel while MTC is enabled.
                 midi.IsEnabled = true;
+                if (TryGetActiveViewModel<StatusViewModel>(container, MotionHost.ViewModels.NavigateAddresses.StatusViewRegion) is { } statusVm)
+                {
+                    originalMtcVisible = statusVm.IsMtcViewVisible;
+                    statusVm.IsMtcViewVisible = true;
+                }
 
                 await Task.Delay(300, ct);
                 return SnapshotOf(FindElementOrThrow(mainWindow, "MtcStatusPanel"));
             },
             async ct =>
             {
+                if (TryGetActiveViewModel<StatusViewModel>(container, MotionHost.ViewModels.NavigateAddresses.StatusViewRegion) is { } statusVm)
+                    statusVm.IsMtcViewVisible = originalMtcVisible;
+
                 MotionHost.Modules.Mtc.ViewModels.MidiService.Default.IsEnabled = originalMidiEnabled;
                 await Task.Delay(200, ct);
             },
