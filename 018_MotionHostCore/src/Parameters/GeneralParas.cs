@@ -57,7 +57,7 @@ public class GeneralParas : IGeneralParas
 }
 
 /// <summary>
-/// 固件 1.56 之前的运动参数: 文件里没有 Min* 字段, 下限取上限的相反数.
+/// 固件 1.56 之前的运动参数: 文件里没有 MinRoll 等 Min* 字段, 下限取上限的相反数; 文件带 MinPitch/MinSurge 时取文件的值.
 /// </summary>
 public class GeneralParasBefore156 : IGeneralParas
 {
@@ -76,11 +76,12 @@ public class GeneralParasBefore156 : IGeneralParas
     public float MaxLinearAcc { get; set; }
     public float MaxStrokeVel { get; set; }
     public float MaxStrokeAcc { get; set; }
+    private float? _minPitch, _minSurge;
 
-    public float MinPitch => -MaxPitch;
+    public float MinPitch { get => _minPitch ?? -MaxPitch; set => _minPitch = value; }
     public float MinRoll => -MaxRoll;
     public float MinYaw => -MaxYaw;
     public float MinSway => -MaxSway;
-    public float MinSurge => -MaxSurge;
+    public float MinSurge { get => _minSurge ?? -MaxSurge; set => _minSurge = value; }
     public float MinHeave => -MaxHeave;
 }

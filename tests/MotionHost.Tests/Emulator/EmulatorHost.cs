@@ -54,6 +54,8 @@ public sealed class EmulatorHost : IDisposable
             settings.Load();
         }
 
+        // As the App's server does on start: the shipped Washout.json goes to the parameter folder.
+        ParametersTftpServer.WriteDefaultWashout(JsonStorage.DefaultStorageDirectory);
         Parameters = new ParametersTftpServer(IPAddress.Parse(ip.BaseIp), TftpPort, JsonStorage.DefaultStorageDirectory, ip.HostIp);
 
         var hw = HardwareSettings.Default;

@@ -31,12 +31,24 @@ public class PlatformLinkTests(EmulatorHost emulator)
     [Fact]
     public async Task ConnectingReadsTheParameterFilesAndDisconnectingEndsTheSession()
     {
-        using var motion = await emulator.ConnectAsync();
+        // The emulator's GeneralParas.json has MinPitch and MinSurge but no MinRoll: its own lower limits reach the host.
+        var paras = GeneralParasSettings.Default;
+        var (minPitch, minSurge) = (paras.MinPitch, paras.MinSurge);
+        (paras.MinPitch, paras.MinSurge) = (-15, -123);
+        paras.Save();
+        MotionBase motion;
+        try { motion = await emulator.ConnectAsync(); }
+        finally
+        {
+            (paras.MinPitch, paras.MinSurge) = (minPitch, minSurge);
+            paras.Save();
+        }
+        using var _ = motion;
 
         Assert.Equal(InfoSettings.Default.Version, motion.Version);
-        Assert.Equal(GeneralParasSettings.Default.SN, motion.SerialNumber.ToString());
-        Assert.Equal(GeneralParasSettings.Default.MaxRoll, motion.MaxRoll);
-        Assert.Equal(GeneralParasSettings.Default.MinSurge, motion.MinSurge);
+        Assert.Equal(paras.SN, motion.SerialNumber.ToString());
+        Assert.Equal(paras.MaxRoll, motion.MaxRoll);
+        Assert.Equal((-15f, -123f, -paras.MaxRoll), (motion.MinPitch, motion.MinSurge, motion.MinRoll));
         Assert.Equal(HardwareSettings.Default.stroke, motion.MaxStroke);
         Assert.True(motion.StructureData.IsInitialized);
         Assert.NotEmpty(motion.FaultCodeTable.Entries);

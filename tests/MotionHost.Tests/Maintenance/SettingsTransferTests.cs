@@ -15,10 +15,6 @@ public class SettingsTransferTests(EmulatorHost emulator)
     {
         var deviceDir = JsonStorage.DefaultStorageDirectory;
         string OnDevice(string file) => File.ReadAllText(Path.Combine(deviceDir, file));
-        // The emulator restores Washout.json only from its published folder, which this repository
-        // does not ship; the card gets one as a device that has its washout settings.
-        var washout = Path.Combine(deviceDir, "Washout.json");
-        if (!File.Exists(washout)) File.WriteAllText(washout, "{\n  \"Enable\": false\n}");
 
         using var source = new MotionTFTPSettings("127.0.0.1", emulator.TftpPort);
         source.Read();

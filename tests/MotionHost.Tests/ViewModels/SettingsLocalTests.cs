@@ -173,7 +173,6 @@ public sealed class SettingsLocalTests(EmulatorHost emulator) : IDisposable
     public async Task TheLanguageIsSavedHandedToThePlatformAndRenamesTheOpenMotionCards()
     {
         var controller = new ControllerFolder();
-        controller.Put("Washout.json", ControllerFolder.Washout);
         controller.Put("ParasMeta.json", """{ "GeneralParas": { "MaxPitch": { "name": { "zh": "最大俯仰", "en": "Max pitch" } } } }""");
         using var motion = await emulator.ConnectAsync();
         var window = CreateContainer(motion).Resolve<SettingsWindowViewModel>();

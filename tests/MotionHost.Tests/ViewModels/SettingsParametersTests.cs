@@ -39,7 +39,6 @@ public sealed class SettingsParametersTests(EmulatorHost emulator) : IDisposable
     public async Task TheMotionPageShowsTheFilesAsCardsRefusesAValueOutOfRangeWritesTheEditBackAndExports()
     {
         _controller.Put("ParasMeta.json", ParasMeta);
-        _controller.Put("Washout.json", ControllerFolder.Washout);
         using var motion = await emulator.ConnectAsync();
         await emulator.PlatformOffAsync(motion);
         var window = CreateContainer(motion).Resolve<SettingsWindowViewModel>();
@@ -136,7 +135,6 @@ public sealed class SettingsParametersTests(EmulatorHost emulator) : IDisposable
     [Fact]
     public async Task TheRawEditorReadsFillsItsFormsChecksTheTextExportsAppliesTheWashoutAndWritesTheFiles()
     {
-        _controller.Put("Washout.json", ControllerFolder.Washout);
         using var motion = await emulator.ConnectAsync();
         await emulator.PlatformOffAsync(motion);
         var editor = CreateContainer(motion).Resolve<TftpSettingsViewModel>();
@@ -151,9 +149,10 @@ public sealed class SettingsParametersTests(EmulatorHost emulator) : IDisposable
         // The forms hold the files' values; what is edited there goes back into the text.
         editor.IsSimpleMode = true;
         Assert.Equal(Number(editor.GeneralParasText, "MaxPitch"), editor.GeneralParasVM.MaxPitch);
-        Assert.Equal(1.5f, editor.WashoutVM.hp_cutoff_acc);
+        Assert.Equal(Number(editor.WashoutText, "hp_cutoff_acc"), editor.WashoutVM.hp_cutoff_acc);
         editor.GeneralParasVM.MaxPitch = 18;
         editor.WashoutVM.kp_acc_x = 0.75f;
+        editor.WashoutVM.hp_cutoff_acc = 1.5f;
         editor.IsSimpleMode = false;
         Assert.Equal((18, 0.75), (Number(editor.GeneralParasText, "MaxPitch"), Number(editor.WashoutText, "kp_acc_x")));
 
@@ -202,15 +201,6 @@ internal sealed class ControllerFolder : IDisposable
         Directory.GetFiles(Root).ToDictionary(f => Path.GetFileName(f), File.ReadAllBytes);
 
     public string PathOf(string file) => Path.Combine(Root, file);
-
-    /// <summary>The washout file a controller keeps (the emulator ships none in this repository).</summary>
-    public const string Washout = """
-        {
-          "kp_acc_x": 1, "kp_acc_y": 1, "kp_acc_z": 1, "hp_damp_acc": 0.7, "hp_cutoff_acc": 1.5, "lp_damp_acc": 0.7,
-          "lp_cutoff_acc": 1, "kp_tilt": 0.5, "angVel_max": 10, "hp_damp_angVel": 0.7, "hp_cutoff_angVel": 1,
-          "kp_ang_x": 1, "kp_ang_y": 1, "kp_ang_z": 1
-        }
-        """;
 
     public string Read(string file) => File.ReadAllText(PathOf(file));
 
