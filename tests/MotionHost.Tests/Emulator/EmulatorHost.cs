@@ -26,7 +26,8 @@ public sealed class EmulatorHost : IDisposable
     public TurntableEmulator Turntable { get; }
     internal ParametersTftpServer Parameters { get; }
     public DeviceSearchResponder SearchResponder { get; }
-    public int TftpPort { get; } = TestEnvironment.FreeUdpPort();
+    /// <summary>The port the Emulator's parameter server serves on (fixed in its App).</summary>
+    public int TftpPort { get; } = 10069;
 
     public EmulatorHost()
     {
@@ -54,9 +55,9 @@ public sealed class EmulatorHost : IDisposable
             settings.Load();
         }
 
-        // As the App's server does on start: the shipped Washout.json goes to the parameter folder.
-        ParametersTftpServer.WriteDefaultWashout(JsonStorage.DefaultStorageDirectory);
-        Parameters = new ParametersTftpServer(IPAddress.Parse(ip.BaseIp), TftpPort, JsonStorage.DefaultStorageDirectory, ip.HostIp);
+        // As the App creates it: on the platform's address and the controller's TFTP port, with the
+        // shipped Washout.json put in its folder.
+        Parameters = new ParametersTftpServer();
 
         var hw = HardwareSettings.Default;
         var structure = new StructureData();

@@ -174,7 +174,7 @@ internal class ParametersTftpServer : IDisposable
     }
 
     //Washout.json 缺失时从发布的 Parameters/ 子目录恢复默认文件
-    internal static void WriteDefaultWashout(string directory)
+    private static void WriteDefaultWashout(string directory)
     {
         var dest = Path.Combine(directory, "Washout.json");
         // An existing Washout.json is kept, so edits to it survive a restart.
