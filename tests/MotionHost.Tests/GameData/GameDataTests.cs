@@ -156,13 +156,14 @@ public class GameDataTests(EmulatorHost emulator)
             Assert.Equal(licensed.Length, licencePopups);
 
             // The games play on their ports: nobody listens.
+            var received = licensed.Select(s => s.ReceiveCount).ToArray();
             SendDatagram(10080, new byte[52]);
             SendDatagram(55278, "time=1\npitch=0.1\n"u8.ToArray());
             foreach (var length in new[] { 280, 237, 152, 324 })
                 SendDatagram(20777, new byte[length]);
             var frames = motion.ReceiveCount + 10;
             await WaitUntil(() => motion.ReceiveCount >= frames, what: "status frames");
-            Assert.All(licensed, s => Assert.Equal(0, s.ReceiveCount));
+            Assert.Equal(received, licensed.Select(s => s.ReceiveCount));
             Assert.False(viewModel.StartCommand.CanExecute());
             Assert.Equal(eState.STATE_OFF, emulator.Platform.StatusWord);
         }

@@ -327,14 +327,12 @@ public class AutoUdpClient : IDisposable
             }
 
             // A client that binds another's system-given endpoint (GameSourceXPlane's receiver on its
-            // requester's) shares it and, bound last, receives its datagrams. Only SO_REUSEADDR: on
-            // Linux, ReuseAddress would add SO_REUSEPORT, which spreads them over both sockets.
-            if (localPort == 0 || SharedPorts.ContainsKey(localPort))
+            // requester's) shares it and, bound last, receives its datagrams. Linux wants both
+            // sockets to allow it; the first allows it only once bound, so the system never picks a
+            // shared port for anyone else.
+            if (localPort != 0 && SharedPorts.ContainsKey(localPort))
             {
-                if (OperatingSystem.IsLinux())
-                    socket.SetRawSocketOption(1 /* SOL_SOCKET */, 2 /* SO_REUSEADDR */, BitConverter.GetBytes(1));
-                else
-                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                AllowAddressSharing(socket);
             }
 
             socket.Bind(new IPEndPoint(localIp, localPort));
@@ -342,6 +340,10 @@ public class AutoUdpClient : IDisposable
             if (localPort == 0)
             {
                 SharedPorts[endPoint.Port] = true;
+                if (OperatingSystem.IsLinux())
+                {
+                    AllowAddressSharing(socket);
+                }
             }
 
             bool portInUseChanged;
@@ -401,6 +403,16 @@ public class AutoUdpClient : IDisposable
                 : $"Cannot bind {localIp}:{localPort}: {ex.Message}");
             return false;
         }
+    }
+
+    // Only SO_REUSEADDR: on Linux, .NET's ReuseAddress adds SO_REUSEPORT, which spreads the
+    // datagrams over both sockets.
+    private static void AllowAddressSharing(Socket socket)
+    {
+        if (OperatingSystem.IsLinux())
+            socket.SetRawSocketOption(1 /* SOL_SOCKET */, 2 /* SO_REUSEADDR */, BitConverter.GetBytes(1));
+        else
+            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
     }
 
     private void CloseSocket(Session session)
