@@ -939,6 +939,8 @@ public partial class ScriptPlayer : ViewModelBase
     /// <summary>停止播放并回到起始帧</summary>
     public void Stop()
     {
+        // A tick advances Index under the same lock, so a tick in progress can't undo this rewind.
+        using var advance = _advanceLock.EnterScope();
         if (_playInFlight) _cancelRequested = true;
         if (IsPlaying) IsPlaying = false;
         // Stop also rewinds, unlike Pause, so the next play starts at frame 0.
@@ -968,6 +970,8 @@ public partial class ScriptPlayer : ViewModelBase
             UpdateWillPlayStartMovePlatform();
         }
     }
+
+    readonly Lock _advanceLock = new();
 
     void MotionBase_M2HReceived(object? sender, EventArgs e)
     {
@@ -1083,6 +1087,8 @@ public partial class ScriptPlayer : ViewModelBase
 
         // 外部进度源驱动时按其目标时间定位帧
         var source = PositionSource;
+        using var advance = _advanceLock.EnterScope();
+        if (!IsPlaying) return;
         if (source != null && source.IsActive)
         {
             // The external source gives seconds, and 100 frames per second matches 10 ms frames.
