@@ -66,6 +66,8 @@ public class Connector : IDisposable
 	/// </summary>
 	private readonly System.Timers.Timer _timer = new System.Timers.Timer(3000.0);
 
+	private readonly object _simConnectLock = new object();
+
 	public bool IsConnecting { get; private set; }
 
 	public bool IsConnected { get; private set; }
@@ -96,8 +98,11 @@ public class Connector : IDisposable
 				{
 					try
 					{
-						this.RequestData();
-						_simConnect?.ReceiveMessage();
+						lock (_simConnectLock)
+						{
+							this.RequestData();
+							_simConnect?.ReceiveMessage();
+						}
 					}
 					catch (Exception)
 					{
@@ -128,9 +133,12 @@ public class Connector : IDisposable
 	{
 		try
 		{
-			if (_simConnect != null && !IsDisconnecting)
+			lock (_simConnectLock)
 			{
-				_simConnect.ReceiveMessage();
+				if (_simConnect != null && !IsDisconnecting)
+				{
+					_simConnect.ReceiveMessage();
+				}
 			}
 		}
 		catch
@@ -179,8 +187,11 @@ public class Connector : IDisposable
 		IsDisconnecting = true;
 		IsConnected = false;
 		IsConnecting = false;
-		_simConnect?.Dispose();
-		_simConnect = null;
+		lock (_simConnectLock)
+		{
+			_simConnect?.Dispose();
+			_simConnect = null;
+		}
 		IsDisconnecting = false;
 	}
 
@@ -278,9 +289,9 @@ public class Connector : IDisposable
 			PitchRate = (float)RadianToDegree(flightData.AngularVelocityX),
 			RollRate = (float)RadianToDegree(flightData.AngularVelocityZ),
 			YawRate = (float)RadianToDegree(flightData.AngularVelocityY),
-			AccSway = (float)(flightData.AccX * 0.03110204081632653),
-			AccSurge = (float)(flightData.AccZ * 0.03110204081632653),
-			AccHeave = (float)(flightData.AccY * 0.03110204081632653)
+			AccSway = (float)(flightData.AccX / FeetToMeters * FeetTog),
+			AccSurge = (float)(flightData.AccZ / FeetToMeters * FeetTog),
+			AccHeave = (float)(flightData.AccY / FeetToMeters * FeetTog)
 		};
 		this.DataReceived?.Invoke(this, sender2);
 	}
@@ -296,19 +307,25 @@ public class Connector : IDisposable
 		// left unchanged, so reconnecting needs another ConnectAsync call.
 		_timer.Stop();
 		Log.Information("P3Dv6 no new message received for 3000ms");
-		LockheedMartin.Prepar3D.SimConnect.SimConnect? simConnect = _simConnect;
-		// Cleared before disposing so the poll loop sees null, not a disposed instance.
-		_simConnect = null;
-		simConnect?.Dispose();
+		lock (_simConnectLock)
+		{
+			LockheedMartin.Prepar3D.SimConnect.SimConnect? simConnect = _simConnect;
+			// Cleared before disposing so the poll loop sees null, not a disposed instance.
+			_simConnect = null;
+			simConnect?.Dispose();
+		}
 		IsConnected = false;
 		this.Disconnected?.Invoke(this, EventArgs.Empty);
 	}
 
 	public void Dispose()
 	{
-		LockheedMartin.Prepar3D.SimConnect.SimConnect? simConnect = _simConnect;
-		_simConnect = null;
-		simConnect?.Dispose();
+		lock (_simConnectLock)
+		{
+			LockheedMartin.Prepar3D.SimConnect.SimConnect? simConnect = _simConnect;
+			_simConnect = null;
+			simConnect?.Dispose();
+		}
 		_handler?.Stop();
 		_handler = null;
 	}
