@@ -251,9 +251,9 @@ public class Connector : IDisposable
                 PitchRate = (float)RadianToDegree(flightData.AngularVelocityX),
                 RollRate = (float)RadianToDegree(flightData.AngularVelocityZ),
                 YawRate = (float)RadianToDegree(flightData.AngularVelocityY),
-                AccSway = (float)(flightData.AccX * FEET_TO_METERS),
-                AccSurge = (float)(flightData.AccZ * FEET_TO_METERS),
-                AccHeave = (float)(flightData.AccY * FEET_TO_METERS),
+                AccSway = (float)flightData.AccX,
+                AccSurge = (float)flightData.AccZ,
+                AccHeave = (float)flightData.AccY,
             };
             DataReceived?.Invoke(this, receivedData);
         }
