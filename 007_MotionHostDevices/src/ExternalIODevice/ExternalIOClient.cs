@@ -139,6 +139,10 @@ public class ExternalIOClient : ViewModelBase
     private void OnDisconnected(object? sender, DisconnectedEventArgs e)
     {
         IsConnected = false;
+        lock (_rxBufferLock)
+        {
+            _rxBuffer.Clear();
+        }
         // The device must be set up again after every reconnect, so the flag is cleared on
         // disconnect.
         AutoReportOnChange = false;
