@@ -159,6 +159,7 @@ public partial class TurntableEmulator : IDisposable
                 var ip = TurntableIPAddressSettings.Default;
                 var localIp = IPAddress.Parse(ip.BaseIp);
                 var udpClient = new UdpClient(new IPEndPoint(localIp, ip.BasePort));
+                _udpClient = udpClient;
 
                 // Builds the Winsock SIO_UDP_CONNRESET control code.
                 const uint IOC_IN = 0x80000000;
