@@ -306,6 +306,7 @@ public class CollapsibleSidePanel : ContentControl
     private double MeasureNaturalHeight()
     {
         double previousHeight = Height;
+        double previousWidth = Width;
         var previousAlignment = VerticalAlignment;
         // In Width-collapse mode the panel may still be at its collapsed width,
         // so measure at ExpandedWidth there; otherwise use the actual width.
@@ -322,6 +323,12 @@ public class CollapsibleSidePanel : ContentControl
             // The collapsed state pins alignment to Bottom, so the measure uses the alignment the
             // parent layout will see after restore.
             VerticalAlignment = _originalVerticalAlignment;
+            // The panel's own collapsed Width would clamp the measure, so widen it for the probe.
+            if (CollapseMode == CollapseMode.Width)
+            {
+                BeginAnimation(FrameworkElement.WidthProperty, null);
+                Width = measureWidth;
+            }
 
             Measure(new Size(measureWidth, double.PositiveInfinity));
             double natural = DesiredSize.Height;
@@ -329,6 +336,7 @@ public class CollapsibleSidePanel : ContentControl
             // Restoring the earlier height and alignment keeps this probe free of side effects;
             // InvalidateMeasure then replaces the desired size left by the unbounded measure.
             Height = previousHeight;
+            if (CollapseMode == CollapseMode.Width) Width = previousWidth;
             VerticalAlignment = previousAlignment;
             InvalidateMeasure();
             return natural;
@@ -338,6 +346,7 @@ public class CollapsibleSidePanel : ContentControl
             // If anything goes wrong guessing the natural height, restore
             // whatever layout we were at rather than leaving the panel stuck.
             Height = previousHeight;
+            if (CollapseMode == CollapseMode.Width) Width = previousWidth;
             VerticalAlignment = previousAlignment;
             return 0;
         }
