@@ -365,9 +365,25 @@ public static class MeshBuilderHelper
         // 坐标重合的顶点与同一三角形的顶点合并为连通分量
         var parent = Enumerable.Range(0, positions.Count).ToArray();
         // Path-compressing find: each lookup re-points the visited entry straight at its root, so
-        // later lookups stay short. The recursion depth is still bounded by the chain length
-        // before compression.
-        int Find(int up) => parent[up] == up ? up : parent[up] = Find(parent[up]);
+        // later lookups stay short. The walk is iterative, so a long chain does not deepen the
+        // call stack.
+        int Find(int up)
+        {
+            var root = up;
+            while (parent[root] != root)
+            {
+                root = parent[root];
+            }
+
+            while (parent[up] != root)
+            {
+                var next = parent[up];
+                parent[up] = root;
+                up = next;
+            }
+
+            return root;
+        }
         void Union(int a, int other) => parent[Find(a)] = Find(other);
 
         var keep = new Dictionary<(long, long, long), int>();
