@@ -57,7 +57,24 @@ public static class ScreenshotCaptureService
         }
 
         var bitmap = new RenderTargetBitmap(pixelWidth, pixelHeight, 96, 96, PixelFormats.Pbgra32);
-        bitmap.Render(target);
+        // Drawing through a brush renders the target from its own origin rather than its layout
+        // offset within the parent.
+        var bounds = new Rect(size);
+        var brush = new VisualBrush(target)
+        {
+            Stretch = Stretch.None,
+            ViewboxUnits = BrushMappingMode.Absolute,
+            Viewbox = bounds,
+            ViewportUnits = BrushMappingMode.Absolute,
+            Viewport = bounds,
+        };
+        var snapshot = new DrawingVisual();
+        using (var dc = snapshot.RenderOpen())
+        {
+            dc.DrawRectangle(brush, null, bounds);
+        }
+
+        bitmap.Render(snapshot);
 
         if (annotations is { Count: > 0 })
         {
