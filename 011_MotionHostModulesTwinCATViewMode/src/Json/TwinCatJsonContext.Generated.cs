@@ -36,6 +36,10 @@ namespace MotionHost.Modules.TwinCAT.ViewModels.Json
     internal sealed partial class TwinCatJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext, global::System.Text.Json.Serialization.Metadata.IJsonTypeInfoResolver
     {
 
+        // Set while a symbol is being written as the parent of another symbol.
+        [ThreadStatic]
+        private static bool s_writingParent;
+
         private void ISymbolSerializeHandler(global::System.Text.Json.Utf8JsonWriter writer, global::TwinCAT.TypeSystem.ISymbol? value)
         {
             if (value == null)
@@ -52,16 +56,32 @@ namespace MotionHost.Modules.TwinCAT.ViewModels.Json
             global::System.Text.Json.JsonSerializer.Serialize(writer, value.Category, DataTypeCategory);
 
             writer.WritePropertyName(PropName_Parent);
-            // The parent is written in full by this same method, not as a reference or a path. Its
-            // own SubSymbols array is written too, so the output for one symbol can be much larger
-            // than the symbol itself. A null parent becomes JSON null.
-            ISymbolSerializeHandler(writer, value.Parent);
+            // The parent is written by this same method, not as a reference or a path. Its own
+            // SubSymbols are written as JSON null, since they contain this symbol. A null parent
+            // becomes JSON null.
+            bool wasWritingParent = s_writingParent;
+            s_writingParent = true;
+            try
+            {
+                ISymbolSerializeHandler(writer, value.Parent);
+            }
+            finally
+            {
+                s_writingParent = wasWritingParent;
+            }
 
             writer.WritePropertyName(PropName_SubSymbols);
             // Children are written through the collection handler, which calls back into this
             // method for each element. Output depth therefore follows the depth of the symbol
             // tree.
-            ISymbolCollectionISymbolSerializeHandler(writer, value.SubSymbols);
+            if (s_writingParent)
+            {
+                writer.WriteNullValue();
+            }
+            else
+            {
+                ISymbolCollectionISymbolSerializeHandler(writer, value.SubSymbols);
+            }
 
             writer.WriteBoolean(PropName_IsContainerType, value.IsContainerType);
             writer.WriteBoolean(PropName_IsPrimitiveType, value.IsPrimitiveType);
