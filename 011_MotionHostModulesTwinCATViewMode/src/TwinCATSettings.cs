@@ -172,8 +172,9 @@ public class TwinCatSettings
     }
     public void WriteSymbol(SymbolModel symbolModel)
     {
-        // A blank NewValue means the entry was not edited, so nothing is written for it.
-        if (string.IsNullOrWhiteSpace(symbolModel.NewValue))
+        // A blank NewValue means the entry was not edited, so nothing is written for it. Read-only
+        // entries and entries with a validation error are not written either.
+        if (!symbolModel.CanWrite)
         {
             return;
         }
