@@ -25,7 +25,17 @@ public class ToolMenuItem : ViewModelBase
     /// <summary>
     /// 是否显示,由宿主按需切换。
     /// </summary>
-    public bool IsVisible { get; set; } = true;
+    public bool IsVisible
+    {
+        get => _isVisible;
+        set
+        {
+            _isVisible = value;
+            OnPropertyChanged(nameof(IsVisible));
+        }
+    }
+
+    private bool _isVisible = true;
 
     public int DisplayOrder { get; init; }
 
