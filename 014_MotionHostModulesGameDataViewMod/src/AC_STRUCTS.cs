@@ -7,8 +7,8 @@ namespace MotionHost.Modules.GameData.ViewModels;
 // sit in the game's pages is not in the tree.
 
 /// <summary>
-/// The physics page (Local\acpmf_physics). Angles as the game gives them; LocalAngularVelocity is
-/// x, y, z.
+/// The physics page (Local\acpmf_physics). Angles as the game gives them; LocalAngularVelocity and
+/// LocalVelocity are x, y, z.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 4)]
 public struct Physics
@@ -19,6 +19,9 @@ public struct Physics
 
     [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
     public float[] LocalAngularVelocity;
+
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+    public float[] LocalVelocity;
 }
 
 /// <summary>

@@ -96,9 +96,9 @@ public class GameSourceAssettoCorsa : GameSourceBase
         YawRate = e.LocalAngularVelocity[2];
 
         long timeNow = _stopwatch.ElapsedMilliseconds;
-        AccSway = (float)_accelerationCalculatorX.CalculateAcceleration(timeNow, e.LocalAngularVelocity[0]);
-        AccSurge = (float)_accelerationCalculatorY.CalculateAcceleration(timeNow, e.LocalAngularVelocity[1]);
-        AccHeave = (float)_accelerationCalculatorZ.CalculateAcceleration(timeNow, e.LocalAngularVelocity[2]);
+        AccSway = (float)_accelerationCalculatorX.CalculateAcceleration(timeNow, e.LocalVelocity[0]);
+        AccSurge = (float)_accelerationCalculatorY.CalculateAcceleration(timeNow, e.LocalVelocity[1]);
+        AccHeave = (float)_accelerationCalculatorZ.CalculateAcceleration(timeNow, e.LocalVelocity[2]);
     }
 
     public override GameSettings NewDefaultGameSettings()
