@@ -133,10 +133,11 @@ namespace MotionHost.Modules.Mtc.ViewModels
         /// </summary>
         private void TryOpenDevice(string name)
         {
+            InputDevice dev = null;
             try
             {
                 Log.Information("[MIDI] TryOpenDevice — name={Name}", name);
-                var dev = InputDevice.GetByName(name);
+                dev = InputDevice.GetByName(name);
                 Log.Information("[MIDI] InputDevice.GetByName OK — Name={DeviceName} IsEnabled={IsEnabled} RaiseMtc={RaiseMtc}",
                     dev.Name, dev.IsEnabled, dev.RaiseMidiTimeCodeReceived);
                 dev.EventReceived += OnDeviceEventReceived;
@@ -152,8 +153,8 @@ namespace MotionHost.Modules.Mtc.ViewModels
                 }
                 dev.StartEventsListening();
                 // The device is stored only after listening starts, so a throw partway through
-                // leaves _device null. The handlers attached above then stay on the abandoned
-                // instance.
+                // leaves _device null. The catch below detaches the handlers and disposes the
+                // abandoned instance.
                 _device = dev;
                 IsConnected = true;
                 Log.Information("[MIDI] StartEventsListening — IsListeningForEvents={Listening} IsEnabled={IsEnabled}",
@@ -162,6 +163,17 @@ namespace MotionHost.Modules.Mtc.ViewModels
             catch (Exception ex)
             {
                 Log.Warning(ex, "[MIDI] TryOpenDevice failed — name={Name}", name);
+                if (dev != null)
+                {
+                    try
+                    {
+                        dev.MidiTimeCodeReceived -= OnMidiTimeCodeReceived;
+                        dev.EventReceived -= OnDeviceEventReceived;
+                        dev.ErrorOccurred -= OnDeviceError;
+                        dev.Dispose();
+                    }
+                    catch (Exception disposeEx) { Log.Warning(disposeEx, "[MIDI] device dispose after failed open (swallowed)"); }
+                }
                 IsConnected = false;
                 _device = null;
             }
