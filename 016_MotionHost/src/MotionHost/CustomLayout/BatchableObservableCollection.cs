@@ -8,7 +8,7 @@ namespace MotionHost.CustomLayout;
 /// <summary>
 /// 允许批量追加元素的 ObservableCollection。标准 ObservableCollection 每次 Add 都触发
 /// <see cref="INotifyCollectionChanged.CollectionChanged"/>;此类型把 <see cref="AddRange"/>
-/// 追加的整批元素合并为一次 Add 通知。
+/// 追加的整批元素合并为一次通知(单个元素为 Add,多个元素为 Reset)。
 /// </summary>
 public class BatchableObservableCollection<T> : ObservableCollection<T>
 {
@@ -26,8 +26,10 @@ public class BatchableObservableCollection<T> : ObservableCollection<T>
 
         OnPropertyChanged(new(nameof(Count)));
         OnPropertyChanged(new("Item[]"));
-        // The start index is the old Count. For example, with 3 existing items and 2 added, the
-        // notification reports index 3.
-        OnCollectionChanged(new(NotifyCollectionChangedAction.Add, items.ToList(), startIndex));
+        // A single item is reported as an Add at the old Count. Larger batches are reported as one
+        // Reset, because WPF collection views do not accept multi-item change notifications.
+        OnCollectionChanged(items.Count == 1
+            ? new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items.First(), startIndex)
+            : new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
 }
