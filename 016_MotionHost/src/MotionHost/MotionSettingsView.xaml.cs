@@ -87,7 +87,13 @@ namespace MotionHost
                     // 10240 bytes: files larger than 10 KB are refused at drag-over time.
                     long maxFileSize = 10240; // 限制为 10KB
 
-                    if (fileInfo.Length > maxFileSize)
+                    if (!fileInfo.Exists)
+                    {
+                        e.Effects = DragDropEffects.None;
+                        statusText.Text = CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResPleaseDragAndDropAFile") as string;
+                        statusText.Foreground = Brushes.IndianRed;
+                    }
+                    else if (fileInfo.Length > maxFileSize)
                     {
                         e.Effects = DragDropEffects.None;
                         statusText.Text = CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResFileIsTooLarge") as string;
