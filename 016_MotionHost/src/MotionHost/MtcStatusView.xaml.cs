@@ -18,9 +18,15 @@ namespace MotionHost
         {
             InitializeComponent();
             DataContextChanged += MtcStatusView_DataContextChanged;
-            // Subscribed for the view's lifetime and never removed; the platform event keeps this
-            // view alive.
+            // Subscribed while the view is loaded and removed when it is unloaded, so the platform
+            // event does not keep a discarded view alive.
             CrossPlatform.CurrentPlatform.OnFrameUpdate += OnFrameUpdate;
+            Loaded += (s, e) =>
+            {
+                CrossPlatform.CurrentPlatform.OnFrameUpdate -= OnFrameUpdate;
+                CrossPlatform.CurrentPlatform.OnFrameUpdate += OnFrameUpdate;
+            };
+            Unloaded += (s, e) => CrossPlatform.CurrentPlatform.OnFrameUpdate -= OnFrameUpdate;
         }
 
         private void MtcStatusView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
