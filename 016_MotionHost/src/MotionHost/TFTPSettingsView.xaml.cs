@@ -81,7 +81,13 @@ public partial class TFTPSettingsView : UserControl
                     var fileName = files[0];
                     var fileInfo = new FileInfo(fileName);
                     // Limit of 10 × 1024 = 10240 bytes.
-                    if (fileInfo.Length > 10 * 1024)
+                    if (!fileInfo.Exists)
+                    {
+                        e.Effects = DragDropEffects.None;
+                        statusText.Text = CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResPleaseDragAndDropAFile") as string;
+                        statusText.Foreground = System.Windows.Media.Brushes.IndianRed;
+                    }
+                    else if (fileInfo.Length > 10 * 1024)
                     {
                         e.Effects = DragDropEffects.None;
                         statusText.Text = CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResFileIsTooLarge") as string;
