@@ -747,7 +747,7 @@ namespace MotionHost.ThreeD
 
         private void CompositionTarget_Rendering(object sender, EventArgs e)
         {
-            if (_needRefresh)
+            if (_needRefresh && Array.TrueForAll(_actuators, a => a != null))
             {
                 RefreshPose();
             }
