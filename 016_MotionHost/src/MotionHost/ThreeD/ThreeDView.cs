@@ -12,6 +12,7 @@ public partial class ThreeDView : UserControl, IRegionAware
     private readonly IRegionManager _regionManager;
     private readonly IEventAggregator _ea;
     private IRegionNavigationJournal _journal;
+    private int _deviceType;
 
     public ThreeDView(IRegionManager regionManager, IEventAggregator ea)
     {
@@ -40,11 +41,13 @@ public partial class ThreeDView : UserControl, IRegionAware
             {
                 case 0:
                 case 1:
+                    _deviceType = deviceType;
                     _regionManager.RequestNavigate(
                         MotionHost.ViewModels.NavigateAddresses.ThreeDViewContentRegion,
                         MotionHost.ViewModels.NavigateAddresses.SixDof3DContainerView);
                     break;
                 case 4:
+                    _deviceType = deviceType;
                     _regionManager.RequestNavigate(
                         MotionHost.ViewModels.NavigateAddresses.ThreeDViewContentRegion,
                         MotionHost.ViewModels.NavigateAddresses.FourAxisContainerView);
@@ -60,9 +63,12 @@ public partial class ThreeDView : UserControl, IRegionAware
     public void OnNavigatedTo(NavigationContext navigationContext)
     {
         _journal = navigationContext.NavigationService.Journal;
-        // Each time this view is navigated to, the region is reset to the six-axis view, whatever
-        // the last device type was.
-        _regionManager.RequestNavigate(MotionHost.ViewModels.NavigateAddresses.ThreeDViewContentRegion, MotionHost.ViewModels.NavigateAddresses.SixDof3DContainerView);
+        // Each time this view is navigated to, the region shows the sub-view for the last device type
+        // (six-axis until a device type is received).
+        _regionManager.RequestNavigate(MotionHost.ViewModels.NavigateAddresses.ThreeDViewContentRegion,
+            _deviceType == 4
+                ? MotionHost.ViewModels.NavigateAddresses.FourAxisContainerView
+                : MotionHost.ViewModels.NavigateAddresses.SixDof3DContainerView);
     }
 
     public void OnNavigatedFrom(NavigationContext navigationContext) { }
