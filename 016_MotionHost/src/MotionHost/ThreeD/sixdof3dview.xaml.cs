@@ -1937,6 +1937,11 @@ public partial class SixDof3DView : System.Windows.Controls.UserControl
         for (var i = 0; i < 6; i++)
         {
             var actuator = _actuators[i];
+            if (actuator is null)
+            {
+                continue;
+            }
+
             actuator.UpperJointBase.Transform = groupTransform;
             // This is the System.Numerics version of the same rotation that the table group uses.
             // Hinge points rotated with it must land where WPF draws the table, or the forks and
