@@ -25,9 +25,9 @@ public class FloatMinusConverter : IValueConverter
         {
             return valueFloat;
         }
-        // Parsing uses the current thread culture and throws on bad text, so bad input fails the
+        // Parsing uses the invariant culture and throws on bad text, so bad input fails the
         // conversion.
-        var paramDouble = float.Parse(paramString);
+        var paramDouble = float.Parse(paramString, CultureInfo.InvariantCulture);
         return valueFloat - paramDouble;
     }
 
