@@ -196,9 +196,8 @@ public class SpacedWrapPanel : WrapPanel
         }
         else
         {
-            // Right-aligns the line. Example: panel 300 wide, line 220 wide, so placement starts
-            // at x = 80.
-            x = panelWidth - lineWidth;
+            // WPF mirrors RightToLeft layout, so starting at x = 0 already right-aligns the line.
+            x = 0;
         }
 
         // 布局行中的每个子项
