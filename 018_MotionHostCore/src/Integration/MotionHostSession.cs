@@ -28,6 +28,8 @@ public sealed class MotionHostSession : IDisposable
 
     private PendingPose _pendingPose;
     private volatile bool _streaming;
+    // Serialises the heartbeat send against StopStream.
+    private readonly object _sendLock = new();
     private int _streamError;   // MotionError of the last stream check
 
     public MotionBase MotionBase { get; }
@@ -173,10 +175,13 @@ public sealed class MotionHostSession : IDisposable
     // Deliberately does NOT command the base to neutral.
     public void StopStream()
     {
-        _streaming = false;
-        // Clearing the pending pose keeps a later Move() from following a stale pose; the base
-        // keeps holding its last commanded position.
-        _pendingPose = null;
+        lock (_sendLock)
+        {
+            _streaming = false;
+            // Clearing the pending pose keeps a later Move() from following a stale pose; the base
+            // keeps holding its last commanded position.
+            _pendingPose = null;
+        }
     }
 
     public bool IsStreaming => _streaming;
@@ -239,33 +244,40 @@ public sealed class MotionHostSession : IDisposable
             return;
         }
 
-        // Exchange takes the pose and clears the slot in one step, so a pose set by Move()
-        // concurrently is either sent now or kept for the next heartbeat, never lost.
-        var pendingPose = Interlocked.Exchange(ref _pendingPose, null);
-        // Without a new Move() since the last send, nothing is resent; the base holds the last
-        // commanded pose.
-        if (pendingPose is not { } p)
+        lock (_sendLock)
         {
-            // No pending pose: nothing changes.
-            return;
+            // A stop that ran since the check above has cleared the stream; nothing is sent.
+            if (!_streaming)
+                return;
+
+            // Exchange takes the pose and clears the slot in one step, so a pose set by Move()
+            // concurrently is either sent now or kept for the next heartbeat, never lost.
+            var pendingPose = Interlocked.Exchange(ref _pendingPose, null);
+            // Without a new Move() since the last send, nothing is resent; the base holds the last
+            // commanded pose.
+            if (pendingPose is not { } p)
+            {
+                // No pending pose: nothing changes.
+                return;
+            }
+
+            // Clamping runs after admission, so the limits used are ones LimitsValid has accepted as
+            // reported.
+            var pose = p.Pose;
+
+            // Clamp into the device limits.
+            var clamped = new MotionPose(
+                (float)Compat.Clamp(pose.Roll,  mb.MinRoll,  mb.MaxRoll),
+                (float)Compat.Clamp(pose.Pitch, mb.MinPitch, mb.MaxPitch),
+                (float)Compat.Clamp(pose.Yaw,   mb.MinYaw,   mb.MaxYaw),
+                (float)Compat.Clamp(pose.Surge, mb.MinSurge, mb.MaxSurge),
+                (float)Compat.Clamp(pose.Sway,  mb.MinSway,  mb.MaxSway),
+                (float)Compat.Clamp(pose.Heave, mb.MinHeave, mb.MaxHeave));
+
+            // Each Move() here is a fresh command, so its return becomes the new _commandId.
+            Volatile.Write(ref _commandId, mb.Move(clamped.Roll, clamped.Pitch, clamped.Yaw,
+                                                   clamped.Surge, clamped.Sway, clamped.Heave));
         }
-
-        // Clamping runs after admission, so the limits used are ones LimitsValid has accepted as
-        // reported.
-        var pose = p.Pose;
-
-        // Clamp into the device limits.
-        var clamped = new MotionPose(
-            (float)Compat.Clamp(pose.Roll,  mb.MinRoll,  mb.MaxRoll),
-            (float)Compat.Clamp(pose.Pitch, mb.MinPitch, mb.MaxPitch),
-            (float)Compat.Clamp(pose.Yaw,   mb.MinYaw,   mb.MaxYaw),
-            (float)Compat.Clamp(pose.Surge, mb.MinSurge, mb.MaxSurge),
-            (float)Compat.Clamp(pose.Sway,  mb.MinSway,  mb.MaxSway),
-            (float)Compat.Clamp(pose.Heave, mb.MinHeave, mb.MaxHeave));
-
-        // Each Move() here is a fresh command, so its return becomes the new _commandId.
-        Volatile.Write(ref _commandId, mb.Move(clamped.Roll, clamped.Pitch, clamped.Yaw,
-                                               clamped.Surge, clamped.Sway, clamped.Heave));
     }
 
     private void OnMotionOutputMustStop(object? sender, EventArgs? e)
