@@ -176,6 +176,11 @@ public sealed class ManuallyAddedDeviceConnectionInfo(
         MotionBaseIP == other.MotionBaseIP && MotionBasePort == other.MotionBasePort &&
         TFTPPort == other.TFTPPort;
 
+    public override bool Equals(object? obj) => Equals(obj as ManuallyAddedDeviceConnectionInfo);
+
+    public override int GetHashCode() =>
+        HashCode.Combine(HostIP, HostPort, MotionBaseIP, MotionBasePort, TFTPPort);
+
     public override string ToString() =>
         $"Host:{HostIP}:{HostPort}  MotionIP:{MotionBaseIP}:{MotionBasePort}  TFTPPort:{TFTPPort}";
 
