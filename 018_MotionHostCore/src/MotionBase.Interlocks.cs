@@ -46,24 +46,25 @@ public partial class MotionBase
     private void ReevaluateInterlocks()
     {
         IMotionInterlock blocking;
+        bool wasBlocked;
         lock (_interlocks)
         {
-            // Only the lookup is under the lock, so the blocked flag and reason are written
-            // outside it and two concurrent calls can interleave.
+            // The lookup and the writes of the blocked flag and reason are all under the lock,
+            // so two concurrent calls cannot interleave.
             blocking = _interlocks.Find(i => i.IsBlocking);
-        }
 
-        // The previous value is kept so that the stop below fires only on the transition into
-        // blocked, not on every re-evaluation while still blocked.
-        var wasBlocked = _isMotionBlocked;
-        _isMotionBlocked = blocking != null;
-        _motionBlockReason = blocking?.Reason;
+            // The previous value is kept so that the stop below fires only on the transition into
+            // blocked, not on every re-evaluation while still blocked.
+            wasBlocked = _isMotionBlocked;
+            _isMotionBlocked = blocking != null;
+            _motionBlockReason = blocking?.Reason;
+        }
 
         OnPropertyChanged(nameof(IsMotionBlocked));
         OnPropertyChanged(nameof(MotionBlockReason));
 
         // 刚进入阻止且正在运动时才需要叫停.
-        if (!wasBlocked && _isMotionBlocked && IsMotionOutputState(StatusWord))
+        if (!wasBlocked && blocking != null && IsMotionOutputState(StatusWord))
         {
             Serilog.Log.Warning(
                 "Motion interlock engaged while in {State}/{SubState}: {Reason}",
