@@ -71,22 +71,22 @@ public partial class MotionBase
 
             // Angular probes wait |MaxPitch|/5 s, which is 4 s for a 20-degree limit; every
             // rotation uses MaxPitch for the wait, not its own limit.
-            await PtpProbeAsync(0, MaxPitch, 5f, MaxPitch);
+            await PtpProbeAsync(1, MaxPitch, 5f, MaxPitch);
             if (await NeutralAndCheckAbortedAsync())
             {
                 return;
             }
-            await PtpProbeAsync(0, MinPitch, 5f, MaxPitch);
+            await PtpProbeAsync(1, MinPitch, 5f, MaxPitch);
             if (await NeutralAndCheckAbortedAsync())
             {
                 return;
             }
-            await PtpProbeAsync(1, MaxRoll, 5f, MaxPitch);
+            await PtpProbeAsync(0, MaxRoll, 5f, MaxPitch);
             if (await NeutralAndCheckAbortedAsync())
             {
                 return;
             }
-            await PtpProbeAsync(1, MinRoll, 5f, MaxPitch);
+            await PtpProbeAsync(0, MinRoll, 5f, MaxPitch);
             if (await NeutralAndCheckAbortedAsync())
             {
                 return;
@@ -102,23 +102,23 @@ public partial class MotionBase
                 return;
             }
             // The index order goes roll, pitch, yaw, surge, sway, heave in PtpStartInner's Pos
-            // order, so index 3 here drives Surge although MaxSway is passed in.
-            await PtpProbeAsync(3, MaxSway, 50f, MaxSway);
+            // order, so index 4 here drives Sway and index 3 drives Surge.
+            await PtpProbeAsync(4, MaxSway, 50f, MaxSway);
             if (await NeutralAndCheckAbortedAsync())
             {
                 return;
             }
-            await PtpProbeAsync(3, MinSway, 50f, MinSway);
+            await PtpProbeAsync(4, MinSway, 50f, MinSway);
             if (await NeutralAndCheckAbortedAsync())
             {
                 return;
             }
-            await PtpProbeAsync(4, MaxSurge, 50f, MaxSurge);
+            await PtpProbeAsync(3, MaxSurge, 50f, MaxSurge);
             if (await NeutralAndCheckAbortedAsync())
             {
                 return;
             }
-            await PtpProbeAsync(4, MinSurge, 50f, MinSurge);
+            await PtpProbeAsync(3, MinSurge, 50f, MinSurge);
             if (await NeutralAndCheckAbortedAsync())
             {
                 return;

@@ -287,9 +287,10 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
     {
         using var motion = await ConnectAsync();
         await Platform.ToNeutral(motion);
-        // Small limits keep the open-loop waits of the probes short.
-        (motion.MaxRoll, motion.MinRoll, motion.MaxPitch, motion.MinPitch, motion.MaxYaw, motion.MinYaw) = (1, -1, 1, -1, 1, -1);
-        (motion.MaxSurge, motion.MinSurge, motion.MaxSway, motion.MinSway, motion.MaxHeave, motion.MinHeave) = (10, -10, 10, -10, 10, -10);
+        // Small limits keep the open-loop waits of the probes short; roll and pitch, surge and sway
+        // differ, so an axis driven to another's limits shows.
+        (motion.MaxRoll, motion.MinRoll, motion.MaxPitch, motion.MinPitch, motion.MaxYaw, motion.MinYaw) = (1, -1, 2, -2, 1, -1);
+        (motion.MaxSurge, motion.MinSurge, motion.MaxSway, motion.MinSway, motion.MaxHeave, motion.MinHeave) = (10, -10, 20, -20, 10, -10);
         var reached = new float[6];
         motion.M2HReceived += (_, _) =>
         {
@@ -307,6 +308,7 @@ public class MotionCommandTests(EmulatorHost emulator) : IClassFixture<MotionCom
         await check;
         Assert.Equal((1, 0, eState.STATE_Neutral), (completed, aborted, motion.StatusWord));
         Assert.All(reached, r => Assert.True(r > 0.1f, $"an axis reached only {r}"));
+        Assert.All(reached.Zip([1f, 2, 1, 10, 20, 10]), r => Assert.True(r.First <= r.Second * 1.05f, $"an axis went to {r.First}, past its limit {r.Second}"));
 
         await motion.SelfCheck2Async();
         Assert.Equal((2, 0, eState.STATE_Origin), (completed, aborted, motion.StatusWord));
