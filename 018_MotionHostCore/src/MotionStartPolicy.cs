@@ -40,11 +40,12 @@ public static class MotionStartPolicy
     /// <summary>判断某启动类命令在当前状态下能否成立。</summary>
     public static bool IsReachable(MotionStartTarget target, eState state)
     {
-        // Origin has its own set but no arm here, so Origin falls to the default and is judged by
-        // the union of the neutral and follow-up sets.
+        // Each known target is judged by its own set; only an unknown target falls to the default
+        // and is judged by the union of the neutral and follow-up sets.
         return target switch
         {
             MotionStartTarget.Neutral => NeutralReachable.Contains(state),
+            MotionStartTarget.Origin => OriginReachable.Contains(state),
             MotionStartTarget.FollowUp => FollowUpReachable.Contains(state),
             // 未知目标给宽集合，避免误伤（也避免抛异常打到调用方）
             _ => NeutralReachable.Contains(state) || FollowUpReachable.Contains(state),

@@ -18,6 +18,7 @@ public class PolicyTests
     [InlineData(MotionStartTarget.Origin, eState.STATE_Neutral, true)]
     [InlineData(MotionStartTarget.Origin, eState.STATE_ActuatorFollowUp, true)]
     [InlineData(MotionStartTarget.Origin, eState.STATE_Fault, false)]
+    [InlineData(MotionStartTarget.Origin, eState.STATE_PoweringUp, false)]
     public void StartTargetsAreReachableOnlyFromTheirStates(MotionStartTarget target, eState state, bool reachable)
     {
         Assert.Equal(reachable, MotionStartPolicy.IsReachable(target, state));

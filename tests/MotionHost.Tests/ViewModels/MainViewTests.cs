@@ -89,6 +89,7 @@ public class MainViewTests(EmulatorHost emulator)
         OpenMessageBoxes().Single().Click("LangResOK");
 
         // Self-check starts from a powered platform and blocks a second start while it runs.
+        await WaitUntil(() => motion.StatusWord == eState.STATE_PoweredUp, what: "PoweredUp");
         main.SelfCheckCommand.Execute();
         await WaitUntil(() => motion.IsSelfChecking, what: "the self-check");
         Assert.False(main.SelfCheckCommand.CanExecute());
