@@ -88,9 +88,9 @@ public class CsvReader
             var titles = lineTexts[0].Split(',');
             foreach (string txt in titles)
             {
-                // Header names are matched to Functions case-insensitively by enum name, so spaced
-                // display names such as "Stroke 1" fail here.
-                if (Enum.TryParse(txt, true, out Functions func) && func != Functions.Unset)
+                // Header names are matched to Functions case-insensitively by enum name after spaces
+                // are removed, so spaced display names such as "Stroke 1" are accepted.
+                if (Enum.TryParse(txt.Replace(" ", ""), true, out Functions func) && func != Functions.Unset)
                 {
                     ColumnsFunction.Add(func);
                 }

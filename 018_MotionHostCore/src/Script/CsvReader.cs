@@ -64,10 +64,10 @@ public class CsvReader {
         if (HasTitle) {
             var functionNames = lines[0].Split(',');
             foreach (var functionName in functionNames) {
-                // Header names are parsed case-insensitively with Enum.TryParse, so spaced names
-                // such as "Stroke 1" are rejected here; an unknown or Unset name aborts the whole
-                // open.
-                if (Enum.TryParse<Functions>(functionName, true, out var function) && function != Functions.Unset) {
+                // Header names are parsed case-insensitively with Enum.TryParse after spaces are
+                // removed, so spaced names such as "Stroke 1" are accepted; an unknown or Unset
+                // name aborts the whole open.
+                if (Enum.TryParse<Functions>(functionName.Replace(" ", ""), true, out var function) && function != Functions.Unset) {
                     ColumnsFunction.Add(function);
                 } else {
                     throw new ApplicationException($"Invalid column header '{functionName}'.");

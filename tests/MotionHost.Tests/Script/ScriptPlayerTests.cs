@@ -205,6 +205,14 @@ public sealed class ScriptPlayerTests(EmulatorHost emulator) : IDisposable
     }
 
     [Fact]
+    public void TheSpacedColumnNamesOfFunctionsExtAreReadBack()
+    {
+        var script = Read("spaced.csv", "Stroke 1,Stroke 2,Stroke 3,Stroke 4,Stroke 5,Stroke 6,External IO Y1", ["10,10,10,10,10,10,1"]);
+        Assert.Equal(MotionModes.StrokePercent, script.MotionMode);
+        Assert.Equal([true, null, null, null], script.Items[0].Y);
+    }
+
+    [Fact]
     public async Task PoseAndStrokeScriptsConvertThroughThePlatformsKinematics()
     {
         using var motion = await emulator.ConnectAsync();
