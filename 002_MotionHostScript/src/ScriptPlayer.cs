@@ -368,7 +368,7 @@ public partial class ScriptPlayer : ViewModelBase
     /// <summary>
     /// 剩余播放时间，格式为 hh:mm:ss.fff
     /// </summary>
-    public string RemainingTime => TimeSpan.FromMilliseconds((Length - Index) * 10).ToString(@"hh\:mm\:ss\.fff");
+    public string RemainingTime => TimeSpan.FromMilliseconds((Length - Index * Speed) * 10).ToString(@"hh\:mm\:ss\.fff");
 
     /// <summary>
     /// 脚本播放的总时间，格式为 hh:mm:ss.fff

@@ -200,7 +200,7 @@ public class ScriptPlayer : ViewModelBase
     /// <summary>
     /// 剩余时间
     /// </summary>
-    public string RemainingTime => TimeSpan.FromMilliseconds(((Length - Index) * PacketIntervalMs)).ToString(@"hh\:mm\:ss\.fff");
+    public string RemainingTime => TimeSpan.FromMilliseconds(((Length - Index * Speed) * PacketIntervalMs)).ToString(@"hh\:mm\:ss\.fff");
 
     /// <summary>
     /// 播放时间
