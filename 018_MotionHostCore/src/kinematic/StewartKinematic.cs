@@ -24,6 +24,8 @@ namespace MotionHost.Core.kinematic
                 // The Jacobian's rows map a pose change to leg-length changes, so its inverse
                 // times the residual gives the pose correction.
                 DenseVector step = (DenseVector)(Jacobian.Inverse() * Erro_c);
+                // The rotational part of the step is in radians; the pose holds degrees.
+                for (int k = 0; k < 3; k++) step[k] *= RadToDeg;
                 p0 += step;
                 poArray = IK(sd, p0, out Jacobian);
                 Erro_c = legs - (DenseVector)poArray;
@@ -413,8 +415,8 @@ namespace MotionHost.Core.kinematic
             );
             System.Numerics.Matrix4x4.Invert(mRRP, out var invMRRP);
             // Vector3.Transform uses row-vector convention, so with this column-layout matrix it
-            // applies the transpose of invMRRP, which for a rotation is mRRP itself.
-            var v_transformed = System.Numerics.Vector3.Transform(v_original, invMRRP);
+            // applies the transpose of mRRP, which for a rotation is invMRRP itself.
+            var v_transformed = System.Numerics.Vector3.Transform(v_original, mRRP);
 
             return new[]
             {
