@@ -101,7 +101,7 @@ public static class StewartKinematicV2
         IK(sd, ws.PoseVec, ws.L1, ws.Jac);
         for (var i = 0; i < 6; i++)
         {
-            if (MathF.Abs(targetLegs[i] - ws.L1[i]) > tolerance) return false;
+            if (!(MathF.Abs(targetLegs[i] - ws.L1[i]) <= tolerance)) return false;
         }
 
         return true;
