@@ -148,6 +148,7 @@ public class Joystick6AxesClient : ViewModelBase, IClient
                 {
                     if (Connect())
                     {
+                        _axes6ConnectionCheckingTimer.Start();
                         break;
                     }
 
