@@ -383,7 +383,7 @@ namespace MotionHost.Modules.Joystick.ViewModels
             // kept points, but never narrower than ±50. Example: a peak of 72 gives -72..72, and a
             // peak of 30 gives -50..50.
             var knobRange = knob.Points.Max(v => Math.Abs(v.Y));
-            var turntableRange = turntable.Points.Max(v => Math.Abs(v.Y));
+            var turntableRange = turntable.Points.Select(v => Math.Abs(v.Y)).Where(v => !double.IsNaN(v)).DefaultIfEmpty(0).Max();
 
             _vRange = Math.Max(knobRange, turntableRange);
             if (_vRange < 50)
