@@ -256,6 +256,7 @@ public class KnobClient : ViewModelBase, IClient, IDisposable
         {
             // Open errors are caught inside SerialPortDataReader, so a port that failed to open
             // shows up here as the first Write throwing, which lands in the catch below.
+            _serialPortDataReader?.ClosePort();
             _serialPortDataReader = new SerialPortDataReader(portName, 115200);
             // Turn count and last position are reset together with SetZero, so Angle restarts near
             // zero for each new connection.
