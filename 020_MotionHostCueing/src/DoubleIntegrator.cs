@@ -17,7 +17,7 @@ public class DoubleIntegrator
             _doubleIntegrateValue[i] = (_integrateValue[i] * ts) + _doubleIntegrateValuePre[i];
             _integrateValuePre[i] = _integrateValue[i];
             _doubleIntegrateValuePre[i] = _doubleIntegrateValue[i];
-            output[i] = _integrateValue[i] * 0.1f; // 固定增益0.1
+            output[i] = _doubleIntegrateValue[i] * 0.1f; // 固定增益0.1
         }
     }
 

@@ -57,7 +57,7 @@ public class CueingTests
     }
 
     [Fact]
-    public void SustainedStepMovesThePoseThenWashesOutToTheTilt()
+    public void SustainedStepMovesThePoseThenHoldsItsOffsetAndTheTilt()
     {
         var first = Frame(0.2, rollRate: 10);
         Assert.True(first[3] > 0, "surge follows the acceleration step at once");
@@ -67,10 +67,11 @@ public class CueingTests
         Assert.True(afterOneSecond[3] > 1f, $"surge {afterOneSecond[3]}");
         Assert.True(afterOneSecond[0] > 1f, $"roll {afterOneSecond[0]}");
 
-        // The step stays, the roll rate stops: both translation and roll wash out to neutral,
-        // while the sustained acceleration is held as a tilt of asin(0.2).
+        // The step stays, the roll rate stops: roll washes out to neutral, the second-order path
+        // holds the translation at a / ω² (1.5 rad/s here; at the fixed gain 0.1, in mm), and the
+        // sustained acceleration is held as a tilt of asin(0.2).
         var settled = Run(15 * FramesPerSecond, _ => Frame(0.2));
-        Assert.InRange(settled[3], -0.01f, 0.01f);
+        Assert.Equal(0.2 / (1.5 * 1.5) * 0.1 * 1000, settled[3], 1);
         Assert.InRange(settled[0], -0.01f, 0.01f);
         Assert.Equal(-Math.Asin(0.2) * 180 / Math.PI, settled[1], 2);
     }
@@ -137,6 +138,16 @@ public class CueingTests
 
         last = Run(5 * FramesPerSecond, _ => Frame(0.5));
         Assert.Equal(-0.3f, last[1], 3);
+    }
+
+    [Fact]
+    public void TheSecondOrderPathIntegratesTwice()
+    {
+        // A constant 1 for ten steps of 0.1 s integrates twice to 0.55, given on at the fixed gain 0.1.
+        var integrator = new DoubleIntegrator();
+        var output = new double[3];
+        for (var i = 0; i < 10; i++) integrator.Integrate([1, 0, 0], output, 0.1);
+        Assert.Equal(0.055, output[0], 6);
     }
 
     [Fact]
