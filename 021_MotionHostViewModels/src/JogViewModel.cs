@@ -42,12 +42,13 @@ namespace MotionHost.ViewModels
 
         private DelegateCommand<int?> _jogPositiveDownCommand;
         /// <summary>
-        /// The guard also checks StatusWord, but this command does not observe it, so a status
-        /// change alone may not re-query until another observed property or CanJog changes.
+        /// The guard also checks StatusWord, which this command observes along with the other
+        /// guard properties, so a status change alone re-queries it.
         /// </summary>
         public DelegateCommand<int?> JogPositiveDownCommand =>
             _jogPositiveDownCommand ??= new DelegateCommand<int?>(JogPositiveDown, CanJogInner)
                 .ObservesProperty(() => MotionBase.IsConnected)
+                .ObservesProperty(() => MotionBase.StatusWord)
                 .ObservesProperty(() => MotionBase.IsSelfChecking)
                 .ObservesProperty(()=>MotionBase.IsFrozen)
             ;
@@ -77,6 +78,7 @@ namespace MotionHost.ViewModels
         public DelegateCommand JogPositiveUpCommand =>
             _jogPositiveUpCommand ??= new DelegateCommand(JogPositiveUp, CanJogInner)
                 .ObservesProperty(() => MotionBase.IsConnected)
+                .ObservesProperty(() => MotionBase.StatusWord)
                 .ObservesProperty(() => MotionBase.IsSelfChecking)
                 .ObservesProperty(()=>MotionBase.IsFrozen)
             ;
@@ -94,6 +96,7 @@ namespace MotionHost.ViewModels
         public DelegateCommand<int?> JogNegativeDownCommand =>
             _jogNegativeDownCommand ??= new DelegateCommand<int?>(JogNegativeDown, CanJogInner)
                 .ObservesProperty(() => MotionBase.IsConnected)
+                .ObservesProperty(() => MotionBase.StatusWord)
                 .ObservesProperty(() => MotionBase.IsSelfChecking)
                 .ObservesProperty(()=>MotionBase.IsFrozen)
             ;
@@ -120,6 +123,7 @@ namespace MotionHost.ViewModels
         public DelegateCommand JogNegativeUpCommand =>
             _jogNegativeUpCommand ??= new DelegateCommand(JogNegativeUp, CanJogInner)
                 .ObservesProperty(() => MotionBase.IsConnected)
+                .ObservesProperty(() => MotionBase.StatusWord)
                 .ObservesProperty(() => MotionBase.IsSelfChecking)
                 .ObservesProperty(()=>MotionBase.IsFrozen)
             ;
