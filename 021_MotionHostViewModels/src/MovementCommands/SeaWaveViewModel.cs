@@ -245,9 +245,10 @@ public class SeaWaveViewModel : ViewModelBase
             MotionBase.MinYaw, MotionBase.MaxYaw) : null;
         // Negative percentages are treated as 0, e.g. 150% becomes 1.5 and -20% becomes 0.
         double ratio = Math.Max(0.0, WaveAmplitudePct) / 100.0;
+        const double frameDt = 0.01;
         try
         {
-            _waveStream = new WaveStream(SelectSeaState, stateHeading, WaveHeadingDeg, 0.01, ratio, WaveFitWorkspace, limits);
+            _waveStream = new WaveStream(SelectSeaState, stateHeading, WaveHeadingDeg, frameDt, ratio, WaveFitWorkspace, limits);
             var status = new StringBuilder();
             status.AppendFormat(L("LangResWaveStatusHeader"), SelectSeaState.Name, SelectSeaState.Hs, SelectSeaState.Tp).Append('\n');
             status.AppendFormat(L("LangResWaveStatusPeakAngles"), _waveStream.EstimatedPeaks.Roll, _waveStream.EstimatedPeaks.Pitch, _waveStream.EstimatedPeaks.Yaw).Append('\n');
@@ -259,9 +260,9 @@ public class SeaWaveViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            // On failure the old _waveStream, if any, is kept, and the code below still goes on to
-            // start playback.
+            // On failure playback is not started.
             WaveStatus = new StringBuilder(L("LangResWaveGenerationFailed")).Append(ex.Message).ToString();
+            return;
         }
 
         // 启动前须处于 ServoOn 状态，否则先回零位并等待。
@@ -275,6 +276,7 @@ public class SeaWaveViewModel : ViewModelBase
         // Created only after ServoOn is confirmed, so that smoothing starts from the pose the
         // platform holds now.
         _smoother = PoseSmoother.StartPose(MotionBase, 5f);
+        _framesLeft = (long)Math.Round(WaveDurationSec / frameDt);
         IsPlaying = true;
     }
 
@@ -309,6 +311,7 @@ public class SeaWaveViewModel : ViewModelBase
     private WaveStream? _waveStream;
     private PoseSmoother? _smoother;
     private volatile uint _commandId;
+    private long _framesLeft;
     private bool _isPlaying;
 
     public bool IsPlaying
@@ -347,6 +350,12 @@ public class SeaWaveViewModel : ViewModelBase
                 IsPlaying = false;
                 return;
             }
+            if (_framesLeft <= 0)
+            {
+                IsPlaying = false;
+                return;
+            }
+            _framesLeft--;
             var raw = _waveStream.NextFrame();
             // stop 可能在取帧期间发生；停止后不能平滑、发送或覆盖已撤销的命令 ID。
             if (!_isPlaying)

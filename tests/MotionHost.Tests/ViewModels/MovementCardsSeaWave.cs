@@ -53,6 +53,12 @@ public class MovementCardsSeaWave(EmulatorHost emulator)
                 return false;
             }, what: "the stream to give way");
             await PoseReached(motion, [1, 0, 0, 0, 0, 0]);
+
+            // A set duration ends the stream by itself.
+            sea.WaveDurationSec = 0.5;
+            await sea.SeaWaveStartCommand.Execute();
+            Assert.True(sea.IsPlaying);
+            await WaitUntil(() => !sea.IsPlaying, what: "the wave to end after its duration");
         }
         finally
         {
