@@ -31,16 +31,15 @@ public class SimToolSettings : GameSettings
     public override void ResetCueingSetting()
     {
         base.ResetCueingSetting();
-        // These writes go to the shared Default instance rather than this one, so resetting any
-        // other instance leaves its own IP, port and limits unchanged.
-        Default.SimToolIP              = "127.0.0.1";
-        Default.SimToolPort            = 10060;
-        Default.GameLimitRoll          = 180;
-        Default.GameLimitPitch         = 180;
-        Default.GameLimitHeave         = 10;
-        Default.GameLimitYaw           = 180;
-        Default.GameLimitSway          = 5;
-        Default.GameLimitSurge         = 5;
+        // These writes restore this instance's own IP, port and limits to their defaults.
+        SimToolIP              = "127.0.0.1";
+        SimToolPort            = 10060;
+        GameLimitRoll          = 180;
+        GameLimitPitch         = 180;
+        GameLimitHeave         = 10;
+        GameLimitYaw           = 180;
+        GameLimitSway          = 5;
+        GameLimitSurge         = 5;
     }
 
     public SimToolSettings() { StorageFileName = "SimToolSettings.json"; }
