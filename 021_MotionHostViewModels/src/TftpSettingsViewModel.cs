@@ -545,6 +545,10 @@ namespace MotionHost.ViewModels
             // Export writes all six files or none: every text is checked first, and a missing
             // dialog or a cancel returns before any file is touched. File.WriteAllText overwrites
             // existing files of the same name.
+            if (IsSimpleMode)
+            {
+                DataVMtoJson();
+            }
             if (!CheckJsonAndShowMessage("GeneralParas", GeneralParasText)) { return; }
             if (!CheckJsonAndShowMessage("Hardware", HardwareText)) { return; }
             if (!CheckJsonAndShowMessage("IPAddress", IPAddressText)) { return; }
@@ -652,11 +656,11 @@ namespace MotionHost.ViewModels
             // Only the washout text is checked; the other five files do not need to be valid to
             // apply washout live.
             if (!CheckJsonAndShowMessage("Washout", WashoutText)) { return; }
-            // Deserialization happens outside the try, so a value that is valid JSON but does not
-            // fit WashoutParameters throws to the caller instead of showing the failure message.
-            var washoutParameters = JsonConvert.DeserializeObject<WashoutParameters>(WashoutText)!;
+            // Deserialization happens inside the try, so a value that is valid JSON but does not
+            // fit WashoutParameters shows the failure message.
             try
             {
+                var washoutParameters = JsonConvert.DeserializeObject<WashoutParameters>(WashoutText)!;
                 await MotionBase.ApplyWashoutAsync(washoutParameters);
                 var title = CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResWashoutParametersAppliedTitle") as string;
                 var str = CrossPlatform.CurrentPlatform.GetResource?.Invoke("LangResWashoutParametersApplied") as string;
