@@ -393,8 +393,8 @@ public class RealtimePlottingViewModel : ViewModelBase, IRegionAware
         // multiplying by 1000 and rounding recovers an integer tick that is a multiple of 10.
         // Rounding absorbs floating error; for example 0.01 times 1000 may give 9.9999 and must
         // map to 10.
-        var indexMin = (int)MathF.Round((float)dataPoints.Min(v => v.X) * 1000);
-        var indexMax = (int)MathF.Round((float)dataPoints.Max(v => v.X) * 1000);
+        var indexMin = (int)Math.Round(dataPoints.Min(v => v.X) * 1000);
+        var indexMax = (int)Math.Round(dataPoints.Max(v => v.X) * 1000);
         // One row per 10-tick step between the first and last sample of all series combined. For
         // example, X from 1.23 to 1.25 gives indexMin 1230, indexMax 1250, and (1250 - 1230) / 10
         // + 1 = 3 rows.
@@ -409,7 +409,7 @@ public class RealtimePlottingViewModel : ViewModelBase, IRegionAware
             // Samples taken on the same frame share a row, so series turned on at different times
             // line up by time. A series with no sample at a row leaves its cell null, which prints
             // as an empty field.
-            var arrayIndex = ((int)MathF.Round((float)dataPoint.X * 1000) - indexMin) / 10;
+            var arrayIndex = ((int)Math.Round(dataPoint.X * 1000) - indexMin) / 10;
             arrayText[i, arrayIndex] = dataPoint.Y.ToString("F4", CultureInfo.InvariantCulture);
         }
 
