@@ -241,14 +241,17 @@ public class ScriptViewerViewModel : MotionHost.Core.ViewModelBase, IRegionAware
         SeriesSwitchesVisible[8] = script.Items.Any(i => i.Y[1].HasValue);
         SeriesSwitchesVisible[9] = script.Items.Any(i => i.Y[2].HasValue);
         SeriesSwitchesVisible[10] = script.Items.Any(i => i.Y[3].HasValue);
+        foreach (var series in PlotModel.Series.OfType<LineSeries>())
+        {
+            series.Points.Clear();
+        }
         for (int i = 0; i < script.Items.Count; i++)
         {
             // Each item advances x by one hundredth, so item 250 plots at x = 2.5.
             double x = i / 100.0;
             ScriptItem scriptItem = script.Items[i];
 
-            // Points are appended, so the series keep whatever points they already held when
-            // LoadScript is called.
+            // Points are appended to series that were cleared at the start of LoadScript.
             var dp0 = new DataPoint(x, scriptItem.Values[0]);
             ((LineSeries)PlotModel.Series[0]).Points.Add(dp0);
             var dp1 = new DataPoint(x, scriptItem.Values[1]);
@@ -346,6 +349,7 @@ public class ScriptViewerViewModel : MotionHost.Core.ViewModelBase, IRegionAware
                 }
             }
         }
+        PlotModel.InvalidatePlot(true);
     }
     /// <summary>
     /// Returning true makes the region reuse this instance for every navigation to it rather than
