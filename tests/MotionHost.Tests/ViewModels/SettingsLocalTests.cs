@@ -155,6 +155,8 @@ public sealed class SettingsLocalTests(EmulatorHost emulator) : IDisposable
     {
         var file = Path.Combine(_dir, "lights.txt");
         File.WriteAllText(file, "// lights\n00:00:01.00,0,1\n00:00:02.50,3,0\n");
+        // Without a file name there is nowhere to save.
+        Assert.False(new SignalScriptViewModel().SaveCommand.CanExecute());
         var script = new SignalScriptViewModel { FileName = file };
 
         Assert.Equal("lights.txt", script.Title);

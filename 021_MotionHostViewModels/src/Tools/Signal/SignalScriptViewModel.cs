@@ -21,6 +21,7 @@ public class SignalScriptViewModel : ViewModelBase
 
             fileName = value;
             OnPropertyChanged(nameof(SaveCommand));
+            _saveCommand?.RaiseCanExecuteChanged();
             OnPropertyChanged(nameof(FileName));
 
             if (File.Exists(fileName))
@@ -75,11 +76,11 @@ public class SignalScriptViewModel : ViewModelBase
     private string scriptContent = string.Empty;
     private DelegateCommand? _saveCommand;
 
-    public DelegateCommand SaveCommand => _saveCommand ??= new(Save);
+    public DelegateCommand SaveCommand => _saveCommand ??= new(Save, () => !string.IsNullOrEmpty(FileName));
 
     private void Save()
     {
-        // Overwrites the file at FileName; with an empty FileName the write throws.
+        // Overwrites the file at FileName; the command is only executable once FileName is set.
         File.WriteAllText(FileName, ScriptContent);
     }
 }
