@@ -231,7 +231,7 @@ public class SignalViewModel : ViewModelBase
             _selectedFile = value;
             OnPropertyChanged(nameof(WriteCommand));
             OnPropertyChanged(nameof(SelectedFile));
-            if (_selectedFile is not null)
+            if (_selectedFile is not null || _csvReader is not null)
             {
                 ReadCsvFile();
             }
@@ -321,9 +321,13 @@ public class SignalViewModel : ViewModelBase
             _csvReader.IndexChanged -= CsvReader_IndexChanged;
             _csvReader.LengthChanged -= CsvReader_LengthChanged;
             _csvReader.IsOpenedChanged -= CsvReader_IsOpenedChanged;
+            _csvReader = null;
+            OnPropertyChanged(nameof(CanPlayFile));
+            OnPropertyChanged(nameof(CsvLength));
+            OnPropertyChanged(nameof(LengthTime));
         }
         Serilog.Log.Information("ReadCsvFile  SelectedFile.FullName:{File}   Exists:{Exists}", SelectedFile?.FullName, File.Exists(SelectedFile?.FullName));
-        // If the file has vanished, the old reader stays in _csvReader with its handlers detached.
+        // If the file has vanished, no reader is kept, so CanPlayFile stays false.
         if (SelectedFile is not null && File.Exists(SelectedFile.FullName))
         {
             _csvReader = new();
