@@ -65,12 +65,12 @@ public class AngularRateCalculator
     /// <returns>当前角速度 (度/时间单位)</returns>
     public double CalculateAngularRate(double currentAngle, double currentTime)
     {
-        // With a window below 2 the queue is never trimmed, so it grows by one entry per call
-        // until Reset is called.
+        // With a window below 2 the queue keeps only the newest two samples.
         _dataPoints.Enqueue((currentTime, currentAngle));
 
         // 维护数据点数量
-        if (_windowSize >= 2 && _dataPoints.Count > _windowSize)
+        int limit = _windowSize >= 2 ? _windowSize : 2;
+        if (_dataPoints.Count > limit)
         {
             _dataPoints.Dequeue();
         }
@@ -92,8 +92,7 @@ public class AngularRateCalculator
     /// <returns>计算出的角速度</returns>
     private double CalculateSmoothedRate()
     {
-        // Only the newest two samples are read here. Older entries stay in the queue but do not
-        // affect the result.
+        // Only the newest two samples are read here; the queue holds no older entries.
         if (_windowSize < 2)
         {
             // 使用最新的2个点
