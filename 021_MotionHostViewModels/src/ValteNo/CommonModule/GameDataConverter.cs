@@ -114,7 +114,7 @@ public static class GameDataConverter
 
         // 投影计算（现在是人类惯用的 X前 Y左 Z上）
         float forwardComponent = Vector3.Dot(velocity, forwardNorm);
-        float leftComponent = Vector3.Dot(velocity, rightNorm);
+        float leftComponent = -Vector3.Dot(velocity, rightNorm);
         float upComponent = Vector3.Dot(velocity, upVector);
 
         return new Vector3(
