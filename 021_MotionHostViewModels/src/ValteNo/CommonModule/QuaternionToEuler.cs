@@ -13,7 +13,7 @@ public static class QuaternionToEuler
     /// <param name="z">四元数Z分量</param>
     /// <param name="w">四元数W分量</param>
     /// <returns>包含俯仰角、滚转角和偏航角的元组，单位为弧度</returns>
-    public static (float Pitch, float Yaw, float Roll) ToEulerAngles(float x, float y, float z, float w)
+    public static (float Pitch, float Roll, float Yaw) ToEulerAngles(float x, float y, float z, float w)
     {
         // 归一化四元数以确保精度
         float norm = MathF.Sqrt(x * x + y * y + z * z + w * w);
