@@ -147,11 +147,13 @@ public class CinemaSeatClient : ViewModelBase, IDisposable
         }
 
         Interlocked.Increment(ref _frameCount);
+        bool wasOnline = IsOnline;
 
         // The timestamp is written before the snapshot is replaced, so a reader that sees the new
         // snapshot does not also see an expired time.
         Volatile.Write(ref _lastHeartBeatChangedTimestamp, Stopwatch.GetTimestamp());
         _snapshot = new SeatSnapshot(frame.SeatStates, frame.OverallState, frame.HeartBeat);
+        if (!wasOnline && IsOnline) RaiseOnUI(nameof(IsOnline));
     }
 
     /// <summary>把连接状态归零到「未连接」的初始态。</summary>

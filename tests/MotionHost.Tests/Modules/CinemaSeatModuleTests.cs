@@ -135,10 +135,13 @@ public sealed class CinemaSeatModuleTests(EmulatorHost emulator)
         var container = Join(motion);
         var client = container.Resolve<CinemaSeatClient>();
         Assert.Same(CinemaSeatClient.Default, client);
+        var toldOnline = false;
+        client.PropertyChanged += (_, e) => toldOnline |= e.PropertyName == nameof(CinemaSeatClient.IsOnline) && client.IsOnline;
         try
         {
             simulator.Start();
-            await WaitUntil(() => client.IsOnline, what: "online");
+            // The first frame tells the bound views it is online.
+            await WaitUntil(() => toldOnline, what: "online");
 
             // The PLC is said to send from another port: the simulator's frames are filtered out.
             var settings = container.Resolve<CinemaSeatSettingsViewModel>();
