@@ -46,23 +46,23 @@ namespace MotionHost.Core.kinematic
             float cX = pos[3];
             float cY = pos[4];
             float cZ = pos[5];
-            float num = cAph * (MathF.PI / 180f);
-            float num2 = cApj * (MathF.PI / 180f);
-            float num3 = cApk * (MathF.PI / 180f);
-            float num4 = MathF.Cos(num3);
-            float num5 = MathF.Sin(num3);
-            float num6 = MathF.Cos(num2);
-            float num7 = MathF.Sin(num2);
-            float num8 = MathF.Cos(num);
-            float num9 = MathF.Sin(num);
+            float aphRad = cAph * DegToRad;
+            float apjRad = cApj * DegToRad;
+            float apkRad = cApk * DegToRad;
+            float cosApk = MathF.Cos(apkRad);
+            float sinApk = MathF.Sin(apkRad);
+            float cosApj = MathF.Cos(apjRad);
+            float sinApj = MathF.Sin(apjRad);
+            float cosAph = MathF.Cos(aphRad);
+            float sinAph = MathF.Sin(aphRad);
             // Rotation built as Rz(pos[2]) * Ry(pos[1]) * Rx(pos[0]); the same layout is repeated
-            // in Inverse, StaticTorque and CreateTransformMatrix, so a change must be made in all
-            // of them.
+            // in RotationMatrix, StaticTorque and CreateTransformMatrix, so a change must be made in
+            // all of them.
             DenseMatrix T0 = (DenseMatrix)DenseMatrix.OfArray(new float[3, 3]
             {
-            { num4 * num6, num4 * num7 * num9 - num5 * num8, num4 * num7 * num8 + num5 * num9 },
-            { num5 * num6, num5 * num7 * num9 + num4 * num8, num5 * num7 * num8 - num4 * num9 },
-            { -num7, num6 * num9, num6 * num8 }
+            { cosApk * cosApj, cosApk * sinApj * sinAph - sinApk * cosAph, cosApk * sinApj * cosAph + sinApk * sinAph },
+            { sinApk * cosApj, sinApk * sinApj * sinAph + cosApk * cosAph, sinApk * sinApj * cosAph - cosApk * sinAph },
+            { -sinApj, cosApj * sinAph, cosApj * cosAph }
             });
             try
             {
@@ -90,20 +90,20 @@ namespace MotionHost.Core.kinematic
                     float p2_x = product[0];
                     float p2_y = product[1];
                     float p2_z = product[2];
-                    float num23 = p2_x - q1_x;
-                    float num24 = p2_y - q1_y;
-                    float num25 = p2_z - q1_z;
-                    float num26 = num23 * num23;
-                    float num27 = num24 * num24;
-                    float num28 = num25 * num25;
-                    float num29 = MathF.Sqrt(num26 + num27 + num28);
-                    array[i] = num29;
+                    float dx = p2_x - q1_x;
+                    float dy = p2_y - q1_y;
+                    float dz = p2_z - q1_z;
+                    float dxSquared = dx * dx;
+                    float dySquared = dy * dy;
+                    float dzSquared = dz * dz;
+                    float legLength = MathF.Sqrt(dxSquared + dySquared + dzSquared);
+                    array[i] = legLength;
                     // A leg of zero length gives an infinite reciprocal here, not an exception.
-                    float num30 = 1f / num29;
-                    float num31 = num23 * num30;
-                    float num32 = num24 * num30;
-                    float num33 = num25 * num30;
-                    sd2[i] = new DenseVector(new float[3] { num31, num32, num33 });
+                    float inverseLength = 1f / legLength;
+                    float unitX = dx * inverseLength;
+                    float unitY = dy * inverseLength;
+                    float unitZ = dz * inverseLength;
+                    sd2[i] = new DenseVector(new float[3] { unitX, unitY, unitZ });
                     // The moment arm crossed with the leg's unit direction gives that leg's
                     // rotational row of the Jacobian.
                     cross[i] = VectorCross(dvProduct[i], sd2[i]);
@@ -143,29 +143,27 @@ namespace MotionHost.Core.kinematic
         }
 
         /// <summary>
-        /// Despite its name, this returns the rotation matrix for three angles in degrees, in the
-        /// same Z·Y·X order as IK.
+        /// Returns the rotation matrix for three angles in degrees, in the same Z·Y·X order as IK.
         /// </summary>
-        public static float[,] Inverse(float[] pos)
+        public static float[,] RotationMatrix(float[] pos)
         {
             float cX = pos[0];
             float cY = pos[1];
             float cZ = pos[2];
-            float num = MathF.PI / 180f;
-            float num2 = cX * num;
-            float num3 = cY * num;
-            float num4 = cZ * num;
-            float num5 = MathF.Cos(num4);
-            float num6 = MathF.Sin(num4);
-            float num7 = MathF.Cos(num3);
-            float num8 = MathF.Sin(num3);
-            float num9 = MathF.Cos(num2);
-            float num10 = MathF.Sin(num2);
+            float xRad = cX * DegToRad;
+            float yRad = cY * DegToRad;
+            float zRad = cZ * DegToRad;
+            float cosZ = MathF.Cos(zRad);
+            float sinZ = MathF.Sin(zRad);
+            float cosY = MathF.Cos(yRad);
+            float sinY = MathF.Sin(yRad);
+            float cosX = MathF.Cos(xRad);
+            float sinX = MathF.Sin(xRad);
             return new float[3, 3]
             {
-                { num5 * num7, num5 * num8 * num10 - num6 * num9, num5 * num8 * num9 + num6 * num10 },
-                { num6 * num7, num6 * num8 * num10 + num5 * num9, num6 * num8 * num9 - num5 * num10 },
-                { -num8, num7 * num10, num7 * num9 }
+                { cosZ * cosY, cosZ * sinY * sinX - sinZ * cosX, cosZ * sinY * cosX + sinZ * sinX },
+                { sinZ * cosY, sinZ * sinY * sinX + cosZ * cosX, sinZ * sinY * cosX - cosZ * sinX },
+                { -sinY, cosY * sinX, cosY * cosX }
             };
         }
 
@@ -181,9 +179,9 @@ namespace MotionHost.Core.kinematic
             float X = pos[3];
             float Y = pos[4];
             float Z = pos[5];
-            float aphRad = cAph * (MathF.PI / 180f);
-            float apjRad = cApj * (MathF.PI / 180f);
-            float apkRad = cApk * (MathF.PI / 180f);
+            float aphRad = cAph * DegToRad;
+            float apjRad = cApj * DegToRad;
+            float apkRad = cApk * DegToRad;
             float cosApk = MathF.Cos(apkRad);
             float sinApk = MathF.Sin(apkRad);
             float cosApj = MathF.Cos(apjRad);
@@ -216,10 +214,10 @@ namespace MotionHost.Core.kinematic
             row = sd2;
             DenseMatrix m2 = DenseMatrix.OfRowVectors(row);
             DenseMatrix m3 = (DenseMatrix)m1.Append(m2);
-            DenseMatrix num = (DenseMatrix)m3.Transpose();
+            DenseMatrix transposed = (DenseMatrix)m3.Transpose();
             
             Vector<float> jointTorMatrix = jointTor;
-            Vector<float> staticTorque = num * jointTorMatrix;
+            Vector<float> staticTorque = transposed * jointTorMatrix;
             return staticTorque.ToArray();
         }
         /// <summary>
@@ -289,9 +287,9 @@ namespace MotionHost.Core.kinematic
         {
             Matrix<float> matrix;
             {
-                float radX = pos_original[0] * (MathF.PI / 180f);
-                float radY = pos_original[1] * (MathF.PI / 180f);
-                float radZ = pos_original[2] * (MathF.PI / 180f);
+                float radX = pos_original[0] * DegToRad;
+                float radY = pos_original[1] * DegToRad;
+                float radZ = pos_original[2] * DegToRad;
                 float cos_tz = MathF.Cos(radZ);
                 float sin_tz = MathF.Sin(radZ);
                 float cos_ty = MathF.Cos(radY);
@@ -309,9 +307,9 @@ namespace MotionHost.Core.kinematic
 
             Matrix<float> RRPMatrix;
             {
-                float radX = RRP[0] * (MathF.PI / 180f);
-                float radY = RRP[1] * (MathF.PI / 180f);
-                float radZ = RRP[2] * (MathF.PI / 180f);
+                float radX = RRP[0] * DegToRad;
+                float radY = RRP[1] * DegToRad;
+                float radZ = RRP[2] * DegToRad;
                 float cos_tz = MathF.Cos(radZ);
                 float sin_tz = MathF.Sin(radZ);
                 float cos_ty = MathF.Cos(radY);
@@ -397,10 +395,9 @@ namespace MotionHost.Core.kinematic
         public static float[] ProjectRotationVector(float[] pos_original, float[] RRP)
         {
             var v_original = new System.Numerics.Vector3(pos_original[0], pos_original[1], pos_original[2]);
-            float piDiv180 = MathF.PI / 180f;
-            float RRPX = RRP[0] * piDiv180;
-            float RRPY = RRP[1] * piDiv180;
-            float RRPZ = RRP[2] * piDiv180;
+            float RRPX = RRP[0] * DegToRad;
+            float RRPY = RRP[1] * DegToRad;
+            float RRPZ = RRP[2] * DegToRad;
             float cos_x = MathF.Cos(RRPX);
             float sin_x = MathF.Sin(RRPX);
             float cos_y = MathF.Cos(RRPY);
