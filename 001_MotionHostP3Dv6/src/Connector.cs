@@ -55,7 +55,7 @@ public class Connector : IDisposable
 
 	private LockheedMartin.Prepar3D.SimConnect.SimConnect? _simConnect;
 
-	private const int WmUserSimConnect = 1026;
+	private const uint WmUserSimConnect = 1026;
 
 	private const double FeetToMeters = 0.3048;
 
@@ -211,8 +211,7 @@ public class Connector : IDisposable
 			_simConnect.Dispose();
 			_simConnect = null;
 		}
-		// The message id must stay equal to WmUserSimConnect.
-		_simConnect = new LockheedMartin.Prepar3D.SimConnect.SimConnect("MotionHost", ((NativeWindow)_handler).Handle, 1026u, null, 0u);
+		_simConnect = new LockheedMartin.Prepar3D.SimConnect.SimConnect("MotionHost", _handler.Handle, WmUserSimConnect, null, 0u);
 		RegisterDataDefinitions(_simConnect);
 		_simConnect.OnRecvOpen += SimConnect_OnRecvOpen;
 		_simConnect.OnRecvQuit += SimConnect_OnRecvQuit;
@@ -266,7 +265,7 @@ public class Connector : IDisposable
 	private void SimConnect_OnRecvSimObjectDataByType(LockheedMartin.Prepar3D.SimConnect.SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
 	{
 		// Only replies to FlightDataRequest are handled.
-		if (data.dwRequestID != 1)
+		if (data.dwRequestID != (uint)RequestIDs.FlightDataRequest)
 		{
 			return;
 		}
