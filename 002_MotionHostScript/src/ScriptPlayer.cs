@@ -363,17 +363,17 @@ public partial class ScriptPlayer : ViewModelBase
     /// <summary>
     /// 播放到的时间，格式为 hh:mm:ss.fff
     /// </summary>
-    public string Time => TimeSpan.FromMilliseconds(Index * 10 * Speed).ToString(@"hh\:mm\:ss\.fff");
+    public string Time => TimeSpan.FromMilliseconds(Index * PacketIntervalMs * Speed).ToString(@"hh\:mm\:ss\.fff");
 
     /// <summary>
     /// 剩余播放时间，格式为 hh:mm:ss.fff
     /// </summary>
-    public string RemainingTime => TimeSpan.FromMilliseconds((Length - Index * Speed) * 10).ToString(@"hh\:mm\:ss\.fff");
+    public string RemainingTime => TimeSpan.FromMilliseconds((Length - Index * Speed) * PacketIntervalMs).ToString(@"hh\:mm\:ss\.fff");
 
     /// <summary>
     /// 脚本播放的总时间，格式为 hh:mm:ss.fff
     /// </summary>
-    public string LengthTime => TimeSpan.FromMilliseconds(Length * 10).ToString(@"hh\:mm\:ss\.fff");
+    public string LengthTime => TimeSpan.FromMilliseconds(Length * PacketIntervalMs).ToString(@"hh\:mm\:ss\.fff");
 
     bool _loop;
     public bool Loop
