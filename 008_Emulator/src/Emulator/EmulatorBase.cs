@@ -82,7 +82,7 @@ namespace Emulator
 
         #region memebers
         /// <summary>
-        /// Bit 0x02 clear means freeze is active, so a bitmask of 0 freezes the platform.
+        /// Bit 0x02 set means freeze is active, so a bitmask of 0 leaves the platform free to move.
         /// </summary>
         private const byte FreezeInputBit = 0x02; private const byte SimulatedDigitalInputMask = 0x03;
         /// <summary>
@@ -484,8 +484,8 @@ namespace Emulator
 
         private void FreezeSignalUpdate()
         {
-            // Freeze is active when the bit is clear, so FreezeSignal true means motion is
-            // allowed.
+            // Freeze is active when the bit is set, so FreezeSignal true (bit clear) means motion
+            // is allowed.
             FreezeSignal = (DigitalInputs & FreezeInputBit) == 0;
             if (FreezeSignal != _lastFreezeSignal)
             {
