@@ -98,7 +98,8 @@ public sealed class CinemaSeatModuleTests(EmulatorHost emulator)
             var mustStop = 0;
             motion.MotionOutputMustStop += (_, _) => mustStop++;
             simulator.SetAbnormal(SeatFrame.IndexOf(2, 3), true);
-            await WaitUntil(() => motion.IsMotionBlocked, what: "the abnormal seat interlock");
+            // The flag is set before the stop is raised on the frame's thread, so both are awaited.
+            await WaitUntil(() => motion.IsMotionBlocked && mustStop > 0, what: "the abnormal seat interlock");
             Assert.Equal((Abnormal, 1), (motion.MotionBlockReason, mustStop));
             var last = motion.LastCommandId;
             Assert.Equal(last, motion.Move(2, 0, 0, 0, 0, 0));
