@@ -179,7 +179,6 @@ public partial class TurntableEmulator : IDisposable
                     PlatformState = () => StatusWord
                 };
 
-                _udpClient = udpClient;
                 // Set before the receive task starts, because ReceiveLoop exits at once if
                 // _running is false.
                 _running = true;
