@@ -145,7 +145,7 @@ public class SpacedWrapPanel : WrapPanel
             if (!isFirstInLine && lineWidth + childWidth + HorizontalSpacing > finalSize.Width)
             {
                 // 布局当前行
-                ArrangeLine(lineChildren, lineWidth, lineHeight, y, finalSize.Width);
+                ArrangeLine(lineChildren, lineHeight, y);
 
                 // 换行
                 y += lineHeight + VerticalSpacing;
@@ -179,26 +179,17 @@ public class SpacedWrapPanel : WrapPanel
         {
             // The loop only flushes a line when the next item overflows, so the last line is
             // arranged here.
-            ArrangeLine(lineChildren, lineWidth, lineHeight, y, finalSize.Width);
+            ArrangeLine(lineChildren, lineHeight, y);
         }
 
         return finalSize;
     }
 
-    private void ArrangeLine(List<UIElement> children, double lineWidth, double lineHeight, double y, double panelWidth)
+    private void ArrangeLine(List<UIElement> children, double lineHeight, double y)
     {
+        // Every line starts at x = 0: WPF mirrors RightToLeft layout, so there it is already
+        // right-aligned.
         double x = 0;
-
-        // 根据对齐方式计算起始位置
-        if (FlowDirection == FlowDirection.LeftToRight)
-        {
-            x = 0;
-        }
-        else
-        {
-            // WPF mirrors RightToLeft layout, so starting at x = 0 already right-aligns the line.
-            x = 0;
-        }
 
         // 布局行中的每个子项
         foreach (UIElement child in children)
