@@ -153,8 +153,8 @@ namespace MotionHost.Modules.Mtc.ViewModels
                 }
                 dev.StartEventsListening();
                 // The device is stored only after listening starts, so a throw partway through
-                // leaves _device null. The catch below detaches the handlers and disposes the
-                // abandoned instance.
+                // leaves _device null. The catch below hands the abandoned instance to CloseDevice,
+                // which detaches the handlers and disposes it.
                 _device = dev;
                 IsConnected = true;
                 Log.Information("[MIDI] StartEventsListening — IsListeningForEvents={Listening} IsEnabled={IsEnabled}",
@@ -165,14 +165,8 @@ namespace MotionHost.Modules.Mtc.ViewModels
                 Log.Warning(ex, "[MIDI] TryOpenDevice failed — name={Name}", name);
                 if (dev != null)
                 {
-                    try
-                    {
-                        dev.MidiTimeCodeReceived -= OnMidiTimeCodeReceived;
-                        dev.EventReceived -= OnDeviceEventReceived;
-                        dev.ErrorOccurred -= OnDeviceError;
-                        dev.Dispose();
-                    }
-                    catch (Exception disposeEx) { Log.Warning(disposeEx, "[MIDI] device dispose after failed open (swallowed)"); }
+                    _device = dev;
+                    CloseDevice();
                 }
                 IsConnected = false;
                 _device = null;
