@@ -1,6 +1,8 @@
+using System.Net;
 using Emulator.Parameters;
 using MotionHost.Core.Enums;
 using MotionHost.Maintenance;
+using Tftp.Net;
 
 namespace MotionHost.Tests.Maintenance;
 
@@ -45,5 +47,39 @@ public class DeviceErrorTests
         }
 
         Assert.Equal([kindKey, deviceSaid], ex.Message.Split(Environment.NewLine));
+    }
+
+    /// <summary>
+    /// A name that climbs out of the card into a folder beside it, whose name begins with the
+    /// card's, is refused for reading and for writing.
+    /// </summary>
+    [Fact]
+    public async Task NoTransferReachesAFolderBesideTheCard()
+    {
+        using var card = new DeviceCard();
+        var beside = card.Directory + "_old";
+        Directory.CreateDirectory(beside);
+        File.WriteAllText(Path.Combine(beside, "GeneralParas.json"), "{}");
+        var client = new TftpClient(IPAddress.Loopback, card.Port);
+        try
+        {
+            foreach (var upload in new[] { false, true })
+            {
+                var name = $"../{Path.GetFileName(beside)}/" + (upload ? "Hardware.json" : "GeneralParas.json");
+                var transfer = upload ? client.Upload(name) : client.Download(name);
+                var ended = new TaskCompletionSource<TftpTransferError?>();
+                transfer.OnError += (_, e) => ended.TrySetResult(e);
+                transfer.OnFinished += _ => ended.TrySetResult(null);
+                transfer.Start(new MemoryStream(new byte[upload ? 10 : 0]));
+                var error = Assert.IsType<TftpErrorPacket>(await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+                Assert.Equal(TftpErrorPacket.AccessViolation.ErrorCode, error.ErrorCode);
+                transfer.Dispose();
+            }
+            Assert.False(File.Exists(Path.Combine(beside, "Hardware.json")));
+        }
+        finally
+        {
+            Directory.Delete(beside, recursive: true);
+        }
     }
 }

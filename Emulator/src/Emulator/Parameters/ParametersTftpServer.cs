@@ -11,6 +11,7 @@ namespace Emulator.Parameters;
 internal class ParametersTftpServer : IDisposable
 {
     private readonly string _serverDirectory;       //TFTP 根目录
+    private readonly string _serverRoot;            //根目录加目录分隔符：同名前缀的兄弟目录不算在内
     private readonly string _authorizedHostIp;      //被授权的主机（PC）IP，其余客户端请求一律拒绝
     private readonly TftpServer _server;
 
@@ -52,6 +53,7 @@ internal class ParametersTftpServer : IDisposable
     public ParametersTftpServer(IPAddress bindAddress, int port, string serverDirectory, string authorizedHostIp)
     {
         _serverDirectory = serverDirectory;
+        _serverRoot = Path.TrimEndingDirectorySeparator(serverDirectory) + Path.DirectorySeparatorChar;
         _authorizedHostIp = authorizedHostIp;
 
         // Code tables are written before the server starts, so a read request never finds them
@@ -108,7 +110,7 @@ internal class ParametersTftpServer : IDisposable
 
         var filePath = Path.Combine(_serverDirectory, transfer.Filename);
         //禁止通过 "..", "/" 等路径变换写入其他目录
-        if (!Path.GetFullPath(filePath).StartsWith(_serverDirectory, StringComparison.InvariantCultureIgnoreCase))
+        if (!Path.GetFullPath(filePath).StartsWith(_serverRoot, StringComparison.InvariantCultureIgnoreCase))
         {
             CancelTransfer(transfer, TftpErrorPacket.AccessViolation);
             return;
@@ -136,7 +138,7 @@ internal class ParametersTftpServer : IDisposable
 
         var filePath = new FileInfo(Path.Combine(_serverDirectory, transfer.Filename));
         //禁止通过 "..", "/" 等路径变换访问其他目录
-        if (!filePath.FullName.StartsWith(_serverDirectory, StringComparison.InvariantCultureIgnoreCase))
+        if (!filePath.FullName.StartsWith(_serverRoot, StringComparison.InvariantCultureIgnoreCase))
         {
             CancelTransfer(transfer, TftpErrorPacket.AccessViolation);
             return;
