@@ -32,11 +32,11 @@ public static class LegacySettingsMigration
 
         // --- MainSettings 系列: 老名是 settings.json ---
         // 但 settings.json 也可能是别的程序的配置文件名, 必须确认内容是本程序的设置再搬。
-        MigrateSettingFile(Old("settings.json"), New("MainSettings.json"),
+        // 新目录里存成 settings.json 的设置较新, 先改名为 MainSettings.json, 老目录的同名文件随后被删除。
+        MigrateSettingFile(New("settings.json"), New("MainSettings.json"),
             text => text.Contains("HelixSetting"));
 
-        // 新目录里存成 settings.json 的设置也改名为 MainSettings.json。
-        MigrateSettingFile(New("settings.json"), New("MainSettings.json"),
+        MigrateSettingFile(Old("settings.json"), New("MainSettings.json"),
             text => text.Contains("HelixSetting"));
 
         string Old(string name) => Path.Combine(oldDir, name);

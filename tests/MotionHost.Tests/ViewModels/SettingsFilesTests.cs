@@ -104,6 +104,15 @@ public class SettingsFilesTests
         LegacySettingsMigration.Run();
         Assert.True(File.Exists(Path.Combine(oldDir, "settings.json")));
         File.Delete(Path.Combine(oldDir, "settings.json"));
+
+        // A settings.json in the settings folder is newer than the old folder's, and wins.
+        File.Delete(Path.Combine(Root, "MainSettings.json"));
+        File.WriteAllText(Path.Combine(oldDir, "settings.json"), "{\"HelixSetting\":{\"MaxStroke\":123}}");
+        File.WriteAllText(Path.Combine(Root, "settings.json"), "{\"HelixSetting\":{\"MaxStroke\":456}}");
+        LegacySettingsMigration.Run();
+        main.Load();
+        Assert.Equal(456, main.HelixSetting.MaxStroke);
+        Assert.False(File.Exists(Path.Combine(oldDir, "settings.json")));
     }
 
     [Fact]
