@@ -99,6 +99,7 @@ public class GameSourceAssettoCorsa : GameSourceBase
         AccSway = (float)_accelerationCalculatorX.CalculateAcceleration(timeNow, e.LocalVelocity[0]);
         AccSurge = (float)_accelerationCalculatorY.CalculateAcceleration(timeNow, e.LocalVelocity[1]);
         AccHeave = (float)_accelerationCalculatorZ.CalculateAcceleration(timeNow, e.LocalVelocity[2]);
+        RaiseDataReceived();
     }
 
     public override GameSettings NewDefaultGameSettings()
