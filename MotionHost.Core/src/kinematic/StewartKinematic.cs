@@ -8,18 +8,19 @@ namespace MotionHost.Core.kinematic
     {
         private const float DegToRad = MathF.PI / 180f;
         private const float RadToDeg = 180f / MathF.PI;
+        private const int MaxIterations = 50;
 
         /// <summary>
         /// Newton iteration: starts from pose p0 (angles in degrees, then X, Y, Z) and adjusts it
-        /// until the IK leg lengths match legs within 0.01. There is no iteration cap, so
-        /// unreachable lengths or a singular Jacobian keep it looping.
+        /// until the IK leg lengths match legs within 0.01. After MaxIterations steps it stops, so
+        /// unreachable lengths or a singular Jacobian give the last iterate, unmatched.
         /// </summary>
         public static float[] FK(StructureData sd, DenseVector legs, DenseVector p0)
         {
             float[] poArray = IK(sd, p0, out var Jacobian);
             // Residual per leg: target length minus the length the current pose gives.
             DenseVector Erro_c = legs - (DenseVector)poArray;
-            while (Erro_c.AbsoluteMaximum() > 0.01f)
+            for (int iteration = 0; Erro_c.AbsoluteMaximum() > 0.01f && iteration < MaxIterations; iteration++)
             {
                 // The Jacobian's rows map a pose change to leg-length changes, so its inverse
                 // times the residual gives the pose correction.

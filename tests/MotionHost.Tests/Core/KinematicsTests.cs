@@ -59,5 +59,10 @@ public class KinematicsTests
         var solved = FK(sd, legs, new DenseVector(6), ws);
 
         Assert.False(Array.TrueForAll(solved, float.IsFinite) && Reproduces(sd, legs, solved, ws));
+
+        // The solver that stroke scripts are converted with gives up too, rather than loop on.
+        float[] apart = [1858.3235f, 886.3005f, 1516.5485f, 1394.9148f, 1797.0396f, 1023.52704f];
+        var first = Task.Run(() => StewartKinematic.FK(sd, new DenseVector(apart), new DenseVector(6)));
+        Assert.True(first.Wait(TimeSpan.FromSeconds(10)), "StewartKinematic.FK kept iterating");
     }
 }
