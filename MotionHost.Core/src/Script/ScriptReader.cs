@@ -233,8 +233,7 @@ public static partial class ScriptReader
 
         // Optional columns give -1 when absent and must be checked before indexing.
         var turntableIndex = csvReader.ColumnsFunction.IndexOf(Functions.Turntable);
-        // The external output indexes are looked up here, but the titled reader never uses them to
-        // fill the items.
+        // The external output columns are optional; an absent column or an empty cell gives null.
         var y1Index = csvReader.ColumnsFunction.IndexOf(Functions.ExternalIOY1);
         var y2Index = csvReader.ColumnsFunction.IndexOf(Functions.ExternalIOY2);
         var y3Index = csvReader.ColumnsFunction.IndexOf(Functions.ExternalIOY3);
@@ -289,6 +288,13 @@ public static partial class ScriptReader
                 v[v6Index]
             ],
             Turntable = turntableIndex == -1 || float.IsNaN(v[turntableIndex]) ? null : v[turntableIndex],
+            Y =
+            [
+                y1Index == -1 || float.IsNaN(v[y1Index]) ? null : v[y1Index] != 0,
+                y2Index == -1 || float.IsNaN(v[y2Index]) ? null : v[y2Index] != 0,
+                y3Index == -1 || float.IsNaN(v[y3Index]) ? null : v[y3Index] != 0,
+                y4Index == -1 || float.IsNaN(v[y4Index]) ? null : v[y4Index] != 0
+            ],
         }).ToList();
 
         return script;
