@@ -746,9 +746,9 @@ namespace MotionHost.ViewModels
         /// <summary>
         /// 反向差动补偿系数
         /// </summary>
-        private int[]? _CalibrationCoefNegative = null;
+        private float[]? _CalibrationCoefNegative = null;
         [JsonProperty("CalibrationCoefNegative")]
-        public int[]? CalibrationCoefNegative
+        public float[]? CalibrationCoefNegative
         {
             get => _CalibrationCoefNegative;
             set
