@@ -74,11 +74,13 @@ public sealed class CinemaSeatModuleTests(EmulatorHost emulator)
             foreach (ToastMessage t in e.NewItems ?? Array.Empty<ToastMessage>()) lock (toasts) toasts.Add(t.Text);
         };
         ToastManager.Default.Toasts.CollectionChanged += onToast;
+        // The interlock raises its toast after the flag, on the timer's thread, so the count is awaited too.
+        int Toasted() { lock (toasts) return toasts.Count; }
         var container = Join(motion);
         try
         {
             // No seat frames yet: the seats count as offline and the start is blocked.
-            await WaitUntil(() => motion.IsMotionBlocked, what: "the offline interlock");
+            await WaitUntil(() => motion.IsMotionBlocked && Toasted() == 1, what: "the offline interlock");
             Assert.Equal(Offline, motion.MotionBlockReason);
             Assert.Equal("LangResStartBlockedInterlock", motion.GetStartBlockedReason(MotionStartTarget.Neutral));
             await motion.RunAndWait();
@@ -99,7 +101,7 @@ public sealed class CinemaSeatModuleTests(EmulatorHost emulator)
             motion.MotionOutputMustStop += (_, _) => mustStop++;
             simulator.SetAbnormal(SeatFrame.IndexOf(2, 3), true);
             // The flag is set before the stop is raised on the frame's thread, so both are awaited.
-            await WaitUntil(() => motion.IsMotionBlocked && mustStop > 0, what: "the abnormal seat interlock");
+            await WaitUntil(() => motion.IsMotionBlocked && mustStop > 0 && Toasted() == 2, what: "the abnormal seat interlock");
             Assert.Equal((Abnormal, 1), (motion.MotionBlockReason, mustStop));
             var last = motion.LastCommandId;
             Assert.Equal(last, motion.Move(2, 0, 0, 0, 0, 0));
@@ -115,7 +117,7 @@ public sealed class CinemaSeatModuleTests(EmulatorHost emulator)
 
             // The seats fall silent: offline again after the timeout.
             simulator.Stop();
-            await WaitUntil(() => motion.IsMotionBlocked && motion.MotionBlockReason == Offline, what: "the silence to block");
+            await WaitUntil(() => motion.IsMotionBlocked && motion.MotionBlockReason == Offline && Toasted() == 3, what: "the silence to block");
             await WaitUntil(() => !window.IsOnline && window.OverallState == SeatState.Unknown, what: "the window offline");
             lock (toasts) Assert.Equal([Offline, Abnormal, Offline], toasts);
         }
